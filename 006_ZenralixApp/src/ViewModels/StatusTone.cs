@@ -1,0 +1,13 @@
+namespace Zenralix.App.ViewModels;
+
+public enum StatusTone
+{
+    /// <summary>
+    /// Idle is first, so a default value is Idle and gets the grey brushes.
+    /// </summary>
+    Idle,
+    Active,
+    Warning,
+    Error,
+    Info,
+}
