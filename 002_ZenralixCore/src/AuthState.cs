@@ -8,7 +8,7 @@ namespace Zenralix.Core;
 /// </summary>
 public sealed record AuthState
 {
-    public AuthKind Kind { get; init; } = AuthKind.Unauthenticated;
+    public AuthKind Kind { get; init; } = AuthKind.SignedOut;
     public string? UserId { get; init; }
     public string? Email { get; init; }
     public string? TenantName { get; init; }
@@ -28,7 +28,7 @@ public sealed record AuthState
         // Only an authenticated snapshot for the same non-empty user id takes the consent; a null,
         // empty or differing id, or an unauthenticated state, returns this unchanged so consent
         // never leaks across accounts.
-        return Kind is not AuthKind.Unauthenticated
+        return Kind is not AuthKind.SignedOut
             && UserId is { Length: > 0 } userId
             && string.Equals(userId, current.UserId, StringComparison.Ordinal)
             ? this with { AcceptsSpeakerMatch = current.AcceptsSpeakerMatch }

@@ -59,7 +59,7 @@ public sealed record DriverState
         DefaultEndpoint switch
         {
             Endpoints.MeetingSpeaker or Endpoints.MicFeed => PreviousPlaybackName,
-            Endpoints.SpeakerReturn or Endpoints.MeetingMicrophone => PreviousRecordingName,
+            Endpoints.SpeakerReturn or Endpoints.MeetingMic => PreviousRecordingName,
             _ => null
         };
 

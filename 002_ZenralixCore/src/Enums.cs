@@ -5,6 +5,8 @@ public enum AuthKind
     SignedOut,
     SignedIn,
     Expired,
+    /// <summary>Signed in on an access code only, with no account behind it.</summary>
+    Guest,
 }
 
 public enum CallerAudio
@@ -20,6 +22,8 @@ public enum CallerAudio
 
 public enum DriverStatus
 {
+    /// <summary>Not probed yet, so a fresh state does not read as missing.</summary>
+    Unknown,
     Missing,
     Partial,
     Installed,
@@ -46,6 +50,8 @@ public enum PowerState
     Starting,
     On,
     Error,
+    /// <summary>On, with a part of the graph degraded.</summary>
+    OnWithWarning,
 }
 
 public enum TranslateState
@@ -56,6 +62,9 @@ public enum TranslateState
     Rotating,
     Reconnecting,
     Error,
+    /// <summary>The other side interrupted this one: its queued audio is discarded.</summary>
+    Interrupted,
+    Muted,
 }
 
 public enum ZenralixEventKind
@@ -76,14 +85,6 @@ public enum ZenralixEventKind
     AudioGlitches,
     Latency,
     Crash,
-}
-
-public enum PhraseVerdict
-{
-    None,
-    Latch,
-    AgentLanguageFirst,
-    OtherLanguage,
 }
 
 public enum MessageKind

@@ -1,32 +1,6 @@
 namespace Zenralix.Core;
 
 /// <summary>
-/// The state a leg's translation can be in.
-/// </summary>
-public enum TranslateState
-{
-    /// <summary>
-    /// Normal operation: audio is being translated.
-    /// </summary>
-    Generating,
-
-    /// <summary>
-    /// Held while a failure is retried.
-    /// </summary>
-    Retrying,
-
-    /// <summary>
-    /// The agent is observing the leg.
-    /// </summary>
-    AgentObserve,
-
-    /// <summary>
-    /// Translation is paused.
-    /// </summary>
-    Paused
-}
-
-/// <summary>
 /// One leg's state.
 /// </summary>
 public sealed record LegState

@@ -139,11 +139,11 @@ public sealed class TranscriptStore
             }
 
             // The other direction has been quiet for a while: settle its open source line.
-            var otherDirection = direction == Direction.Inbound ? Direction.Outbound : Direction.Inbound;
+            var otherDirection = direction == Direction.Incoming ? Direction.Outgoing : Direction.Incoming;
             var otherKey = (Direction: otherDirection, "source");
             // Only a source result settles the other direction; a target result never does. The
             // check uses the time before this result, so with TurnGap of 1 s, text at 10.0 s on
-            // Inbound settles Outbound's open source line last concluded at 9.0 s.
+            // Incoming settles Outgoing's open source line last concluded at 9.0 s.
             if (isSource && _lastConcluded.TryGetValue(otherKey, out var otherPrevious) && now - otherPrevious >= TurnGap) Settle(otherKey);
             // Stamped after both checks, so each check measures the gap since the previous
             // concluded text rather than since this one.

@@ -78,9 +78,9 @@ public sealed class UsageShare : IUsageShare, IDisposable
 	/// is offered unattributed.
 	/// </summary>
 	public static bool BelongsToCall(ZenralixEventKind kind) => kind is
-		ZenralixEventKind.UserSpeech or ZenralixEventKind.ProviderSpeech or
-		ZenralixEventKind.ToolCall or ZenralixEventKind.ToolResult or
-		ZenralixEventKind.ProviderError or ZenralixEventKind.StreamClosed;
+		ZenralixEventKind.TranslateStart or ZenralixEventKind.TranslateStop or
+		ZenralixEventKind.MintFailed or ZenralixEventKind.Reconnect or ZenralixEventKind.Rotation or
+		ZenralixEventKind.ProviderRefused or ZenralixEventKind.AudioGlitches or ZenralixEventKind.Latency;
 
 	public void Offer(ZenralixEvent zenralixEvent, string? callId)
 	{

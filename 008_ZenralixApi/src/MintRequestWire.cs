@@ -486,3 +486,51 @@ internal sealed class ErrorBodyWire
     /// </summary>
     public System.Text.Json.JsonElement? Details { get; set; }
 }
+
+/// <summary>One leg's audio format as the descriptor names it; the client reads the encoding and
+/// the rate and fixes the channel count itself.</summary>
+internal sealed class AudioFormatWire
+{
+    public string? Encoding { get; set; }
+    public int SampleRate { get; set; }
+    public int? Channels { get; set; }
+}
+
+/// <summary>The signed-in user of a /me answer.</summary>
+internal sealed class MeUserWire
+{
+    public string? Id { get; set; }
+    public string? Email { get; set; }
+    public string? Role { get; set; }
+}
+
+/// <summary>The tenant of a /me answer.</summary>
+internal sealed class MeTenantWire
+{
+    public string? Name { get; set; }
+}
+
+/// <summary>A batch of telemetry records for v1/telemetry.</summary>
+internal sealed class TelemetryBatchWire
+{
+    public string Platform { get; set; } = default!;
+    public List<TelemetryEventWire> Events { get; set; } = [];
+}
+
+/// <summary>One telemetry record: its name, its instant in epoch milliseconds, the call it
+/// belongs to and its code.</summary>
+internal sealed class TelemetryEventWire
+{
+    public string Name { get; set; } = default!;
+    public long Ts { get; set; }
+    public string? CallTraceId { get; set; }
+    public string? Code { get; set; }
+}
+
+/// <summary>A batch of shared usage events for v1/telemetry/desktop.</summary>
+internal sealed class UsageBatchWire
+{
+    public string UserId { get; set; } = default!;
+    public string? DriverVersion { get; set; }
+    public List<UsageEventWire> Events { get; set; } = [];
+}
