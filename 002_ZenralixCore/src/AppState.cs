@@ -87,7 +87,7 @@ public sealed record AppState
     }
 
     /// <summary>Usage minutes per direction. Ephemeral: never stored.</summary>
-    public UsageSummary Usage { get; init; }
+    public UsageSummary? Usage { get; init; }
 
     /// <summary>How much of the running call to keep as text, for this moment
     /// (§4.17.2) — the account's answer.</summary>
@@ -121,6 +121,15 @@ public sealed record AppState
         return !string.Equals(Settings.UsageSharingNoticeSeen,
             Core.UsageSharing.NoticeMark(Auth.UserId, until), StringComparison.Ordinal);
     }
+
+    /// <summary>Whether usage is recorded now: the agent's own switch, or a running sharing
+    /// window for this account, which turning the switch off leaves standing.</summary>
+    public bool RecordsUsage(DateTimeOffset now) =>
+        Settings.TelemetryEnabled || UsageShareAllowed(now);
+
+    /// <summary>Whether recorded usage may leave this machine now: only inside this signed-in
+    /// account's own sharing window.</summary>
+    public bool UsageShareAllowed(DateTimeOffset now) => UsageSharingUntil(now) is not null;
 
     /// <summary>
     /// Null when no call app is known.

@@ -23,10 +23,10 @@ public sealed record DriverState
     public bool MeetingMicPresent { get; init; }
 
     /// <example>2.1.0</example>
-    public string InstalledVersion { get; init; }
+    public string? InstalledVersion { get; init; }
 
     /// <example>2.1.0</example>
-    public string BundledVersion { get; init; }
+    public string? BundledVersion { get; init; }
 
     /// <example>false</example>
     public bool RebootLikelyRequired { get; init; }

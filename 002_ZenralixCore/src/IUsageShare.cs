@@ -5,5 +5,5 @@ public interface IUsageShare
     /// <summary>
     /// Offer pairs each event with the call it belongs to, identified by callId.
     /// </summary>
-    void Offer(ZenralixEvent zenralixEvent, string callId);
+    void Offer(ZenralixEvent zenralixEvent, string? callId);
 }

@@ -18,10 +18,10 @@ public sealed record Settings
     public const int CurrentVersion = 2;
 
     /// <summary>
-    /// A file without the field deserializes with this initializer's value, the current version, so
-    /// it never reaches the version 1 folds.
+    /// A file without the field deserializes with this initializer's value, version 1, so it
+    /// reaches the version 1 folds; <see cref="Defaults"/> carries the current version.
     /// </summary>
-    public int Version { get; init; } = CurrentVersion;
+    public int Version { get; init; } = 1;
 
     /// <summary>
     /// Keys with no matching property land here and are written back out on save.
@@ -29,7 +29,7 @@ public sealed record Settings
     [JsonExtensionData]
     public Dictionary<string, System.Text.Json.JsonElement>? UnknownKeys { get; init; }
 
-    public string MiddlewareBaseUrl { get; init; } = "https://api.translator.example";
+    public string MiddlewareBaseUrl { get; init; } = "https://api.zenralix.example";
 
     public string AgentLanguage { get; init; } = "en";
     public string CustomerLanguage { get; init; } = "en";
@@ -145,7 +145,7 @@ public sealed record Settings
     /// <summary>
     /// One shared instance; being immutable, callers change it only through with-copies.
     /// </summary>
-    public static Settings Defaults { get; } = new();
+    public static Settings Defaults { get; } = new() { Version = CurrentVersion };
 }
 
 /// <summary>
@@ -185,9 +185,9 @@ public static class SettingsMigration
     private static Settings FoldLegacyOriginalGain(Settings settings)
     {
         // A gain of zero is still folded, since only null means nothing legacy. The legacy value
-        // stays set, so a later load folds it again over any per-direction gains changed since.
+        // is cleared, so a later load never folds it again over per-direction gains changed since.
         if (settings.OriginalGain is not { } legacy) return settings;
-        return settings with { OriginalGainIncoming = legacy, OriginalGainOutgoing = legacy };
+        return settings with { OriginalGainIncoming = legacy, OriginalGainOutgoing = legacy, OriginalGain = null };
     }
 
     /// <summary>

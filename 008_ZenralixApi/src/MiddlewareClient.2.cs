@@ -125,7 +125,7 @@ public sealed partial class MiddlewareClient : IMiddlewareClient
     }
 
     /// <inheritdoc />
-    public async Task<MintResult> ReconnectAsync(string sessionId, string lastToken, CancellationToken ct)
+    public async Task<MintResult> ReconnectAsync(string sessionId, string? lastToken, CancellationToken ct)
     {
         var origin = AssertBase();
         var body = Serialize(new ReconnectWire { LastToken = lastToken }, MiddlewareJson.Default.ReconnectWire);
@@ -275,7 +275,7 @@ public sealed partial class MiddlewareClient : IMiddlewareClient
     }
 
     /// <inheritdoc />
-    public async Task ReportSecurePauseAsync(string? callId, bool entered, string reason, DateTimeOffset at)
+    public async Task ReportSecurePauseAsync(string? callId, bool entered, string? reason, DateTimeOffset at)
     {
         try
         {
@@ -540,7 +540,7 @@ public sealed partial class MiddlewareClient : IMiddlewareClient
         string relativePath,
         byte[]? body,
         string? traceId,
-        string token,
+        string? token,
         CancellationToken ct)
     {
         // A relativePath with no leading slash resolves under the origin's path only when the base

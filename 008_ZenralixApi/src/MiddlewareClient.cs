@@ -96,7 +96,7 @@ public interface IMiddlewareClient
     Task<VoiceCapabilitiesView> VoiceCapabilitiesAsync(CancellationToken ct);
 
     /// <summary>Exact corrections and pronunciation aliases.</summary>
-    Task<TerminologyState> WorkspaceTerminologyAsync(CancellationToken ct);
+    Task<TerminologyState?> WorkspaceTerminologyAsync(CancellationToken ct);
 
     /// <summary>
     /// Uploads usage WITHOUT text — counts, controls, pauses, outcomes
