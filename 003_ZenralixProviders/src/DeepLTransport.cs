@@ -50,7 +50,7 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
             => null; // token-in-URL; nothing to send before the audio.
 
         /// <summary>One chunk of little-endian 16-bit PCM → <c>{"source_media_chunk":{"data":"&lt;b64&gt;"}}</c>.</summary>
-        public (ReadOnlyMemory<byte> Message, bool Text) EncodeAudio(ReadOnlySpan<short> pcm)
+        public (ReadOnlyMemory<byte> Payload, bool IsText) EncodeAudio(ReadOnlySpan<short> pcm)
         {
             // Reinterprets the samples in host byte order without copying. The bytes match the
             // s16le label on a little-endian host.
@@ -76,7 +76,7 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
         /// <summary>
         /// Keep-alive frame: an audio chunk of zero samples, 10 ms long at the given rate but
         /// never shorter than 160 samples. An unset rate means 16 kHz.</summary>
-        public (ReadOnlyMemory<byte> Message, bool Text)? SilenceFrame(int sampleRate)
+        public (ReadOnlyMemory<byte> Payload, bool IsText)? SilenceFrame(int sampleRate)
         {
             int rate = sampleRate > 0 ? sampleRate : 16_000;
             // 16 kHz gives 160 samples (10 ms) and 48 kHz gives 480. 8 kHz also gives 160, which
@@ -88,7 +88,7 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
         public bool SignalsStreamEnd => true;
 
         /// <summary>Empty <c>end_of_source_media</c> is DeepL's close-and-flush signal.</summary>
-        public (ReadOnlyMemory<byte> Message, bool Text)? Finalise() => (FinaliseFrame, true);
+        public (ReadOnlyMemory<byte> Payload, bool IsText)? Finalise() => (FinaliseFrame, true);
         /// <summary>
         /// Every Finalise call hands out this same array.
         /// </summary>
@@ -141,11 +141,11 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
                     case "target_transcript_update":
                         return DecodeTranscript(data, frame_.Name);
                     case "end_of_stream":
-                        return new DecodedMessage { Kind = MessageKind.End };
+                        return new DecodedMessage { Kind = MessageKind.StreamEnd };
                     case "end_of_target_transcript":
-                        return new DecodedMessage { Kind = MessageKind.TranscriptFinal, Leg = "target" };
+                        return new DecodedMessage { Kind = MessageKind.UtteranceEnd, Leg = "target" };
                     case "end_of_source_transcript":
-                        return new DecodedMessage { Kind = MessageKind.TranscriptFinal, Leg = "source" };
+                        return new DecodedMessage { Kind = MessageKind.UtteranceEnd, Leg = "source" };
                     case "error":
                         return DecodeError(data);
                     default:

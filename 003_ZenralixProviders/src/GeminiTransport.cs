@@ -77,7 +77,7 @@ public sealed class GeminiTransport : IFinalisableTransport, IWebSocketTransport
         return Encoding.UTF8.GetString(writer.WrittenSpan); // first frame
     }
 
-    public (ReadOnlyMemory<byte> Message, bool Text) EncodeAudio(ReadOnlySpan<short> pcm)
+    public (ReadOnlyMemory<byte> Payload, bool IsText) EncodeAudio(ReadOnlySpan<short> pcm)
     {
         var raw = System.Runtime.InteropServices.MemoryMarshal.AsBytes(pcm);
 
@@ -102,14 +102,14 @@ public sealed class GeminiTransport : IFinalisableTransport, IWebSocketTransport
     /// <summary>
     /// There is no keep-alive frame here, and Capabilities reports no silence timeout.
     /// </summary>
-    public (ReadOnlyMemory<byte> Message, bool Text)? SilenceFrame(int sampleRate) => null;
+    public (ReadOnlyMemory<byte> Payload, bool IsText)? SilenceFrame(int sampleRate) => null;
 
     /// <summary>
     /// Kept false to match Finalise returning null: there is no end-of-stream frame to send.
     /// </summary>
     public bool SignalsStreamEnd => false;
 
-    public (ReadOnlyMemory<byte> Message, bool Text)? Finalise() => null;
+    public (ReadOnlyMemory<byte> Payload, bool IsText)? Finalise() => null;
 
     private static readonly DecodedMessage UnknownMessage = new() { Kind = MessageKind.Unknown };
     /// <summary>
@@ -188,7 +188,7 @@ public sealed class GeminiTransport : IFinalisableTransport, IWebSocketTransport
         // A bare turnComplete closes the turn. Leg is null because the frame names neither
         // transcription.
         if (turnComplete)
-            return new DecodedMessage { Kind = MessageKind.TranscriptFinal, Leg = null };
+            return new DecodedMessage { Kind = MessageKind.UtteranceEnd, Leg = null };
 
         if (content.TryGetProperty("modelTurn", out var turn) && turn.ValueKind == JsonValueKind.Object
             && turn.TryGetProperty("parts", out var parts) && parts.ValueKind == JsonValueKind.Array)

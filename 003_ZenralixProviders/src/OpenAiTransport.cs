@@ -37,7 +37,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
     /// <see cref="NegotiationTimeoutMs"/>; closing the peer connection from the
     /// attempt's cancellation token aborts a stuck exchange.
     /// </summary>
-    public (Uri Endpoint, string ClientSecret) Negotiation(Uri endpoint, string credential)
+    public (Uri Endpoint, string Credential) Negotiation(Uri endpoint, string credential)
     {
         // Rejects a missing endpoint or an empty credential up front, so the prepare phase fails
         // before any connection is attempted; valid inputs come back unchanged.
@@ -49,7 +49,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
     /// <summary>Translates one frame per the OpenAI §4.5.3 state machine.</summary>
     /// <remarks>
     /// Transcript and turn events are attributed to the target leg.
-    /// <see cref="MessageKind.Other"/> returns with no other member populated,
+    /// <see cref="MessageKind.Unknown"/> returns with no other member populated,
     /// also for frames that did not arrive as text.
     /// </remarks>
     public DecodedMessage Decode(ReadOnlyMemory<byte> frame, bool isText)
@@ -57,7 +57,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
         // Binary frames carry nothing this decoder reads, so they map to Other without parsing.
         if (!isText)
         {
-            return new DecodedMessage { Kind = MessageKind.Other };
+            return new DecodedMessage { Kind = MessageKind.Unknown };
         }
 
         JsonDocument document;
@@ -69,7 +69,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
         }
         catch (JsonException)
         {
-            return new DecodedMessage { Kind = MessageKind.Other };
+            return new DecodedMessage { Kind = MessageKind.Unknown };
         }
 
         using (document)
@@ -80,7 +80,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
                 || !root.TryGetProperty("type", out JsonElement typeElement)
                 || typeElement.ValueKind != JsonValueKind.String)
             {
-                return new DecodedMessage { Kind = MessageKind.Other };
+                return new DecodedMessage { Kind = MessageKind.Unknown };
             }
 
             string eventType = typeElement.GetString() ?? string.Empty;
@@ -116,7 +116,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
                 // segment.
                 if (string.IsNullOrEmpty(text))
                 {
-                    return new DecodedMessage { Kind = MessageKind.Other };
+                    return new DecodedMessage { Kind = MessageKind.Unknown };
                 }
 
                 // Only ".done" and ".completed" suffixes conclude a segment. Deltas stay
@@ -141,10 +141,10 @@ public sealed class OpenAiTransport : IWebRtcTransport
             // "response.completed". Other ".done" events fall through to Other.
             if (eventType == "response.done" || eventType == "response.completed")
             {
-                return new DecodedMessage { Kind = MessageKind.Turn, Leg = "target" };
+                return new DecodedMessage { Kind = MessageKind.UtteranceEnd, Leg = "target" };
             }
 
-            return new DecodedMessage { Kind = MessageKind.Other };
+            return new DecodedMessage { Kind = MessageKind.Unknown };
         }
     }
 

@@ -88,11 +88,11 @@ public sealed class SonioxTransport : IFinalisableTransport
     }
 
     /// <summary>Encodes a PCM casing for the wire; never keepalive (§4.4.2).</summary>
-    public (ReadOnlyMemory<byte> Frame, bool IsText) EncodeAudio(ReadOnlySpan<short> pcm)
+    public (ReadOnlyMemory<byte> Payload, bool IsText) EncodeAudio(ReadOnlySpan<short> pcm)
         => (MemoryMarshal.AsBytes(pcm).ToArray(), false);
 
     /// <summary>Silence must be <i>sent</i> at rtSourceStreamIdleS <b>20</b>, verified via its own idle control (§4.4.4).</summary>
-    public (ReadOnlyMemory<byte> Frame, bool IsText)? SilenceFrame(int sampleRate)
+    public (ReadOnlyMemory<byte> Payload, bool IsText)? SilenceFrame(int sampleRate)
         => (KeepaliveFrame, true);
 
     /// <inheritdoc />
@@ -101,7 +101,7 @@ public sealed class SonioxTransport : IFinalisableTransport
     // unrecognized control message (EVIDENCE_PASS_008.md).
 
     /// <inheritdoc />
-    public (ReadOnlyMemory<byte> Frame, bool IsText)? Finalise()
+    public (ReadOnlyMemory<byte> Payload, bool IsText)? Finalise()
         => (ReadOnlyMemory<byte>.Empty, true);
 
     /// <summary>
@@ -162,7 +162,7 @@ public sealed class SonioxTransport : IFinalisableTransport
             {
                 return root.TryGetProperty("finished", out JsonElement finished)
                        && finished.ValueKind == JsonValueKind.True
-                    ? new DecodedMessage { Kind = MessageKind.Finished }
+                    ? new DecodedMessage { Kind = MessageKind.StreamEnd }
                     : UnknownMessage;
             }
 
@@ -327,7 +327,7 @@ public sealed class SonioxTransport : IFinalisableTransport
     };
 
     /// <summary>The frame <see cref="Decode"/> returns for frames that mean nothing (§4.4.2).</summary>
-    private static readonly DecodedMessage UnknownMessage = new() { Kind = MessageKind.Other };
+    private static readonly DecodedMessage UnknownMessage = new() { Kind = MessageKind.Unknown };
 
     /// <summary>Tiny token frame that produces no transcript and does not reset the stream timer.</summary>
     private static readonly byte[] KeepaliveFrame = "{\"type\":\"keepalive\"}"u8.ToArray();

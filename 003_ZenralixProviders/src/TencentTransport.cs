@@ -119,7 +119,7 @@ public sealed class TencentTransport : IFinalisableTransport
 
             // Only final 2 ends the stream; any other number decodes as Unknown.
             if (root.TryGetProperty("final", out var final) && final.ValueKind == JsonValueKind.Number && final.TryGetInt32(out var value))
-                return value == 2 ? new DecodedMessage { Kind = MessageKind.End } : UnknownMessage;
+                return value == 2 ? new DecodedMessage { Kind = MessageKind.StreamEnd } : UnknownMessage;
 
             return UnknownMessage;
         }
