@@ -21,19 +21,27 @@ public static class AudioLegs
 }
 
 /// <summary>Which of the four audio paths a failure belongs to.</summary>
+/// <remarks>Flags, so one value can name a set of legs to open, close or report as failed.</remarks>
+[Flags]
 public enum AudioLeg
 {
+    /// <summary>No leg.</summary>
+    None = 0,
+
     /// <summary>The meeting speaker, in on its return cable.</summary>
-    SpeakerReturn,
+    SpeakerReturn = 1,
 
     /// <summary>The agent's microphone, out on its cable.</summary>
-    AgentMic,
+    AgentMic = 2,
 
     /// <summary>The headset, rendering the destination.</summary>
-    HeadsetRender,
+    HeadsetRender = 4,
 
     /// <summary>The mic feed cable.</summary>
-    MicFeed,
+    MicFeed = 8,
+
+    /// <summary>All four legs.</summary>
+    All = SpeakerReturn | AgentMic | HeadsetRender | MicFeed,
 }
 
 /// <summary>The device ids the four legs of one graph are bound to.</summary>
@@ -58,13 +66,11 @@ public sealed record GraphEndpoints
 }
 
 /// <summary>The outcome of binding a graph's legs, with the one that failed named.</summary>
-public sealed record LegOpenResult
+/// <remarks>
+/// Failed is None when every leg asked for opened; Wedged names the legs still held by an engine
+/// that has not exited, and Error says why the first failed leg failed.
+/// </remarks>
+public sealed record LegOpenResult(AudioLeg Failed, AudioLeg Wedged, string? Error)
 {
-    public AudioLeg Failed { get; init; }
-    public string? Error { get; init; }
-    /// <summary>
-    /// Failed defaults to the first leg, so Error, not Failed, is what shows whether anything
-    /// actually failed.
-    /// </summary>
-    public static readonly LegOpenResult Nothing = new();
+    public static readonly LegOpenResult NoFailure = new(AudioLeg.None, AudioLeg.None, null);
 }

@@ -87,3 +87,14 @@ public sealed record CableDiagResult
         };
     }
 }
+
+/// <summary>
+/// Reads the cable driver's diagnostics. Stand-in reader: the driver's diagnostic interface (its
+/// device interface and control code) is not part of this code base, so no driver node can be
+/// looked up and every read reports <see cref="CableDiagFailure.NoDevice"/>, the answer its callers
+/// already give for a machine without the driver.
+/// </summary>
+public static class CableDiagnostics
+{
+    public static CableDiagResult Read() => new() { Failure = CableDiagFailure.NoDevice };
+}

@@ -15,6 +15,21 @@ public enum RoutingOutcome
 
     /// <summary>The pair was refused.</summary>
     Refused,
+
+    /// <summary>One end of the cable is not present.</summary>
+    Missing,
+
+    /// <summary>The signal arrived at the other cable's capture end.</summary>
+    CrossTalk,
+
+    /// <summary>Nothing arrived, and Windows has muted an end or set it to zero.</summary>
+    Muted,
+
+    /// <summary>Nothing arrived at the paired end.</summary>
+    NotHeard,
+
+    /// <summary>The check could not run its streams.</summary>
+    Error,
 }
 
 /// <summary>What one cable, <see cref="CableCheck.RenderEndpoint"/> out and

@@ -17,7 +17,7 @@ public sealed record PipelineStatus
     /// <summary>
     /// Both roles are null until devices have been opened.
     /// </summary>
-    public DeviceRoles OpenRoles { get; init; } = new(null, null);
+    public DeviceRoles OpenRoles { get; init; } = new();
 
     /// <summary>Whether the reference device currently agrees to lend the render path to capture.</summary>
     public bool AecReferenceControllable { get; init; }
