@@ -21,6 +21,10 @@ public sealed class DeviceEnumerator : IDisposable, IEndpointSource
 
     public DeviceEnumerator(bool watchForChanges = true)
     {
+        // Off Windows there are no Core Audio endpoints: the same failure callers already handle.
+        if (!OperatingSystem.IsWindows())
+            throw new AudioHostException("Audio endpoints are only available on Windows.");
+
         Guid enumeratorClass = Iids.MMDeviceEnumerator;
         Guid enumeratorInterface = Iids.IMMDeviceEnumerator;
         Hr.Check(Wasapi.CoCreateInstance(ref enumeratorClass, nint.Zero, ClsctxAll, ref enumeratorInterface, out var created),
@@ -193,15 +197,15 @@ public sealed class DeviceEnumerator : IDisposable, IEndpointSource
                 return null;
             }
 
-            // vt == VT_LPWSTR (31). The union's pwszVal is the second pointer-sized slot.
+            // vt == VT_LPWSTR (31). The union's pwszVal follows the 8-byte header.
             if ((ushort)Marshal.ReadInt16(value) != Wasapi.VT_LPWSTR)
             {
                 return null;
             }
 
-            // On 64-bit the pointer sits at offset 8, after the 2-byte vt and three reserved
-            // 2-byte fields.
-            nint pointer = Marshal.ReadIntPtr(value, nint.Size);
+            // On 32- and 64-bit alike the pointer sits at offset 8, after the 2-byte vt and three
+            // reserved 2-byte fields.
+            nint pointer = Marshal.ReadIntPtr(value, 8);
             return pointer == nint.Zero ? null : Marshal.PtrToStringUni(pointer);
         }
         finally

@@ -856,7 +856,7 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
     }
 
     /// <summary>
-    /// Frees any retired stream whose engine has finished, and reports the legs
+    /// Frees any retired or faulted stream whose engine has finished, and reports the legs
     /// still pinned by a wedged one.
     /// </summary>
     private AudioLeg ReleaseStoppedStreams(AudioLeg legs)
@@ -864,12 +864,17 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
         var wedged = AudioLeg.None;
         for (var slot = 0; slot < _streams.Length; slot++)
         {
-            if (_streams[slot] is not { } ctx || !ctx.JoinTimedOut || (legs & ctx.Leg) == AudioLeg.None)
+            if (_streams[slot] is not { } ctx || !(ctx.JoinTimedOut || ctx.Faulted) || (legs & ctx.Leg) == AudioLeg.None)
                 continue;
 
             // A zero-timeout join only polls, so reopening never blocks on a wedged engine.
             if (ctx.Thread is null || ctx.Thread.Join(TimeSpan.Zero))
+            {
+                // A leg whose thread faulted was never closed: its teardown runs before the reopen.
+                if (!ctx.JoinTimedOut)
+                    AfterLegClosed(ctx.Leg);
                 Forget(slot, ctx);
+            }
             else
                 wedged |= ctx.Leg;
         }
