@@ -62,11 +62,11 @@ public sealed class CallerAudioGuard : IDisposable
             var verdict = Decide(s, now);
             // Only Translated and Connected open the caller's path; On, Held, Bypassed, Recovering
             // and Silenced all silence it.
-            bool silenced = verdict.State is not (CallerAudio.Translated or CallerAudio.Connected);
+            bool silenced = verdict.State is not (CallerAudio.Live or CallerAudio.Idle);
             bool notHeld = verdict.State != CallerAudio.Held;
             // Passthrough needs a same-language stop and no detected source language, and applies
             // only to the On verdict.
-            bool passthrough = verdict.State == CallerAudio.On &&
+            bool passthrough = verdict.State == CallerAudio.Waiting &&
                                s.SameLanguageStopAt is not null &&
                                s.Incoming.DetectedSourceLanguage is null;
             verdict = verdict with
@@ -106,7 +106,7 @@ public sealed class CallerAudioGuard : IDisposable
         var outbound = levels.OutboundClosedBy;
         // Every verdict but On and Translated keeps its state; a closed outbound endpoint only
         // withdraws untranslated agent audio.
-        if (verdict.State is not (CallerAudio.On or CallerAudio.Translated))
+        if (verdict.State is not (CallerAudio.Waiting or CallerAudio.Live))
             return outbound is null || !verdict.HearsAgentUntranslated
                 ? verdict
                 : verdict with { HearsAgentUntranslated = false };
@@ -114,7 +114,7 @@ public sealed class CallerAudioGuard : IDisposable
         if (outbound is not null)
             return new CallerAudioState
             {
-                State = CallerAudio.Silenced,
+                State = CallerAudio.Failed,
                 ReasonCode = "endpoint_muted",
                 Endpoint = outbound,
             };
@@ -124,11 +124,11 @@ public sealed class CallerAudioGuard : IDisposable
                             && s.Incoming.DetectedSourceLanguage is null;
         // Only On is affected: once Translated, a closed inbound endpoint no longer silences the
         // call.
-        if (verdict.State == CallerAudio.On && heardNothing
+        if (verdict.State == CallerAudio.Waiting && heardNothing
             && levels.InboundClosedBy is { } closed)
             return new CallerAudioState
             {
-                State = CallerAudio.Silenced,
+                State = CallerAudio.Failed,
                 ReasonCode = "customer_unheard",
                 Endpoint = closed,
                 HearsAgentUntranslated = verdict.HearsAgentUntranslated,
@@ -166,7 +166,7 @@ public sealed class CallerAudioGuard : IDisposable
         if (!s.TranslateIntent)
         {
             _failingSince = null;
-            return new CallerAudioState { State = CallerAudio.Connected };
+            return new CallerAudioState { State = CallerAudio.Idle };
         }
 
         // Hold takes precedence over audio-graph and entitlement failures.
@@ -176,7 +176,7 @@ public sealed class CallerAudioGuard : IDisposable
         if (s.Power != PowerState.On)
             return Failed("audio_graph", now);
 
-        if (s.Auth.Kind != AuthKind.AccessToken)
+        if (s.Auth.Kind != AuthKind.SignedIn)
             return Failed("entitlement", now);
 
         var out_ = s.Outgoing;
@@ -184,26 +184,26 @@ public sealed class CallerAudioGuard : IDisposable
         {
             // A running session stays healthy unless its last error says its audio cannot be
             // played; otherwise it falls through to the passthrough check.
-            case TranslateState.On:
-            case TranslateState.Out:
+            case TranslateState.Live:
+            case TranslateState.Rotating:
                 if (string.Equals(out_.LastError?.Code, "unplayable_audio", StringComparison.Ordinal))
                     return Failed("provider", now);
                 break;
 
-            case TranslateState.Loading:
-            case TranslateState.Paused:
+            case TranslateState.Connecting:
+            case TranslateState.Reconnecting:
                 // A session or an error means translation had been running, so the recovery window
                 // applies; neither means it has not started yet.
                 if (out_.SessionId is not null || out_.LastError is not null)
                     return Recovering(now);
-                return Silent(CallerAudio.On);
+                return Silent(CallerAudio.Waiting);
 
             default:
                 // Any other state after a session or an error is a provider failure with no
                 // recovery window.
                 if (out_.SessionId is not null || out_.LastError is not null)
                     return Failed("provider", now);
-                return Silent(CallerAudio.On);
+                return Silent(CallerAudio.Waiting);
         }
 
         // Captions-only output, or a provider that emits no audio, leaves nothing to play to the
@@ -211,10 +211,10 @@ public sealed class CallerAudioGuard : IDisposable
         bool passthrough = string.Equals(out_.OutputMode, "captions_only", StringComparison.Ordinal)
                            || out_.Capabilities is { EmitsAudio: false };
         if (passthrough)
-            return Silent(CallerAudio.Bypassed);
+            return Silent(CallerAudio.CaptionsOnly);
 
         _failingSince = null;
-        return new CallerAudioState { State = CallerAudio.Translated };
+        return new CallerAudioState { State = CallerAudio.Live };
     }
 
     private CallerAudioState Silent(CallerAudio state)
@@ -238,7 +238,7 @@ public sealed class CallerAudioGuard : IDisposable
                 ReasonCode = "provider",
                 RetryUntil = until,
             }
-            : new CallerAudioState { State = CallerAudio.Silenced, ReasonCode = "provider" };
+            : new CallerAudioState { State = CallerAudio.Failed, ReasonCode = "provider" };
     }
 
     private CallerAudioState Failed(string reason, DateTimeOffset now)
@@ -247,6 +247,6 @@ public sealed class CallerAudioGuard : IDisposable
         // later recovery window: failing from 0 s and loading again at 30 s leaves 15 s of
         // Recovering.
         _ = _failingSince ??= now;
-        return new CallerAudioState { State = CallerAudio.Silenced, ReasonCode = reason };
+        return new CallerAudioState { State = CallerAudio.Failed, ReasonCode = reason };
     }
 }

@@ -3,17 +3,6 @@ using Zenralix.Core;
 namespace Zenralix.Session;
 
 /// <summary>
-/// One received frame's shape, so a whole message may arrive across several reads.
-/// </summary>
-internal readonly record struct LinkReceive(
-    LinkFrameKind Kind,
-    int Count,
-    bool EndOfMessage,
-    bool IsText,
-    int CloseCode,
-    string? CloseReason);
-
-/// <summary>
 /// Close ends the link; no more frames follow it.
 /// </summary>
 internal enum LinkFrameKind { Message, Close }

@@ -357,7 +357,7 @@ public sealed class ProviderLeg : IAsyncDisposable
 
         // After 2 s without the pump finishing, the stop goes ahead without finalising the
         // provider. Cancelling the lifetime token below then unblocks the pump.
-        var drained = urgent || await DrainPumpAsync().ConfigureAwait(false);
+        var drained = !urgent && await DrainPumpAsync().ConfigureAwait(false);
         var link = Interlocked.Exchange(ref _link, null);
         if (drained)
         {
@@ -625,7 +625,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 if (transport is null)
                 {
                     await EndOrphanAsync(result, "error").ConfigureAwait(false);
-                    _telemetry.Emit(ZenralixEvent.MintFailed(_direction, result.Provider.Provider, "transport_unavailable", Terminal: true));
+                    _telemetry.Emit(ZenralixEvent.MintFailed(_direction, result.Provider.Provider, "transport_unavailable", terminal: true));
                     Fail($"No transport for provider '{result.Provider.Provider}'", "transport_unavailable");
                     return;
                 }
@@ -702,7 +702,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             {
                 return;
             }
-            _telemetry.Emit(ZenralixEvent.MintFailed(_direction, _carriedProvider, "credential_refused", Terminal: true));
+            _telemetry.Emit(ZenralixEvent.MintFailed(_direction, _carriedProvider, "credential_refused", terminal: true));
             // Ends the session that carried the refused credential, since no link will ever use
             // it.
             if (_mint is { } refused)
@@ -721,7 +721,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             {
                 return;
             }
-            _telemetry.Emit(ZenralixEvent.MintFailed(_direction, _carriedProvider, ex.GetType().Name, Terminal: false));
+            _telemetry.Emit(ZenralixEvent.MintFailed(_direction, _carriedProvider, ex.GetType().Name, terminal: false));
             _observer.OnError(_direction, ex.Message, null, false, null, false);
             RecoverFrom(request, why);
         }
@@ -801,7 +801,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             return;
         }
 
-        _telemetry.Emit(ZenralixEvent.MintFailed(_direction, _carriedProvider, code, Terminal: false));
+        _telemetry.Emit(ZenralixEvent.MintFailed(_direction, _carriedProvider, code, terminal: false));
         _lastConnectFailure = new LegError { Message = message, Code = code };
         _observer.OnError(_direction, message, code, false, null, false);
         RecoverFrom(request, why);
@@ -1070,7 +1070,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 _connectedAtMs = Environment.TickCount64;
                 _lastSendMs = _connectedAtMs;
                 _rotationFailures = 0;
-                _observer.OnState(_direction, TranslateState.Connected);
+                _observer.OnState(_direction, TranslateState.Live);
                 // Clears timers left from the previous link before this link's heartbeat, rotation
                 // and keepalive timers are armed.
                 ClearTimers();
@@ -1154,7 +1154,7 @@ public sealed class ProviderLeg : IAsyncDisposable
     {
         var scratch = ArrayPool<byte>.Shared.Rent(16384);
         var message = new ArrayBufferWriter<byte>(16384);
-        var closeCode = (int)WebSocketCloseStatus.AbnormalClosure;
+        var closeCode = 1006;
         string? closeReason = null;
         try
         {
@@ -1311,7 +1311,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 // Names the leg it closed, so a shared leg does not close the other side.
                 _observer.OnUtteranceEnd(_direction, message.Leg);
                 break;
-            case MessageKind.Disconnect:
+            case MessageKind.StreamEnd:
                 link.ProviderDone.TrySetResult();
                 if (IsCurrent(link))
                 {
@@ -1329,7 +1329,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 {
                     _telemetry.Emit(ZenralixEvent.ProviderRefused(
                         _direction, _mint?.Provider.Provider,
-                        (message.Error?.Code ?? "unknown") + "_stale", Terminal: false));
+                        (message.Error?.Code ?? "unknown") + "_stale", terminal: false));
                     break;
                 }
 

@@ -619,7 +619,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
             },
             Outgoing = s.Outgoing with
             {
-                State = TranslateState.Off,
+                State = TranslateState.Idle,
                 SessionId = null,
                 LastError = null,
             },
@@ -1322,7 +1322,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
 
         _telemetry.Emit(ZenralixEvent.Latency(
             direction,
-            frames: summary.Count,
+            samples: summary.Count,
             p50Ms: (int)summary.P50Ms,
             p95Ms: (int)summary.P95Ms,
             p99Ms: (int)summary.P99Ms));
@@ -1514,7 +1514,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
             // it says after the interruption — not a delivery that has to keep standing.
             _audio.Latency.ResetPairing(direction);
         }
-        else if (state == TranslateState.Connecting)
+        else if (state is TranslateState.Connecting or TranslateState.Reconnecting)
         {
             // A reconnecting leg starts a fresh exchange, so nothing measured before it may pair
             // with what it says next.
@@ -1525,7 +1525,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
         _guard.Evaluate();
 
         // The outgoing leg translating is when the caller notice is played.
-        if (direction == Direction.Outgoing && state == TranslateState.Translating)
+        if (direction == Direction.Outgoing && state == TranslateState.Live)
         {
             PlayCallerNotice();
         }
@@ -1552,7 +1552,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
         }
 
         var mode = _state.Current.CallerAudio;
-        if (mode.State != CallerAudio.Playing)
+        if (mode.State != CallerAudio.Live)
         {
             _sessionLog("notice", $"skipped: the caller audio is {mode.State}");
             return;
@@ -1709,21 +1709,21 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
         {
             // Order matters: the agent-language case must be tested before the general Matches
             // case, which would otherwise latch the agent's language as the customer's.
-            case { Verdict: PhraseVerdict.Matches, Tag: { } tag } when LanguageTags.Same(tag, _state.Current.Settings.AgentLanguage):
+            case { Verdict: PhraseVerdict.Latch, Tag: { } tag } when LanguageTags.Same(tag, _state.Current.Settings.AgentLanguage):
                 ConfirmAgentLanguage(tag);
                 break;
 
-            case { Verdict: PhraseVerdict.Matches, Tag: { } tag }:
+            case { Verdict: PhraseVerdict.Latch, Tag: { } tag }:
                 // Not the agent's language: this is the customer's language, and it is what the
                 // outgoing leg translates into.
                 LatchOtherLanguage(tag, pinned: false);
                 break;
 
-            case { Verdict: PhraseVerdict.Opening, Tag: { } tag }:
+            case { Verdict: PhraseVerdict.AgentLanguageFirst, Tag: { } tag }:
                 OpenSameLanguageWindow(tag);
                 break;
 
-            case { Verdict: PhraseVerdict.Continues }:
+            case { Verdict: PhraseVerdict.OtherLanguage }:
                 CloseSameLanguageWindow();
                 break;
         }

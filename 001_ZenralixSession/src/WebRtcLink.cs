@@ -84,8 +84,8 @@ internal sealed class WebRtcLink : IProviderLink
 
         _pc.onconnectionstatechange += state =>
         {
-            if (state is RTCPeerConnectionState.failed or RTCPeerConnectionState.closed or
-                RTCPeerConnectionState.disconnected)
+            // Disconnected is transient, as in the connect wait: ICE may recover, and failed follows if not.
+            if (state is RTCPeerConnectionState.failed or RTCPeerConnectionState.closed)
             {
                 // A close started by CloseAsync reports 1000; a drop the peer or network causes
                 // reports 1006.

@@ -1,4 +1,5 @@
 using System.Net.WebSockets;
+using Zenralix.Core;
 using Zenralix.Providers;
 
 namespace Zenralix.Session;
