@@ -440,10 +440,10 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
     public static CallInterruptionResponse ResponseTo(SystemInterruption interruption) => interruption switch
     {
         // Nobody is there to attend the call. Held rather than stopped: what is in flight should wait.
-        SystemInterruption.Suspending => CallInterruptionResponse.HoldBeforeSleep,
+        SystemInterruption.Suspended => CallInterruptionResponse.HoldBeforeSleep,
         SystemInterruption.SessionLocked => CallInterruptionResponse.Hold,
-        SystemInterruption.UserSwitched => CallInterruptionResponse.Hold,
-        SystemInterruption.RunningAsAnotherUser => CallInterruptionResponse.Hold,
+        // A user switch, or this session now running as another user's console.
+        SystemInterruption.SessionDetached => CallInterruptionResponse.Hold,
 
         // Nothing else will do this for the agent, so the call is stopped rather than held.
         SystemInterruption.SessionEnding => CallInterruptionResponse.StopBeforeSessionEnds,
