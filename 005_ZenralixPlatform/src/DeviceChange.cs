@@ -34,6 +34,6 @@ public static class DeviceChange
         // Only a change that itself took the graph down may restore power, and only if power is
         // still Off afterwards.
         if (!tookGraphDown || after.Power != PowerState.Off) return false;
-        return after.Driver.Status is DriverStatus.Ready or DriverStatus.Busy;
+        return after.Driver.Status is DriverStatus.Installed or DriverStatus.NeedsUpdate;
     }
 }

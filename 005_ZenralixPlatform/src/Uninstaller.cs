@@ -146,4 +146,25 @@ public sealed class Uninstaller
     private static int CountEndpoints(DriverState state) =>
         (state.MeetingSpeakerPresent != false ? 1 : 0) + (state.SpeakerReturnPresent != false ? 1 : 0)
         + (state.MicFeedPresent != false ? 1 : 0) + (state.MeetingMicPresent != false ? 1 : 0);
+
+    /// <summary>
+    /// The <c>--uninstall</c> console mode, started through
+    /// <see cref="DriverInstaller.TryRunElevatedHelper"/>: removes the audio devices and the app's
+    /// data, writes what was and was not removed, and returns the exit code (0, 3010 when Windows
+    /// must restart, 1 when something stayed). The saved sign-ins are forgotten on this machine
+    /// only: without the app's settings there is no service address to revoke them at, so they
+    /// lapse there on their own.
+    /// </summary>
+    internal static async Task<int> RunConsoleAsync(TextWriter output)
+    {
+        var installer = new DriverInstaller();
+        using var credentials = new CredentialStore();
+        var report = await new Uninstaller(installer, new WindowsUninstallMachine(installer),
+                new AppFootprint(ct => credentials.ForgetAllAgentsAsync((_, _) => Task.CompletedTask, ct)))
+            .RunAsync(RemovalScope.AudioDevices | RemovalScope.AppData).ConfigureAwait(false);
+        output.WriteLine($"audio devices: {report.Devices?.Outcome} ({report.EndpointsRemaining} still present)");
+        foreach (var removed in report.AppData?.Removed ?? []) output.WriteLine("removed: " + removed);
+        foreach (var failed in report.AppData?.Failed ?? []) output.WriteLine("not removed: " + failed);
+        return !report.Succeeded ? 1 : report.RestartRequired ? 3010 : 0;
+    }
 }

@@ -141,4 +141,22 @@ public sealed record UpdateReply
         body.CopyTo(framed.AsSpan(4));
         return framed;
     }
+
+    /// <summary>
+    /// Reads one frame as <see cref="Frame"/> writes it. Null when the other end closed before a
+    /// frame began; a length outside 0..<see cref="MaxBytes"/> is refused before anything is read.
+    /// </summary>
+    public static async Task<string?> ReadFrameAsync(Stream stream, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(stream);
+        var prefix = new byte[4];
+        var got = await stream.ReadAtLeastAsync(prefix, 4, throwOnEndOfStream: false, ct).ConfigureAwait(false);
+        if (got == 0) return null;
+        if (got < 4) throw new EndOfStreamException("The frame ended inside its length.");
+        var length = BitConverter.ToInt32(prefix);
+        if (length is < 0 or > MaxBytes) throw new InvalidDataException($"A frame of {length} bytes is out of bounds.");
+        var body = new byte[length];
+        await stream.ReadExactlyAsync(body, ct).ConfigureAwait(false);
+        return System.Text.Encoding.UTF8.GetString(body);
+    }
 }

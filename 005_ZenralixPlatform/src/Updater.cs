@@ -573,13 +573,13 @@ public sealed class Updater
             Sha256 = sha,
             SizeBytes = Number(root, "sizeBytes"),
             Rollout = rollout,
+            // A present boolean true is a rollback; anything else is not.
+            Rollback = root.TryGetProperty("rollback", out var rollback)
+                && rollback.ValueKind == JsonValueKind.True,
+            MinDriverVersion = Text(root, "minDriverVersion"),
+            Expires = Instant(root, "expires"),
+            Driver = ReadDriver(root, manifestUrl),
         };
-        // A present boolean true is a rollback; anything else is not.
-        manifest.Rollback = root.TryGetProperty("rollback", out var rollback)
-            && rollback.ValueKind == JsonValueKind.True;
-        manifest.MinDriverVersion = Text(root, "minDriverVersion");
-        manifest.Expires = Instant(root, "expires");
-        manifest.Driver = ReadDriver(root, manifestUrl);
         // The signature is checked over the values as parsed and normalised here. The version
         // shape and the expiry are judged only after that, on signed values.
         if (!VerifySignature(manifest, signature, publicKeyBase64))
@@ -659,6 +659,8 @@ public sealed class Updater
     /// </summary>
     private static bool ReadFlag(string policySubKey, string name)
     {
+        // Off Windows there is no policy registry: nothing is managed.
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(policySubKey);

@@ -30,7 +30,7 @@ public sealed class AecReferenceCheck : IDoctorCheck
 
         // Checked before reading the controllable flag, because that flag is only filled in while
         // the state is running.
-        if (context.State.Power != PowerState.Running)
+        if (context.State.Power is not (PowerState.On or PowerState.OnWithWarning))
         {
             return Task.FromResult(new DoctorFinding
             {
@@ -48,8 +48,8 @@ public sealed class AecReferenceCheck : IDoctorCheck
             CheckId = Id,
             Status = present ? DoctorStatus.Pass : DoctorStatus.Warn,
             Reason = present
-                ? DoctorReason.AecOk
-                : DoctorReason.AecUnavailable,
+                ? DoctorReason.AecControlled
+                : DoctorReason.AecUncontrollable,
             Args = new[] { name },
             // Technical names the HRESULT rather than a verdict: the control
             // is per endpoint, and a refusal does not mean the endpoint is

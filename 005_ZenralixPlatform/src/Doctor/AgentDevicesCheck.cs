@@ -72,8 +72,8 @@ public sealed class AgentDevicesCheck : IDoctorCheck
                 CheckId = Id,
                 Status = DoctorStatus.Warn,
                 Reason = microphoneLost
-                    ? DoctorReason.DevicesMicrophoneFallback
-                    : DoctorReason.DevicesHeadsetFallback,
+                    ? DoctorReason.DevicesMicrophoneGone
+                    : DoctorReason.DevicesHeadsetGone,
                 Args = new[] { missing, resolved },
                 Technical = counts + " role=" + role,
             });

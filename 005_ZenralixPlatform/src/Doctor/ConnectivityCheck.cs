@@ -70,7 +70,7 @@ public sealed class ConnectivityCheck : IDoctorCheck
             CheckId = Id,
             Status = DoctorStatus.Pass,
             // Say whether the service answered with the WebRTC transport.
-            Reason = sfu ? DoctorReason.ServiceOkSfu : DoctorReason.ServiceOk,
+            Reason = sfu ? DoctorReason.ServiceOkNeedsUdp : DoctorReason.ServiceOk,
             Args = new[] { host, probe.Provider ?? string.Empty },
             Technical = "provider=" + (probe.Provider ?? "?")
                 + " transport=" + (probe.Transport ?? "?"),

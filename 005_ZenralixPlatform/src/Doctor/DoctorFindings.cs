@@ -55,11 +55,7 @@ internal static class DoctorFindings
     public static int ZenralixEndpointsSeen(IReadOnlyList<AudioDevice> devices)
     {
         // All four optional inputs are null, so the result rests on the raw device list alone.
-        DriverState state = new DriverProbe(new FixedDevices(devices)).Probe(
-            coreAudioHealthy: null,
-            assetsInstalled: null,
-            adapterMaterial: null,
-            runtimeLoaded: null);
+        DriverState state = new DriverProbe(new FixedDevices(devices)).Probe();
         // Compares against false so that a null presence counts as seen; the sum runs from 0 to 4.
         return (state.MeetingSpeakerPresent != false ? 1 : 0)
             + (state.SpeakerReturnPresent != false ? 1 : 0)

@@ -211,6 +211,7 @@ public sealed record DoctorFinding
         DoctorReason.EntitlementSignedOut => "entitlement_signed_out",
         DoctorReason.EntitlementExpired => "entitlement_expired",
         DoctorReason.EntitlementIncludedUsed => "entitlement_included_used",
+        DoctorReason.AuthOnCodeOnly => "auth_on_code_only",
         _ => "entitlement_unknown",
     };
 }

@@ -64,6 +64,8 @@ public enum DoctorReason
     EntitlementUnknown,
     EntitlementIncludedUsed,
     ServiceOkNeedsUdp,
+    /// <summary>Signed in on an access code only: there is no account whose minutes to read.</summary>
+    AuthOnCodeOnly,
 }
 
 

@@ -58,14 +58,14 @@ public sealed class DriverEndpointsCheck : IDoctorCheck
         // statuses.
         var finding = result.Attention switch
         {
-            DriverAttention.Absent => new DoctorFinding
+            DriverAttention.Missing => new DoctorFinding
             {
                 CheckId = Id,
                 Status = DoctorStatus.Fail,
                 Reason = DoctorReason.DriverMissing,
                 Technical = technical,
             },
-            DriverAttention.AgentFacingIsDefault => new DoctorFinding
+            DriverAttention.InternalIsDefault => new DoctorFinding
             {
                 CheckId = Id,
                 Status = DoctorStatus.Fail,
@@ -81,7 +81,7 @@ public sealed class DriverEndpointsCheck : IDoctorCheck
                 Args = new[] { string.Join(", ", missing) },
                 Technical = technical,
             },
-            DriverAttention.DefaultMissing => new DoctorFinding
+            DriverAttention.AgentFacingIsDefault => new DoctorFinding
             {
                 CheckId = Id,
                 Status = DoctorStatus.Warn,
@@ -89,7 +89,7 @@ public sealed class DriverEndpointsCheck : IDoctorCheck
                 Args = invalid,
                 Technical = technical,
             },
-            DriverAttention.UpdateAvailable => new DoctorFinding
+            DriverAttention.NeedsUpdate => new DoctorFinding
             {
                 CheckId = Id,
                 Status = DoctorStatus.Warn,

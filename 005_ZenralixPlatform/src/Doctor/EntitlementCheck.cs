@@ -19,7 +19,7 @@ public sealed class EntitlementCheck : IDoctorCheck
         // The state read here is the snapshot taken before the run; anything other than a
         // signed-in account fails without touching the network.
         AuthKind signedIn = context.State.Auth.Kind;
-        if (context.Services == null || signedIn != AuthKind.Account)
+        if (context.Services == null || signedIn != AuthKind.SignedIn)
         {
             return new DoctorFinding
             {
@@ -27,7 +27,7 @@ public sealed class EntitlementCheck : IDoctorCheck
                 Status = DoctorStatus.Fail,
                 Reason = signedIn == AuthKind.Guest
                     ? DoctorReason.AuthOnCodeOnly
-                    : DoctorReason.AuthNotSignedIn,
+                    : DoctorReason.EntitlementSignedOut,
                 Technical = $"auth={signedIn}",
             };
         }
@@ -49,7 +49,7 @@ public sealed class EntitlementCheck : IDoctorCheck
                 Technical = "code=" + (probe.FailureCode ?? "unknown"),
             };
         }
-        if (probe.Kind != AuthKind.Account)
+        if (probe.Kind != AuthKind.SignedIn)
         {
             // Timing race: sign-out landed between the two looks.
             return new DoctorFinding
@@ -58,7 +58,7 @@ public sealed class EntitlementCheck : IDoctorCheck
                 Status = DoctorStatus.Fail,
                 Reason = probe.Kind == AuthKind.Guest
                     ? DoctorReason.AuthOnCodeOnly
-                    : DoctorReason.AuthNotSignedIn,
+                    : DoctorReason.EntitlementSignedOut,
                 Technical = $"auth={probe.Kind}",
             };
         }
@@ -79,11 +79,11 @@ public sealed class EntitlementCheck : IDoctorCheck
 
         (DoctorStatus status, DoctorReason reason) = standing switch
         {
-            MinutesStanding.Unlimited => (DoctorStatus.Pass, DoctorReason.EntitlementNoLimit),
-            MinutesStanding.Granted => (DoctorStatus.Pass, DoctorReason.EntitlementIncludedUsed),
+            MinutesStanding.NoLimit => (DoctorStatus.Pass, DoctorReason.EntitlementNoLimit),
+            MinutesStanding.IncludedUsed => (DoctorStatus.Pass, DoctorReason.EntitlementIncludedUsed),
             MinutesStanding.Exhausted => (DoctorStatus.Fail, DoctorReason.EntitlementExhausted),
             MinutesStanding.Low => (DoctorStatus.Warn, DoctorReason.EntitlementLow),
-            MinutesStanding.Healthy => (DoctorStatus.Pass, DoctorReason.EntitlementOk),
+            MinutesStanding.Left => (DoctorStatus.Pass, DoctorReason.EntitlementOk),
             // Unknown -- nothing here to call healthy nor exhausted.
             _ => (DoctorStatus.Warn, DoctorReason.EntitlementUnknown),
         };

@@ -23,14 +23,14 @@ public sealed class RemoteSessionCheck : IDoctorCheck
             {
                 CheckId = Id,
                 Status = DoctorStatus.Pass,
-                Reason = DoctorReason.RemoteNotRemote,
+                Reason = DoctorReason.SessionConsole,
                 Technical = "SM_REMOTESESSION=0",
             })
             : Task.FromResult(new DoctorFinding
             {
                 CheckId = Id,
                 Status = DoctorStatus.Warn,
-                Reason = DoctorReason.RemoteSessionNotMigrated,
+                Reason = DoctorReason.SessionRemote,
                 Technical = DoctorFindings.RemoteTechnical(
                     DoctorFindings.ZenralixEndpointsSeen(context.Devices)),
             });
