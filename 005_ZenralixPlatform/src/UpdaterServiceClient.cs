@@ -63,22 +63,24 @@ public sealed class UpdaterServiceClient : IUpdaterService
     /// </summary>
     public Task<bool> EnsureRunningAsync(CancellationToken ct)
     {
-        if (!OperatingSystem.IsWindows()) return Task.FromResult(false);
-        return Task.Run(() =>
+        return OperatingSystem.IsWindows() ? Task.Run(StartService, ct) : Task.FromResult(false);
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static bool StartService()
+    {
+        try
         {
-            try
-            {
-                using var service = new ServiceController(ServiceName);
-                if (service.Status is ServiceControllerStatus.Stopped) service.Start();
-                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
-                return true;
-            }
-            catch (Exception ex) when (ex is InvalidOperationException or System.ServiceProcess.TimeoutException
-                                           or System.ComponentModel.Win32Exception)
-            {
-                return false;
-            }
-        }, ct);
+            using var service = new ServiceController(ServiceName);
+            if (service.Status is ServiceControllerStatus.Stopped) service.Start();
+            service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+            return true;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or System.ServiceProcess.TimeoutException
+                                       or System.ComponentModel.Win32Exception)
+        {
+            return false;
+        }
     }
 
     /// <summary>One request, one reply, bounded by <see cref="UpdateRequest.ReplyTimeout"/>.</summary>
@@ -94,7 +96,7 @@ public sealed class UpdaterServiceClient : IUpdaterService
 
     /// <summary>The caller's own cancellation still propagates; a timeout does not.</summary>
     private static bool Unreachable(Exception ex, CancellationToken ct) =>
-        ex is IOException or TimeoutException or UnauthorizedAccessException or InvalidDataException
+        ex is IOException or System.TimeoutException or UnauthorizedAccessException or InvalidDataException
         || (ex is OperationCanceledException && !ct.IsCancellationRequested);
 
     /// <summary>The service runs as LocalSystem, so the pipe it made is owned by it.</summary>

@@ -190,10 +190,10 @@ public sealed class DriverCableCheck : IDoctorCheck
         // since the driver then failed to answer.
         var (status, reason) = result.Failure switch
         {
-            CableDiagFailure.NoneInstalled => (DoctorStatus.Skipped, DoctorReason.CableNoDriver),
-            CableDiagFailure.NotReported => (DoctorStatus.Skipped, DoctorReason.CableNotReported),
-            CableDiagFailure.Oversized => (DoctorStatus.Skipped, DoctorReason.CableNotReported),
-            CableDiagFailure.Unrecognised => (DoctorStatus.Skipped, DoctorReason.CableAppOutdated),
+            CableDiagFailure.NoDevice => (DoctorStatus.Skipped, DoctorReason.CableNoDriver),
+            CableDiagFailure.NotSupported => (DoctorStatus.Skipped, DoctorReason.CableNotReported),
+            CableDiagFailure.DriverOlder => (DoctorStatus.Skipped, DoctorReason.CableNotReported),
+            CableDiagFailure.DriverNewer => (DoctorStatus.Skipped, DoctorReason.CableAppOutdated),
             _ => (DoctorStatus.Warn, DoctorReason.CableNoAnswer),
         };
 
