@@ -5,10 +5,10 @@ namespace Zenralix.Platform;
 /// </summary>
 public sealed record DriverInstallRecord
 {
-    /// <summary>The speaker the driver created.</summary>
+    /// <summary>The user's default speaker before the install, to put back after removal.</summary>
     public string PlaybackName { get; init; }
 
-    /// <summary>The microphone the driver created.</summary>
+    /// <summary>The user's default microphone before the install, to put back after removal.</summary>
     public string RecordingName { get; init; }
 
     /// <summary>The driver version that was installed.</summary>
