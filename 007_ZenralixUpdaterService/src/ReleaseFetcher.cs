@@ -1,3 +1,4 @@
+using System.Net;
 using Zenralix.Platform;
 
 namespace Zenralix.UpdaterService;

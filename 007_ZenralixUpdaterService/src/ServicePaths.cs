@@ -49,6 +49,11 @@ public static class ServicePaths
         // created under it.
         foreach (string path in new[] { Root, Staging })
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                Directory.CreateDirectory(path);
+                continue;
+            }
             DirectorySecurity rules = DirectoryRules();
             DirectoryInfo directory = new(path);
             if (directory.Exists)

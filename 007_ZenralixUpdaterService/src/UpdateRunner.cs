@@ -136,6 +136,8 @@ public sealed class UpdateRunner
     /// </summary>
     public static string InstalledVersion()
     {
+        if (!OperatingSystem.IsWindows())
+            return "0.0.0";
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Zenralix");
@@ -221,6 +223,11 @@ public sealed class UpdateRunner
         // gate was working.
         var journal = readJournal(ServicePaths.Journal);
 
+        // An apply the journal shows in flight (an MSI or pnputil that outlived the service that
+        // started it) is left to finish, whatever this caller was told.
+        if (InFlight(journal.Phase))
+            return UpdateReply.Refused("already_running");
+
         if (refusal is not null)
             return Refuse(journal, refusal.Reason);
 
@@ -232,7 +239,7 @@ public sealed class UpdateRunner
         var driver = DriverFor(manifest!, hasDeviceNode());
         // Accepted is journalled before the offer is handed over. If the caller is gone, a later
         // Settle reads the run as interrupted rather than never begun.
-        Record(journal with { Phase = UpdatePhase.Accepted, Version = manifest!.Version });
+        Record(journal with { Phase = UpdatePhase.WaitingForApp, Version = manifest!.Version });
 
         var offer = UpdateReply.Accepted(manifest.Version, driver is not null);
         if (!await accept(offer, ct).ConfigureAwait(false))
@@ -372,7 +379,7 @@ public sealed class UpdateRunner
         {
             Record(journal with
             {
-                Phase = UpdatePhase.StagingDriver,
+                Phase = UpdatePhase.InstallingDriver,
                 Version = manifest.Version,
                 DriverVersion = manifest.Driver!.Version,
             });
@@ -464,7 +471,7 @@ public sealed class UpdateRunner
                 var restart = journal.Reason == RestartRequiredReason;
                 return journal with
                 {
-                    Phase = restart ? UpdatePhase.RestartRequired : UpdatePhase.Installed,
+                    Phase = restart ? UpdatePhase.PendingRestart : UpdatePhase.Succeeded,
                     Reason = restart ? RestartRequiredReason : "installed",
                     HighestSeen = Highest(journal.HighestSeen, journal.Version),
                 };
@@ -472,8 +479,8 @@ public sealed class UpdateRunner
             // Any phase before the MSI means a run ended partway through. InstallingApp is
             // excluded here because only that phase can still be confirmed by the installed
             // version.
-            case UpdatePhase.Checking or UpdatePhase.Accepted or UpdatePhase.Downloading
-                or UpdatePhase.Verifying or UpdatePhase.StagingDriver:
+            case UpdatePhase.Checking or UpdatePhase.WaitingForApp or UpdatePhase.Downloading
+                or UpdatePhase.Verifying or UpdatePhase.InstallingDriver:
                 return journal with { Phase = UpdatePhase.Failed, Reason = "interrupted" };
 
             // Phases that are already final, and unknown phases, are left as they are.
@@ -602,8 +609,8 @@ public sealed class UpdateRunner
     }
 
     static bool InFlight(UpdatePhase phase) => phase is
-        UpdatePhase.Checking or UpdatePhase.Accepted or UpdatePhase.Downloading or UpdatePhase.Verifying
-        or UpdatePhase.InstallingApp or UpdatePhase.StagingDriver;
+        UpdatePhase.Checking or UpdatePhase.WaitingForApp or UpdatePhase.Downloading or UpdatePhase.Verifying
+        or UpdatePhase.InstallingApp or UpdatePhase.InstallingDriver;
 
     UpdateReply Fail(Journal journal, string reason)
     {
