@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Zenralix.Platform;
 
@@ -6,7 +7,7 @@ namespace Zenralix.UpdaterService;
 /// <summary>
 /// The updater service's entry point. Started by the service manager it runs as the Windows
 /// service; started from a console (and always off Windows) it runs the same work in the
-/// foreground until Ctrl+C.
+/// foreground until Ctrl+C or a kill.
 /// </summary>
 public static class Program
 {
@@ -19,11 +20,15 @@ public static class Program
         }
 
         using var stop = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, e) =>
+        // Ctrl+C and a plain kill both end the server cleanly, which takes its pipe (off Windows a
+        // socket file) away with it.
+        void End(PosixSignalContext signal)
         {
-            e.Cancel = true;
+            signal.Cancel = true;
             stop.Cancel();
-        };
+        }
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, End);
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, End);
         Console.WriteLine($"Zenralix updater service: serving pipe {UpdateRequest.PipeName}; Ctrl+C stops it.");
         var exit = RunAsync(stop.Token).GetAwaiter().GetResult();
         Console.WriteLine($"Zenralix updater service: {exit}.");

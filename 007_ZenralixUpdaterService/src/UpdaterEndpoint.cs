@@ -100,7 +100,7 @@ public sealed class UpdaterEndpoint
 
     /// <summary>
     /// Off Windows the runtime's Unix socket, for this user alone. On Windows any signed-in user may
-    /// connect and ask, and only LocalSystem owns the pipe, which the app checks.
+    /// connect and ask; the pipe is owned by whoever made it, which the app checks is LocalSystem.
     /// </summary>
     NamedPipeServerStream Listen(bool first)
     {
@@ -111,7 +111,6 @@ public sealed class UpdaterEndpoint
 
         var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
         var security = new PipeSecurity();
-        security.SetOwner(system);
         security.AddAccessRule(new PipeAccessRule(system, PipeAccessRights.FullControl, AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
             PipeAccessRights.ReadWrite, AccessControlType.Allow));
