@@ -32,7 +32,8 @@ public sealed record Settings
     public string MiddlewareBaseUrl { get; init; } = "https://api.zenralix.example";
 
     public string AgentLanguage { get; init; } = "en";
-    public string CustomerLanguage { get; init; } = "en";
+    /// <summary>Null until chosen: the customer's language is detected from what they say.</summary>
+    public string? CustomerLanguage { get; init; }
 
     // Null until chosen, so SettingsMigration.FoldLegacyVoiceGender can fill them
     // from the legacy single value.

@@ -80,9 +80,9 @@ public sealed class DirectionToBrush : IValueConverter
     public object Convert(object value, Type targetType,
                           object parameter, string language)
     {
-        // Only the Japanese direction gets the strong ink; every other direction, and null, is
-        // dimmed.
-        var active = value is Zenralix.Core.Direction d && d == Zenralix.Core.Direction.Japanese;
+        // Only the incoming direction, the customer's words the agent reads, gets the strong ink;
+        // the agent's own, and null, are dimmed.
+        var active = value is Zenralix.Core.Direction d && d == Zenralix.Core.Direction.Incoming;
         var key = active ? "KBlack" : "KGrey300";
         return Application.Current.Resources.TryGetValue(key, out var brush)
             ? brush!

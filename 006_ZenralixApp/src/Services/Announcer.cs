@@ -28,7 +28,7 @@ public sealed class Announcer
         sources.Insert(0, new WeakReference<UIElement>(element));
     }
 
-    public void Announce(string text, bool important, string activityId)
+    public void Announce(string text, bool assertive, string activityId)
     {
         if (string.IsNullOrEmpty(text))
         {
@@ -62,7 +62,7 @@ public sealed class Announcer
 
         peer?.RaiseNotificationEvent(                                                                // i18n:exempt WinUI member
             AutomationNotificationKind.Other,
-            important
+            assertive
                 ? AutomationNotificationProcessing.ImportantAll
                 : AutomationNotificationProcessing.CurrentThenMostRecent,
             text,

@@ -120,6 +120,43 @@ public sealed class AppHost : IAsyncDisposable
     public AudioLevels? Levels { get; private set; }
 #pragma warning restore CS8618
 
+    /// <summary>
+    /// Builds everything below the window: the settings first, since the middleware's address
+    /// and the usage consent are read from them on every use; the audio last, since the session
+    /// it builds needs all the rest.
+    /// </summary>
+    public AppHost()
+    {
+        settingsFile = new SettingsFile();
+        State = new StateStore(new AppState
+        {
+            Settings = settingsFile.Load(),
+            AppVersion = ReadVersion(),
+            Devices = new DeviceState { IsRemoteSession = RemoteSession.IsRemote() },
+        });
+        Transcripts = new TranscriptStore();
+        TranscriptFile = new TranscriptWriter();
+        services = new ServiceCollection().AddDesktopHttpClients().BuildServiceProvider();
+        var http = services.GetRequiredService<IHttpClientFactory>();
+        refresher = new TokenRefresher(http, MiddlewareBaseUri);
+        exchanger = new AuthCodeExchanger(http, MiddlewareBaseUri, refresher);
+        Credentials = new CredentialStore(refresher);
+        Credentials.AuthChanged += OnAuthChanged;
+        Middleware = new MiddlewareClient(http, new TokenProvider(Credentials), new Options(this));
+        usageFile = new FileTelemetrySink(
+            Path.Combine(Path.GetDirectoryName(settingsFile.Path)!, "usage.jsonl"), InstallId.Current);
+        usageShare = new UsageShare(SharedUser, Share);
+        Telemetry = new Telemetry(usageFile, RecordsUsage, TelemetryPolicy.IsBlocked(), usageShare);
+        Driver = new DriverProbe();
+        DriverInstaller = new DriverInstaller();
+        Updater = new Updater(() => http.CreateClient(), Snapshot, ReadVersion());
+        interruptions = new SystemInterruptionWatcher();
+        interruptions.Interrupted += OnSystemInterruption;
+        deviceRefresh = new CoalescingRunner(RefreshAfterDeviceChange);
+        Telemetry.Emit(ZenralixEvent.AppStart());
+        TryInitialiseAudio();
+    }
+
     public string UsageDataPath => usageFile.Path;
 
     public string UsageDataId => InstallId.Current;
@@ -170,6 +207,12 @@ public sealed class AppHost : IAsyncDisposable
     {
         get
         {
+            // A loopback middleware is a local dev server (AllowedHost lets only those through on
+            // http), and it serves its own portal.
+            if (Uri.TryCreate(State.Current.Settings.MiddlewareBaseUrl, UriKind.Absolute, out var local) && local.IsLoopback)
+            {
+                return new UriBuilder(local.Scheme, local.Host, local.Port).Uri;
+            }
             if (Uri.TryCreate(State.Current.Settings.MiddlewareBaseUrl, UriKind.Absolute, out var api)
                 && api.Host.StartsWith("api.", StringComparison.OrdinalIgnoreCase))
             {
@@ -208,7 +251,7 @@ public sealed class AppHost : IAsyncDisposable
     {
         // Calling this while already On does nothing, so a repeated click or a restore after a
         // device change cannot open the audio twice.
-        if (disposed || State.Current.Power == PowerState.On)
+        if (disposed || State.Current.Power is PowerState.On or PowerState.OnWithWarning)
         {
             return;
         }
@@ -222,7 +265,7 @@ public sealed class AppHost : IAsyncDisposable
         if (audio is null)
         {
             Telemetry.Emit(ZenralixEvent.PowerOn(false, 0, "no_audio_graph"));
-            State.Update(s => s with { Power = PowerState.Failed });
+            State.Update(s => s with { Power = PowerState.Error });
             return;
         }
         if (!TryClaimWorkstation())
@@ -231,7 +274,7 @@ public sealed class AppHost : IAsyncDisposable
             // "try again", so a contended boot must still leave a retry.
             State.Update(s => s with
             {
-                Power = PowerState.Failed,
+                Power = PowerState.Error,
                 Refusal = new CallRefusal { Code = "workstation_busy", At = DateTimeOffset.UtcNow },
             });
             Telemetry.Emit(ZenralixEvent.PowerOn(false, 0, "workstation_busy"));
@@ -240,7 +283,7 @@ public sealed class AppHost : IAsyncDisposable
 
         // The refusal is cleared only after the claim has succeeded, so a contended attempt keeps
         // its workstation_busy notice.
-        State.Update(s => s with { Power = PowerState.Working, Refusal = null });
+        State.Update(s => s with { Power = PowerState.Starting, Refusal = null });
 
         try
         {
@@ -273,7 +316,7 @@ public sealed class AppHost : IAsyncDisposable
             // pipeline state counts as Failed.
             var power = status is null
                 ? PowerState.On
-                : PipelineSupervisor.PowerFor(status.State) ?? PowerState.Failed;
+                : PipelineSupervisor.PowerFor(status.State) ?? PowerState.Error;
             State.Update(s => s with
             {
                 Power = power,
@@ -301,7 +344,7 @@ public sealed class AppHost : IAsyncDisposable
             // lock, so another instance can claim the workstation only once this one has stopped
             // driving the devices.
             await DetachSupervisorAsync().ConfigureAwait(false);
-            State.Update(s => s with { Power = PowerState.Failed });
+            State.Update(s => s with { Power = PowerState.Error });
             ReleaseWorkstation();
             Session?.RefreshCallerAudio();
             Telemetry.Emit(ZenralixEvent.PowerOn(false, (int)(Environment.TickCount64 - startedMs), "failed"));
@@ -628,8 +671,8 @@ public sealed class AppHost : IAsyncDisposable
         {
             DriverInstallOutcome.Installed => "done",
             DriverInstallOutcome.RestartRequired => "restart_required",
-            DriverInstallOutcome.PackageNotBundled => "not_bundled",
-            DriverInstallOutcome.PackageNotSigned => "not_signed",
+            DriverInstallOutcome.NotBundled => "not_bundled",
+            DriverInstallOutcome.NotSigned => "not_signed",
             DriverInstallOutcome.Cancelled => "cancelled",
             DriverInstallOutcome.Busy => "busy",
             DriverInstallOutcome.HelperOutstanding => "helper_outstanding",
@@ -645,8 +688,10 @@ public sealed class AppHost : IAsyncDisposable
     {
         // Without ThisApp the app keeps running its devices, so no audio suspension or power gate
         // is needed.
-        if (!scope.HasFlag(RemovalScope.ThisApp))
+        if (!scope.HasFlag(RemovalScope.AudioDevices))
         {
+            // Forgetting every agent's sign-in is refused during a call, as a sign-out is.
+            RefuseDuringCall();
             return RunUninstallerAsync(scope, ct);
         }
 
@@ -663,7 +708,7 @@ public sealed class AppHost : IAsyncDisposable
     private async Task<UninstallReport> RunUninstallerAsync(RemovalScope scope, CancellationToken ct)
     {
         var machine = new WindowsUninstallMachine(DriverInstaller, Driver);
-        if (scope.HasFlag(RemovalScope.Data))
+        if (scope.HasFlag(RemovalScope.AppData))
         {
             // The usage file and its install id are reset together.
             ResetUsageDataId();
@@ -679,7 +724,7 @@ public sealed class AppHost : IAsyncDisposable
             .RunAsync(scope, ct)
             .ConfigureAwait(false);
 
-        if (scope.HasFlag(RemovalScope.Data))
+        if (scope.HasFlag(RemovalScope.AppData))
         {
             await ForgetKeptTranscriptAsync().ConfigureAwait(false);
         }
@@ -709,7 +754,7 @@ public sealed class AppHost : IAsyncDisposable
             }
 
             var powerWasOn = false;
-            if (plan == DeviceChangePlan.SuspendAudio)
+            if (plan == DeviceChangePlan.TakeGraphDown)
             {
                 await PowerOffCoreAsync().ConfigureAwait(false);
                 // Set only when this method powered the audio off, so power is restored only if
@@ -834,6 +879,13 @@ public sealed class AppHost : IAsyncDisposable
             });
         ApplyAudioSettings(validated);
         ScheduleSettingsSave(validated);
+        if (validated.Roles != before.Roles)
+        {
+            // A device choice takes at once: the pickers show the roles resolved again, and an
+            // open graph moves to them.
+            RefreshDevicesQuietly();
+            supervisor?.RequestRepair();
+        }
 
         if (validated.CallerHearsUntranslated != before.CallerHearsUntranslated)
         {
@@ -1204,7 +1256,7 @@ public sealed class AppHost : IAsyncDisposable
                 Transcripts,
                 audio,
                 Middleware,
-                transcriptSink: TranscriptFile,
+                sink: TranscriptFile,
                 telemetry: Telemetry,
                 interruptions: interruptions);
             devices.DevicesChanged += OnDevicesChanged;
@@ -1285,7 +1337,7 @@ public sealed class AppHost : IAsyncDisposable
     /// </summary>
     private void OnSystemInterruption(SystemInterruption interruption)
     {
-        if (interruption == SystemInterruption.Shutdown)
+        if (interruption == SystemInterruption.SessionEnding)
         {
             // Shutdown leaves little time: write the settings that finished a change and
             // stamp the power-off now, ahead of the power loss to come.
@@ -1317,7 +1369,7 @@ public sealed class AppHost : IAsyncDisposable
         SystemInterruption.Resumed => "NoticeResumed",
         SystemInterruption.SessionLocked => "NoticeSessionLocked",
         SystemInterruption.SessionUnlocked => "NoticeSessionUnlocked",
-        SystemInterruption.SessionDisconnected => "NoticeSessionDetached",
+        SystemInterruption.SessionDetached => "NoticeSessionDetached",
         _ => "NoticeSessionAttached",
     };
 
@@ -1331,7 +1383,7 @@ public sealed class AppHost : IAsyncDisposable
             "This workstation was locked. Audio kept running.",
         SystemInterruption.SessionUnlocked =>
             "This workstation was unlocked. Audio devices were rechecked.",
-        SystemInterruption.SessionDisconnected =>
+        SystemInterruption.SessionDetached =>
             "Another Windows session took this workstation, so the audio devices belong to it. "
                 + "Audio is reopened when you get it back.",
         _ => "This Windows session was reconnected. Audio devices are being reopened.",

@@ -117,7 +117,7 @@ internal static partial class TokenJson
 		"intermediary_response",
 		"Something other than the Zenralix service answered " + what,
 		inner,
-		retryable: false);
+		terminal: true);
 
 	private static JsonDocument ParseObject(string body, string what)
 	{

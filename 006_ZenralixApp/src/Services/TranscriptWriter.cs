@@ -330,10 +330,10 @@ public sealed class TranscriptWriter : ITranscriptSink
     }
 
     /// <summary>
-    /// Anything other than CallerToAgent maps to "agent".
+    /// Anything other than Incoming maps to "agent".
     /// </summary>
     private static string Speaker(Direction direction) =>
-        direction == Direction.CallerToAgent ? "caller" : "agent";
+        direction == Direction.Incoming ? "caller" : "agent";
 
     /// <summary>
     /// Unknown leg values are written through unchanged instead of rejected.

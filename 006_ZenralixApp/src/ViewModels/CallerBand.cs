@@ -25,10 +25,10 @@ public static class CallerBand
         // blank description when new states are added.
         return caller.State switch
         {
-            CallerAudio.HearsTranslated => "CallerHearsYou",
+            CallerAudio.Live => "CallerHearsYou",
             CallerAudio.Waiting => raw ? "CallerHearsRawWaiting" : "CallerSilentWaiting",
             CallerAudio.Held => "CallerSilentHeld",
-            CallerAudio.TranslationUnavailable => raw ? "CallerHearsRawCaptions" : "CallerSilentCaptions",
+            CallerAudio.CaptionsOnly => raw ? "CallerHearsRawCaptions" : "CallerSilentCaptions",
             CallerAudio.Recovering => raw ? "CallerHearsRawRecovering" : "CallerSilentRecovering",
             CallerAudio.Failed => Failure(caller),
             _ => string.Empty,

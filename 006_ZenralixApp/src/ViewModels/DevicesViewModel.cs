@@ -63,9 +63,9 @@ public sealed class DevicesViewModel : ObservableObject
         {
             if (Set(ref microphone, value) && !suppressWrites && value is not null)
             {
-                // Both roles are saved together; a headset not yet chosen is written as null
-                // alongside the new microphone.
-                Persist(value.Id, headset?.Id);
+                // Both roles are saved together; the headset keeps its saved choice (null when none
+                // was made), not the device it resolved to.
+                Persist(value.Id, state.Settings.Roles.AgentHeadsetId);
             }
         }
     }
@@ -80,7 +80,7 @@ public sealed class DevicesViewModel : ObservableObject
         {
             if (Set(ref headset, value) && !suppressWrites && value is not null)
             {
-                Persist(microphone?.Id, value.Id);
+                Persist(state.Settings.Roles.AgentMicId, value.Id);
             }
         }
     }

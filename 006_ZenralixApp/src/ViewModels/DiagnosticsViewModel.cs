@@ -99,8 +99,8 @@ public sealed class DiagnosticsViewModel : ObservableObject
     /// <summary>True while a conversation is running (SPEC §10.7).</summary>
     public bool SessionLive =>
         state.TranslateIntent
-        || state.Incoming.State != TranslateState.Off
-        || state.Outgoing.State != TranslateState.Off;
+        || state.Incoming.State != TranslateState.Idle
+        || state.Outgoing.State != TranslateState.Idle;
 
     public string PreconditionText => Loc.T("DoctorPrecondition");
     public StatusTone PreconditionTone => SessionLive ? StatusTone.Warning : StatusTone.Idle;

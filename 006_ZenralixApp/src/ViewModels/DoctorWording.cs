@@ -21,7 +21,7 @@ public static class DoctorWording
 
         // A running check is worded before its reason is looked at, so whatever Reason holds while
         // the status is InProgress is never shown.
-        return finding.Status is DoctorStatus.InProgress
+        return finding.Status is DoctorStatus.Running
             ? Say("DoctorCheckRunning")
             : ReasonSentence(finding);
     }
@@ -33,11 +33,11 @@ public static class DoctorWording
 
         switch (finding.Reason)
         {
-            case DoctorReason.RemoteSkipped:
+            case DoctorReason.SkippedRemoteSession:
                 sentence = Say("DoctorSkippedRemote");
                 break;
 
-            case DoctorReason.DriverPresent:
+            case DoctorReason.DriverAllPresent:
                 sentence = Say("DoctorDriverAllPresent");
                 break;
 
@@ -77,7 +77,7 @@ public static class DoctorWording
                 sentence = Say("DoctorLevelsReduced", Arg(finding, 0));
                 break;
 
-            case DoctorReason.LevelsUnavailable:
+            case DoctorReason.LevelsNotRead:
                 sentence = Say("DoctorLevelsNotRead");
                 break;
 
@@ -95,13 +95,13 @@ public static class DoctorWording
                 sentence = Say("DoctorDriverNeedsUpdate", Arg(finding, 0), Arg(finding, 1));
                 break;
 
-            case DoctorReason.DriverDefaultOk:
+            case DoctorReason.DriverInternalIsDefault:
                 // DriverDefaultOk and DriverDefaultOff differ only in the flavor passed; both hand
                 // over the endpoint as {0} and the previous default as {1}.
                 sentence = DefaultDevice(isInternal: true, Arg(finding, 0), Arg(finding, 1));
                 break;
 
-            case DoctorReason.DriverDefaultOff:
+            case DoctorReason.DriverAgentFacingIsDefault:
                 sentence = DefaultDevice(isInternal: false, Arg(finding, 0), Arg(finding, 1));
                 break;
 
@@ -109,22 +109,22 @@ public static class DoctorWording
                 sentence = Say("DoctorDevicesOk", Arg(finding, 0), Arg(finding, 1));
                 break;
 
-            case DoctorReason.MicMissing:
+            case DoctorReason.DevicesNoMicrophone:
                 sentence = Say("DoctorDevicesNoMicrophone");
                 break;
 
-            case DoctorReason.HeadsetMissing:
+            case DoctorReason.DevicesNoHeadset:
                 sentence = Say("DoctorDevicesNoHeadset");
                 break;
 
-            case DoctorReason.MicGone:
+            case DoctorReason.DevicesMicrophoneGone:
                 // {0} the missing microphone's name (may be empty), {1} the rest.
                 sentence = Arg(finding, 0).Length == 0
                     ? Say("DoctorDevicesMicGone", Arg(finding, 1))
                     : Say("DoctorDevicesMicNamedGone", Arg(finding, 0), Arg(finding, 1));
                 break;
 
-            case DoctorReason.HeadsetGone:
+            case DoctorReason.DevicesHeadsetGone:
                 // {0} the missing headset's name (may be empty), {1} the rest.
                 sentence = Arg(finding, 0).Length == 0
                     ? Say("DoctorDevicesHeadsetGone", Arg(finding, 1))
@@ -204,7 +204,7 @@ public static class DoctorWording
                 sentence = Say("DoctorEntitlementSignedOut");
                 break;
 
-            case DoctorReason.SessionExpired:
+            case DoctorReason.EntitlementExpired:
                 // This shares the general session-expired key with the sign-in flow.
                 sentence = Say("AuthSessionExpired");
                 break;
@@ -215,6 +215,10 @@ public static class DoctorWording
 
             case DoctorReason.EntitlementIncludedUsed:
                 sentence = Say("DoctorEntitlementIncludedUsed");
+                break;
+
+            case DoctorReason.AuthOnCodeOnly:
+                sentence = Say("DoctorAuthOnCodeOnly");
                 break;
 
             // A reason this switch does not list also falls here, so a new reason must get its own

@@ -53,7 +53,7 @@ public sealed class DriverViewModel : ObservableObject
         CancelRemoveCommand = new RelayCommand(() => SetConfirming(false));
         // Removal always leaves the confirmation state, even if the host call throws, because
         // RunAsync clears both confirmations in its finally block.
-        RemoveCommand = new AsyncRelayCommand(() => RunAsync(RemovalScope.Devices), () => !_working, report);
+        RemoveCommand = new AsyncRelayCommand(() => RunAsync(RemovalScope.AudioDevices), () => !_working, report);
         ConfirmRemoveDataCommand = new RelayCommand(() => SetConfirmingData(true));
         CancelRemoveDataCommand = new RelayCommand(() => SetConfirmingData(false));
         RemoveDataCommand = new AsyncRelayCommand(() => RunAsync(RemovalScope.AppData), () => !_working, report);
@@ -80,19 +80,19 @@ public sealed class DriverViewModel : ObservableObject
 
     public string StatusText => _state.Driver.Attention switch
     {
-        DriverAttention.NotInstalled => Loc.T("DriverNotInstalled"),
-        DriverAttention.IsDefault => Loc.T("DriverIsDefaultHeadline"),
+        DriverAttention.Missing => Loc.T("DriverNotInstalled"),
+        DriverAttention.InternalIsDefault => Loc.T("DriverIsDefaultHeadline"),
         DriverAttention.Partial => Loc.T("DriverPartial"),
-        _ => _state.Driver.Status == DriverStatus.UpdateAvailable
+        _ => _state.Driver.Status == DriverStatus.NeedsUpdate
             ? Loc.T("DriverUpdateAvailable")
             : Loc.T("DriverReady"),
     };
 
     public StatusTone StatusTone => _state.Driver.Attention switch
     {
-        DriverAttention.NotInstalled or DriverAttention.IsDefault => StatusTone.Error,
+        DriverAttention.Missing or DriverAttention.InternalIsDefault => StatusTone.Error,
         DriverAttention.Partial => StatusTone.Warning,
-        _ => _state.Driver.Status == DriverStatus.UpdateAvailable ? StatusTone.Warning : StatusTone.Active,
+        _ => _state.Driver.Status == DriverStatus.NeedsUpdate ? StatusTone.Warning : StatusTone.Active,
     };
 
     /// <summary>
@@ -110,13 +110,13 @@ public sealed class DriverViewModel : ObservableObject
     /// NotInstalled to Partial shows the banner, and reordering the enum changes which states do.
     /// </summary>
     public bool ShowSetupBanner =>
-        _state.Driver.Attention is >= DriverAttention.NotInstalled and <= DriverAttention.Partial;
+        _state.Driver.Attention is >= DriverAttention.Missing and <= DriverAttention.Partial;
 
     public string SetupHeadline => StatusText;
 
     public string SetupBody => _state.Driver.Attention switch
     {
-        DriverAttention.IsDefault => DefaultDeviceText(true, _state.Driver.DefaultEndpoint ?? string.Empty, _state.Driver.DefaultPreviousName),
+        DriverAttention.InternalIsDefault => DefaultDeviceText(true, _state.Driver.DefaultEndpoint ?? string.Empty, _state.Driver.DefaultPreviousName),
         DriverAttention.Partial => Loc.T("DriverPartialBody"),
         _ => Loc.T("DriverMissingBody"),
     };
@@ -141,24 +141,23 @@ public sealed class DriverViewModel : ObservableObject
     /// so at most one of the two shows.
     /// </summary>
     public bool ShowInstall => DriverInstaller.IsBundled
-        && _state.Driver.Status is DriverStatus.NotInstalled or DriverStatus.UpdateAvailable;
+        && _state.Driver.Status is DriverStatus.Missing or DriverStatus.NeedsUpdate;
 
     public string InstallButtonText =>
-        Loc.T(_state.Driver.Status == DriverStatus.UpdateAvailable ? "BtnUpdateDriver" : "BtnInstallDriver");
+        Loc.T(_state.Driver.Status == DriverStatus.NeedsUpdate ? "BtnUpdateDriver" : "BtnInstallDriver");
 
     public string ElevationNoticeText => Loc.T("DriverElevationNotice");
 
     public bool ShowNotBundled => !DriverInstaller.IsBundled
-        && _state.Driver.Status is DriverStatus.NotInstalled or DriverStatus.UpdateAvailable;
+        && _state.Driver.Status is DriverStatus.Missing or DriverStatus.NeedsUpdate;
 
     public string NotBundledText => Loc.T("DriverNotBundled");
 
     /// <summary>
-    /// Like ShowSetupBanner, this depends on the declared order of DriverStatus: every value from
-    /// Installed to UpdateAvailable counts as removable.
+    /// An installed driver, current or not, is removable.
     /// </summary>
     public bool ShowRemove =>
-        _state.Driver.Status is >= DriverStatus.Installed and <= DriverStatus.UpdateAvailable;
+        _state.Driver.Status is DriverStatus.Installed or DriverStatus.NeedsUpdate;
 
     public bool IsConfirmingRemove => _confirmingRemove;
 
@@ -281,13 +280,13 @@ public sealed class DriverViewModel : ObservableObject
     {
         (string text, StatusTone tone) = result.Outcome switch
         {
-            DriverInstallOutcome.Succeeded => (Loc.T("DriverInstallDone"), StatusTone.Active),
-            DriverInstallOutcome.RebootRequired => (Loc.T("DriverRebootRequired"), StatusTone.Info),
+            DriverInstallOutcome.Installed => (Loc.T("DriverInstallDone"), StatusTone.Active),
+            DriverInstallOutcome.RestartRequired => (Loc.T("DriverRebootRequired"), StatusTone.Info),
             DriverInstallOutcome.NotBundled => (Loc.T("DriverNotBundled"), StatusTone.Warning),
             DriverInstallOutcome.NotSigned => (Loc.T("DriverNotSignedYet"), StatusTone.Warning),
             DriverInstallOutcome.Cancelled => (Loc.T("DriverInstallCancelled"), StatusTone.Warning),
             DriverInstallOutcome.Busy => (Loc.T("DriverInstallBusy"), StatusTone.Warning),
-            DriverInstallOutcome.Outstanding => (Loc.T("DriverInstallOutstanding"), StatusTone.Warning),
+            DriverInstallOutcome.HelperOutstanding => (Loc.T("DriverInstallOutstanding"), StatusTone.Warning),
             _ => result.Code != 0
                 ? (Loc.Format("DriverInstallFailedCode", $"0x{result.Code:X8}"), StatusTone.Error)
                 : (Loc.T("DriverInstallFailed"), StatusTone.Error),
@@ -306,7 +305,7 @@ public sealed class DriverViewModel : ObservableObject
     {
         var lines = new List<string>();
         StatusTone tone = StatusTone.Active;
-        if (report.Scope.HasFlag(RemovalScope.Devices))
+        if (report.Scope.HasFlag(RemovalScope.AudioDevices))
         {
             (string line, StatusTone deviceTone) = DeviceOutcome(report);
             lines.Add(line);
@@ -344,7 +343,7 @@ public sealed class DriverViewModel : ObservableObject
         {
             after.Add(Loc.Format("DriverRemoveRestore", playback, recording));
         }
-        if (report.AppData?.Startup == StartupEntryDecision.LeftAlone)
+        if (report.AppData?.Startup == StartupEntryDecision.Changed)
             after.Add(Loc.T("DriverStartupLeftAlone"));
         _afterDetailText = string.Join(Environment.NewLine, after);
         RaiseResult();
@@ -360,8 +359,8 @@ public sealed class DriverViewModel : ObservableObject
         {
             DriverInstallOutcome.Cancelled => (Loc.T("DriverInstallCancelled"), StatusTone.Warning),
             DriverInstallOutcome.Busy => (Loc.T("DriverInstallBusy"), StatusTone.Warning),
-            DriverInstallOutcome.Outstanding => (Loc.T("DriverInstallOutstanding"), StatusTone.Warning),
-            DriverInstallOutcome.Succeeded or DriverInstallOutcome.RebootRequired => report.RestartRequired
+            DriverInstallOutcome.HelperOutstanding => (Loc.T("DriverInstallOutstanding"), StatusTone.Warning),
+            DriverInstallOutcome.Installed or DriverInstallOutcome.RestartRequired => report.RestartRequired
                 ? (Loc.T("DriverRemovedPartly"), StatusTone.Warning)
                 : (Loc.T("DriverRemoved"), StatusTone.Active),
             _ => report.Devices is { } devices && devices.Code != 0

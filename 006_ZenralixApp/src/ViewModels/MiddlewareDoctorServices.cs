@@ -6,6 +6,7 @@ using Zenralix.App.Services;
 using Zenralix.Core;
 using Zenralix.Platform;
 using Zenralix.Platform.Doctor;
+using Zenralix.Session;
 
 namespace Zenralix.App.ViewModels;
 
@@ -25,24 +26,32 @@ internal sealed class MiddlewareDoctorServices : IDoctorServices
 
     public async Task<DoctorServiceProbe> ProbeConnectivityAsync(CancellationToken ct)
     {
-        // Idle intent is passed because Doctor only runs with no conversation active.
-        SessionProbeResult result = await host.Relay.ProbeAsync(SessionIntent.Idle, ct).ConfigureAwait(false);
-        string hostName = HostOf(result.BaseUrl);
-
-        // Reachable stays false for Unreachable and any other outcome; only Operational sets
-        // Operational.
-        return result.Outcome switch
+        Settings settings = host.State.Current.Settings;
+        string hostName = HostOf(settings.MiddlewareBaseUrl);
+        try
         {
-            SessionProbeOutcome.Operational => new() { Host = hostName, Operational = true },
-            SessionProbeOutcome.NotEntitled => new() { Host = hostName, Reachable = true, FailureCode = result.ErrorCode },
-            // An out-of-date app is a connection problem the user should hear
-            // about, not a verdict that this machine's account is not entitled.
-            SessionProbeOutcome.UpgradeRequired => new()
+            // A probe mint for the agent's languages and this build's providers: the service says
+            // whether it would start a call, and opens nothing.
+            SessionProbeResult result = await host.Middleware.ProbeSessionAsync(new MintRequest
             {
-                Host = hostName, Reachable = true, UpgradeRequired = true, FailureCode = result.ErrorCode,
-            },
-            _ => new() { Host = hostName, FailureCode = result.ErrorCode ?? nameof(SessionProbeOutcome.Unreachable) },
-        };
+                SourceLanguage = settings.CustomerLanguage,
+                SourceLanguageMode = MintRequest.SourceModeFor(settings.CustomerLanguage),
+                TargetLanguages = [settings.AgentLanguage],
+                ClientProviders = ClientDeclaration.Of(DefaultTransportRegistry.Instance),
+            }, ct).ConfigureAwait(false);
+            return new() { Reached = true, Started = true, Host = hostName, Provider = result.Provider, Transport = result.Transport };
+        }
+        // An answer with a status is the service's refusal (not entitled, an out-of-date app);
+        // anything else never reached it.
+        catch (MiddlewareException ex) when (ex.StatusCode is not null)
+        {
+            return new() { Reached = true, Host = hostName, FailureCode = ex.Code, StatusCode = ex.StatusCode };
+        }
+        catch (Exception ex) when (ex is MiddlewareException or HttpRequestException or AuthRejectedException
+            || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            return new() { Reached = false, Host = hostName, FailureCode = (ex as MiddlewareException)?.Code ?? ex.GetType().Name };
+        }
     }
 
     public async Task<DoctorAccountProbe> ProbeAccountAsync(CancellationToken ct)
@@ -52,7 +61,7 @@ internal sealed class MiddlewareDoctorServices : IDoctorServices
             AccountView account = await host.Middleware.MeAsync(ct).ConfigureAwait(false);
             return new()
             {
-                Kind = AuthKind.Account,
+                Kind = AuthKind.SignedIn,
                 Reached = true,
                 Usage = account.Usage,
             };
@@ -64,7 +73,7 @@ internal sealed class MiddlewareDoctorServices : IDoctorServices
             bool rejected = ex.StatusCode == 401;
             return new()
             {
-                Kind = rejected ? AuthKind.Unauthenticated : AuthKind.Account,
+                Kind = rejected ? AuthKind.SignedOut : AuthKind.SignedIn,
                 Reached = rejected,
                 FailureCode = ex.Code,
             };
@@ -72,11 +81,11 @@ internal sealed class MiddlewareDoctorServices : IDoctorServices
         catch (AuthRejectedException)
         {
             // The bearer was rejected.
-            return new() { Kind = AuthKind.Unauthenticated, Reached = true, FailureCode = "auth_rejected" };
+            return new() { Kind = AuthKind.SignedOut, Reached = true, FailureCode = "auth_rejected" };
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new() { Kind = AuthKind.Account, Reached = false, FailureCode = "timeout" };
+            return new() { Kind = AuthKind.SignedIn, Reached = false, FailureCode = "timeout" };
         }
     }
 

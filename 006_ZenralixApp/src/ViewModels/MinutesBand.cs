@@ -21,7 +21,7 @@ public readonly record struct MinutesBand(string Key, double? Minutes, MinutesSt
 
         return standing switch
         {
-            MinutesStanding.Remaining => new MinutesBand("MinutesRemaining", usage?.MinutesLeft, standing),
+            MinutesStanding.Left => new MinutesBand("MinutesRemaining", usage?.MinutesLeft, standing),
             MinutesStanding.Low => new MinutesBand("MinutesLow", 30d, standing),
             MinutesStanding.Exhausted => new MinutesBand("MinutesExhausted", null, standing),
             _ => new MinutesBand(string.Empty, null, standing),

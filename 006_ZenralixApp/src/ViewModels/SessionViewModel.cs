@@ -135,7 +135,7 @@ public sealed partial class SessionViewModel : ObservableObject
         get => customerLanguage;
         set
         {
-            if (Set(ref customerLanguage, value) && !suppressWrites)
+            if (Set(ref customerLanguage, value) && !suppressWrites && value is not null)
             {
                 PersistLanguages();
             }
@@ -204,7 +204,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     public bool HasRotation => rotationText.Length > 0;
 
-    public bool IsPowerOn => state.Power == PowerState.On;
+    public bool IsPowerOn => state.Power is PowerState.On or PowerState.OnWithWarning;
 
     public bool IsTranslating => state.TranslateIntent;
 
@@ -212,7 +212,7 @@ public sealed partial class SessionViewModel : ObservableObject
     {
         PowerState.Off => Loc.T("PowerOff"),
         PowerState.Starting => Loc.T("PowerStarting"),
-        PowerState.On => IsTranslating ? Loc.T("PowerOn") : Loc.T("PowerOnPassThrough"),
+        PowerState.On or PowerState.OnWithWarning => IsTranslating ? Loc.T("PowerOn") : Loc.T("PowerOnPassThrough"),
         _ => Loc.T("PowerError"),
     };
 
@@ -230,7 +230,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     public bool CanStart =>
         host.Session is not null && state.Auth.Kind == AuthKind.SignedIn
-        && state.Power == PowerState.On && !state.TranslateIntent && !state.Stopping;
+        && IsPowerOn && !state.TranslateIntent && !state.Stopping;
 
     public bool CanStop => host.Session is not null && state.TranslateIntent;
 
@@ -291,7 +291,7 @@ public sealed partial class SessionViewModel : ObservableObject
     /// </summary>
     public bool ShowCallerFallback => state.CallerAudio is
     {
-        State: CallerAudio.Unavailable,
+        State: CallerAudio.Failed,
         ReasonCode: not ("endpoint_muted" or "customer_unheard"),
     };
 
@@ -592,7 +592,7 @@ public sealed partial class SessionViewModel : ObservableObject
         // Any state other than Translating drops the record, and so does a missing or empty
         // session id. A leg that later returns to Translating starts a fresh clock, even when it
         // carries the same session id.
-        if (leg.State != TranslateState.Translating || leg.SessionId is not { Length: > 0 } sessionId)
+        if (leg.State != TranslateState.Live || leg.SessionId is not { Length: > 0 } sessionId)
         {
             legStarted.Remove(direction);
             return;
@@ -673,7 +673,7 @@ public sealed partial class SessionViewModel : ObservableObject
     {
         // An Off leg never yields a notice, even if it still reports captions-only or audioless
         // capabilities.
-        if (leg.State == TranslateState.Off)
+        if (leg.State == TranslateState.Idle)
         {
             return;
         }
@@ -709,20 +709,20 @@ public sealed partial class SessionViewModel : ObservableObject
         var key = CallerBand.Key(caller);
         var (text, tone) = caller.State switch
         {
-            CallerAudio.Delivering => (Loc.T(key), StatusTone.Active),
-            CallerAudio.Working => (Loc.T(key), StatusTone.Warning),
-            CallerAudio.Degraded => (Loc.Format(key, Elapsed(state.HeldAt)), StatusTone.Warning),
-            CallerAudio.Recovering => (Loc.T(key), StatusTone.Warning),
-            CallerAudio.Retrying => (Loc.Format(key, SecondsLeft(caller.RetryUntil)), StatusTone.Error),
-            CallerAudio.Unavailable =>
+            CallerAudio.Live => (Loc.T(key), StatusTone.Active),
+            CallerAudio.Waiting => (Loc.T(key), StatusTone.Warning),
+            CallerAudio.Held => (Loc.Format(key, Elapsed(state.HeldAt)), StatusTone.Warning),
+            CallerAudio.CaptionsOnly => (Loc.T(key), StatusTone.Warning),
+            CallerAudio.Recovering => (Loc.Format(key, SecondsLeft(caller.RetryUntil)), StatusTone.Error),
+            CallerAudio.Failed =>
                 (caller.Endpoint is { } endpoint ? Loc.Format(key, endpoint) : Loc.T(key), StatusTone.Error),
             _ => (string.Empty, StatusTone.Idle),
         };
 
         // Secure mode stops speaking by the operator's own act (§5.6.1): the indicator states
         // that rather than claiming anything is wrong.
-        if (state.SecurePaused && caller.State is CallerAudio.Working or CallerAudio.Delivering
-            or CallerAudio.Recovering)
+        if (state.SecurePaused && caller.State is CallerAudio.Waiting or CallerAudio.Live
+            or CallerAudio.CaptionsOnly)
         {
             text = Loc.T("CallerSilentSecurePaused");
             tone = StatusTone.Warning;
@@ -827,8 +827,8 @@ public sealed partial class SessionViewModel : ObservableObject
 
         // A live session whose caller audio is lost says so BEFORE the generic
         // connecting/translating words below. Only while translating.
-        if (state.TranslateIntent && state.CallerAudio.State is CallerAudio.Retrying
-                or CallerAudio.Unavailable && callerText.Length > 0)
+        if (state.TranslateIntent && state.CallerAudio.State is CallerAudio.Recovering
+                or CallerAudio.Failed && callerText.Length > 0)
         {
             return (callerText, StatusTone.Error);
         }
@@ -852,7 +852,7 @@ public sealed partial class SessionViewModel : ObservableObject
             return (Loc.T("PowerError"), StatusTone.Error);
         }
 
-        if (state.Power != PowerState.On)
+        if (state.Power is not (PowerState.On or PowerState.OnWithWarning))
         {
             // Off reads as a prompt to turn audio on; Starting names itself. Both use the idle
             // tone because nothing has failed.
@@ -875,7 +875,7 @@ public sealed partial class SessionViewModel : ObservableObject
             case TranslateState.Reconnecting:
                 return (Loc.T("StatusReconnecting"), StatusTone.Warning);
             // Muted counts as translating. The session is live even though one side is silent.
-            case TranslateState.Translating or TranslateState.Muted:
+            case TranslateState.Live or TranslateState.Muted:
                 return (Loc.T("StatusTranslating"), StatusTone.Active);
             // Error also lands here, but a leg in Error normally carries a LastError that
             // DescribeError has already shown above.
@@ -891,7 +891,7 @@ public sealed partial class SessionViewModel : ObservableObject
             TranslateState.Error => 4,
             TranslateState.Reconnecting => 3,
             TranslateState.Connecting => 2,
-            TranslateState.Translating or TranslateState.Muted => 1,
+            TranslateState.Live or TranslateState.Muted => 1,
             _ => 0,
         };
 

@@ -312,17 +312,6 @@ public sealed class ShellViewModel : ObservableObject, System.IDisposable
     }
 }
 
-/// <summary>
-/// Which events are worth a one-shot screen-reader announcement.
-/// </summary>
-public enum AnnouncementKind
-{
-    Failure,
-    TranslationStarted,
-    TranslationStopped,
-    IdleWarning,
-}
-
 public static class StateAnnouncements
 {
     /// <summary>

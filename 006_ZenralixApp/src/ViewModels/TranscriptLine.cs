@@ -94,17 +94,17 @@ public sealed class TranscriptLine : ObservableObject
     /// translation next to a transcription turn's words. Empty where there is no such half.
     /// </summary>
     public string SecondaryText =>
-        Text.Length == 0 ? string.Empty : Direction == Direction.Inbound ? Text : TranslatedText;
+        Text.Length == 0 ? string.Empty : Direction == Direction.Incoming ? Text : TranslatedText;
 
     /// <summary>
     /// Mirrors SecondaryText's choice; both are empty until Text arrives, because before then the
     /// translation is already the primary.
     /// </summary>
     public string SecondaryMeta =>
-        Text.Length == 0 ? string.Empty : Direction == Direction.Inbound ? Meta : TranslatedMeta;
+        Text.Length == 0 ? string.Empty : Direction == Direction.Incoming ? Meta : TranslatedMeta;
 
     /// <summary>A translation turn (inbound, or still waiting for its text).</summary>
-    bool LeadsWithTranslation => Direction == Direction.Inbound || Text.Length == 0;
+    bool LeadsWithTranslation => Direction == Direction.Incoming || Text.Length == 0;
 
     /// <summary>
     /// Read through SecondaryText, so it is raised alongside it in RaiseHalves.
@@ -126,7 +126,7 @@ public sealed class TranscriptLine : ObservableObject
 
     /// <summary>Who spoke: the outbound voice is the agent's, inbound is the customer's.</summary>
     public string Speaker =>
-        Direction == Direction.Outbound ? Loc.T("SpeakerAgent") : Loc.T("SpeakerCustomer");
+        Direction == Direction.Outgoing ? Loc.T("SpeakerAgent") : Loc.T("SpeakerCustomer");
 
     /// <summary>
     /// When the turn began, so a reader can tell how old a line is without any connection back to

@@ -24,7 +24,7 @@ public sealed class UpdateViewModel : ObservableObject
 
     bool busy;
     AppState state = new();
-    UpdateStatus status = new() { Availability = UpdateAvailability.None };
+    UpdateStatus status = new() { Availability = UpdateAvailability.NotConfigured };
 
     /// <summary>What the most recent install said, which outlasts the check it triggered.</summary>
     string installMessage = string.Empty;
@@ -106,7 +106,7 @@ public sealed class UpdateViewModel : ObservableObject
                 UpdateAvailability.Deferred => Loc.T("UpdateDeferred"),
                 UpdateAvailability.UpToDate => Loc.T("UpdateUpToDate"),
                 UpdateAvailability.Failed => Loc.T("UpdateFailed"),
-                UpdateAvailability.ManagedByOrganisation => Loc.T("UpdateManagedByOrg"),
+                UpdateAvailability.Managed => Loc.T("UpdateManagedByOrg"),
                 _ => string.Empty,
             };
         }
@@ -237,11 +237,11 @@ public sealed class UpdateViewModel : ObservableObject
                     installMessage = Loc.T("UpdateStarted");
                     installTone = StatusTone.Info;
                     break;
-                case UpdateInstallOutcome.OfferedButDeferred:
+                case UpdateInstallOutcome.BlockedByCall:
                     installMessage = Loc.T("UpdateBlockedByCall");
                     installTone = StatusTone.Warning;
                     break;
-                case UpdateInstallOutcome.NeedsDriver:
+                case UpdateInstallOutcome.BlockedByDriver:
                     installMessage = NeedsDriverText(result.RequiredDriverVersion ?? string.Empty, result.DriverFloorReachableHere);
                     installTone = StatusTone.Warning;
                     break;
@@ -249,7 +249,7 @@ public sealed class UpdateViewModel : ObservableObject
                     installMessage = Loc.T("UpdateNotOffered");
                     installTone = StatusTone.Idle;
                     break;
-                case UpdateInstallOutcome.ManagedByOrganisation:
+                case UpdateInstallOutcome.Managed:
                     // Unreachable from the button (it is absent under a policy), but said plainly
                     // rather than falling through to a false "already" line.
                     installMessage = Loc.T("UpdateManagedByOrg");
@@ -262,7 +262,7 @@ public sealed class UpdateViewModel : ObservableObject
             }
 
             if (result.Outcome is not (UpdateInstallOutcome.Started
-                or UpdateInstallOutcome.OfferedButDeferred or UpdateInstallOutcome.NotOffered))
+                or UpdateInstallOutcome.BlockedByCall or UpdateInstallOutcome.NotOffered))
             {
                 // Detail is kept only for driver, policy and failed outcomes; the others say all
                 // they need.
