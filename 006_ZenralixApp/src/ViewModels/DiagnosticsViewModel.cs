@@ -535,6 +535,13 @@ public sealed class DiagnosticsViewModel : ObservableObject
             Loc.T("DoctorSectionDetails"),
             details);
 
+        // Off Windows there is no clipboard: the copy reads as failed.
+        if (!OperatingSystem.IsWindows())
+        {
+            StatusText = Loc.T("DoctorCopyFailed");
+            return;
+        }
+
         try
         {
             Windows.ApplicationModel.DataTransfer.DataPackage package = new();
