@@ -686,7 +686,7 @@ public sealed class AppHost : IAsyncDisposable
     /// </summary>
     public Task<UninstallReport> UninstallAsync(RemovalScope scope, CancellationToken ct = default)
     {
-        // Without ThisApp the app keeps running its devices, so no audio suspension or power gate
+        // Without AudioDevices the app keeps running its devices, so no audio suspension or power gate
         // is needed.
         if (!scope.HasFlag(RemovalScope.AudioDevices))
         {
