@@ -94,6 +94,8 @@ public partial class App : Application
         MainWindow window = new(shell);
         window.Closed += OnMainClosed;
         main = window;
+        // A later launch's summons arrives on a thread-pool thread; the window comes back on its own.
+        SingleInstance.Summoned += () => dispatcher.TryEnqueue(() => WindowService.Restore(window));
         window.Activate();
         shell.Prime();
 
@@ -142,7 +144,7 @@ public partial class App : Application
     /// </summary>
     private async Task ResumeSessionAsync()
     {
-        if (host is null || host.Credentials.Auth.Kind != AuthKind.UserToken)
+        if (host is null || host.Credentials.Auth.Kind != AuthKind.SignedIn)
         {
             return;
         }
@@ -250,7 +252,7 @@ public partial class App : Application
 
             // This only powers up from PoweredOff with no call active, so a ready event during a
             // call or after manual power-on changes nothing.
-            if (h.State.Current.Power == PowerState.PoweredOff && !h.IsCallActive)
+            if (h.State.Current.Power == PowerState.Off && !h.IsCallActive)
             {
                 await h.PowerOnAsync();
             }

@@ -108,6 +108,9 @@ public sealed class ShellViewModel : ObservableObject, System.IDisposable
 
     public bool HasLastError => lastError.Length > 0;
 
+    /// <summary>Dismisses the banner; the next failure shows again.</summary>
+    public RelayCommand ClearErrorCommand => field ??= new RelayCommand(() => LastError = string.Empty);
+
     // --- lifecycle --------------------------------------------------------------
 
     /// <summary>Copies the current state into every model the instant the window exists.</summary>
@@ -310,17 +313,6 @@ public sealed class ShellViewModel : ObservableObject, System.IDisposable
             timer.Stop();
         }
     }
-}
-
-/// <summary>
-/// Which events are worth a one-shot screen-reader announcement.
-/// </summary>
-public enum AnnouncementKind
-{
-    Failure,
-    TranslationStarted,
-    TranslationStopped,
-    IdleWarning,
 }
 
 public static class StateAnnouncements

@@ -9,21 +9,17 @@ namespace Zenralix.App.Views;
 /// signed in on this computer.</summary>
 internal static class AccountPage
 {
-    public static ScrollViewer Build(AccountViewModel account)
-    {
-        ComboBox agents = new ComboBox { Header = Loc.T("ViewAgents"), DisplayMemberPath = "Label", MinWidth = 260 }
-            .Bind(ItemsControl.ItemsSourceProperty, "Agents");
-        // The switch names the agent picked in the list beside it.
-        Button switchAgent = Button("SwitchAgentCommand", "ViewSwitchAgent")
-            .Bind(Microsoft.UI.Xaml.Controls.Primitives.ButtonBase.CommandParameterProperty, "SelectedItem", source: agents);
-
-        return Page(account,
-            Text("Email"),
-            Text("Tenant"),
-            Text("Role"),
-            Text("MinutesText", "MinutesTone"),
-            Row(Button("SignInCommand", "ViewSignIn"), Button("SignOutCommand", "ViewSignOut"), Button("RefreshCommand", "ViewRefresh")),
-            Row(agents, switchAgent),
-            new HyperlinkButton { Content = Loc.T("ViewPortal") }.Bind(HyperlinkButton.NavigateUriProperty, "PortalUri"));
-    }
+    public static ScrollViewer Build(AccountViewModel account) => Page(account,
+        Text("SignedInText"),
+        Text("Email"),
+        Text("Tenant"),
+        Text("Role"),
+        Text("MinutesText", "MinutesTone").ShownBy("HasMinutes"),
+        Text("TerminologySummary"),
+        Row(Button("SignInCommand", textPath: "SignInText"),
+            Button("SignOutCommand", textPath: "SignOutText"),
+            Button("RefreshCommand", textPath: "RefreshText")),
+        Row(Choice("Agents", "SelectedAgent", "ViewAgents"), Button("SwitchAgentCommand", textPath: "SwitchAgentText"))
+            .ShownBy("HasOtherAgents"),
+        new HyperlinkButton { Content = Loc.T("ViewPortal") }.Bind(HyperlinkButton.NavigateUriProperty, "PortalUri"));
 }
