@@ -57,6 +57,7 @@ public sealed class DriverViewModel : ObservableObject
         ConfirmRemoveDataCommand = new RelayCommand(() => SetConfirmingData(true));
         CancelRemoveDataCommand = new RelayCommand(() => SetConfirmingData(false));
         RemoveDataCommand = new AsyncRelayCommand(() => RunAsync(RemovalScope.AppData), () => !_working, report);
+        VerifyRoutingCommand = new AsyncRelayCommand(VerifyRoutingAsync, () => !_working, report);
         // The page starts from the host's current state, so the endpoint rows and status text are
         // filled before the first later Apply.
         Apply(host.State.Current);
@@ -77,6 +78,10 @@ public sealed class DriverViewModel : ObservableObject
     public RelayCommand CancelRemoveDataCommand { get; }
 
     public AsyncRelayCommand RemoveDataCommand { get; }
+
+    /// <summary>Plays a signal into the call app's microphone device and reports where it arrived
+    /// (the host refuses it during a call); the verdict shows where install results show.</summary>
+    public AsyncRelayCommand VerifyRoutingCommand { get; }
 
     public string StatusText => _state.Driver.Attention switch
     {
@@ -274,6 +279,21 @@ public sealed class DriverViewModel : ObservableObject
             SetConfirming(false);
             SetConfirmingData(false);
         }
+    }
+
+    private async Task VerifyRoutingAsync()
+    {
+        Zenralix.Audio.RoutingReport? routing = await _host.VerifyRoutingAsync().ConfigureAwait(true);
+        (_resultText, _resultTone) = routing switch
+        {
+            null => (Loc.T("RoutingNoDevices"), StatusTone.Warning),
+            { Refusal: { } refusal } => (refusal, StatusTone.Warning),
+            { AllVerified: true } => (Loc.T("RoutingVerified"), StatusTone.Active),
+            _ => (Loc.T("RoutingNotVerified"), StatusTone.Error),
+        };
+        _detailText = string.Join(Environment.NewLine,
+            routing?.Cables.Select(c => $"{c.RenderEndpoint} -> {c.CaptureEndpoint}: {c.Outcome}. {c.Detail}") ?? []);
+        RaiseResult();
     }
 
     private void Show(DriverInstallResult result)
