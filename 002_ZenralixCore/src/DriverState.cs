@@ -7,7 +7,7 @@ namespace Zenralix.Core;
 /// </summary>
 public sealed record DriverState
 {
-    /// <example>Healthy</example>
+    /// <example>Installed</example>
     public DriverStatus Status { get; init; }
 
     /// <example>true</example>

@@ -35,7 +35,7 @@ public interface IFinalisableTransport : IWebSocketTransport
 
     /// <summary>
     /// Whether the provider tells the reader the stream has ended after the closing frame;
-    /// TencentTransport sets it and decodes a final 2 as End.
+    /// TencentTransport sets it and decodes a final 2 as StreamEnd.
     /// </summary>
     bool SignalsStreamEnd { get; }
 }

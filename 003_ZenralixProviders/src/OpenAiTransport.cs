@@ -54,7 +54,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
     /// </remarks>
     public DecodedMessage Decode(ReadOnlyMemory<byte> frame, bool isText)
     {
-        // Binary frames carry nothing this decoder reads, so they map to Other without parsing.
+        // Binary frames carry nothing this decoder reads, so they map to Unknown without parsing.
         if (!isText)
         {
             return new DecodedMessage { Kind = MessageKind.Unknown };
@@ -63,7 +63,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
         JsonDocument document;
         try
         {
-            // Malformed JSON is not an error event. It degrades to Other so one bad frame cannot
+            // Malformed JSON is not an error event. It degrades to Unknown so one bad frame cannot
             // end the session.
             document = JsonDocument.Parse(frame);
         }
@@ -112,7 +112,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
                 || eventType.Contains("text.delta", StringComparison.Ordinal))
             {
                 string? text = FindText(root);
-                // A matching event with no usable text yields Other, never an empty transcript
+                // A matching event with no usable text yields Unknown, never an empty transcript
                 // segment.
                 if (string.IsNullOrEmpty(text))
                 {
@@ -138,7 +138,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
             }
 
             // A turn end is reported only for the exact names "response.done" and
-            // "response.completed". Other ".done" events fall through to Other.
+            // "response.completed". Other ".done" events fall through to Unknown.
             if (eventType == "response.done" || eventType == "response.completed")
             {
                 return new DecodedMessage { Kind = MessageKind.UtteranceEnd, Leg = "target" };

@@ -21,7 +21,7 @@ public sealed class TencentTransport : IFinalisableTransport
     private static readonly IReadOnlyList<TranscriptSegment> NoSegments = [];
     /// <summary>
     /// Sent as a text frame once the uplink is done; the service answers with a frame whose final
-    /// is 2, which decodes as End.
+    /// is 2, which decodes as StreamEnd.
     /// </summary>
     private static readonly byte[] FinaliseFrame = "{\"type\":\"end\"}"u8.ToArray();
     private static readonly string OutputContentType = $"audio/pcm;rate={Rate}";

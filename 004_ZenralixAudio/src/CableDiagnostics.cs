@@ -1,3 +1,5 @@
+// CableDiagnostics.Read at the end of this file is a STAND-IN: the cable driver's diagnostic
+// interface is not in this code base, so every read reports no driver device (README, Stand-ins).
 namespace Zenralix.Audio;
 
 public readonly record struct CableEndState(uint SamplesPerSecond, uint Channels, uint BitsPerSample, bool IsFloat, bool Attached);

@@ -250,7 +250,7 @@ public partial class App : Application
                 return;
             }
 
-            // This only powers up from PoweredOff with no call active, so a ready event during a
+            // This only powers up from Off with no call active, so a ready event during a
             // call or after manual power-on changes nothing.
             if (h.State.Current.Power == PowerState.Off && !h.IsCallActive)
             {

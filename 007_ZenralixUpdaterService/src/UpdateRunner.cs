@@ -237,7 +237,7 @@ public sealed class UpdateRunner
             return Refuse(journal, elsewhereReason);
 
         var driver = DriverFor(manifest!, hasDeviceNode());
-        // Accepted is journalled before the offer is handed over. If the caller is gone, a later
+        // WaitingForApp is journalled before the offer is handed over. If the caller is gone, a later
         // Settle reads the run as interrupted rather than never begun.
         Record(journal with { Phase = UpdatePhase.WaitingForApp, Version = manifest!.Version });
 

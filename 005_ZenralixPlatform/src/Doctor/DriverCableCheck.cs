@@ -192,6 +192,7 @@ public sealed class DriverCableCheck : IDoctorCheck
         {
             CableDiagFailure.NoDevice => (DoctorStatus.Skipped, DoctorReason.CableNoDriver),
             CableDiagFailure.NotSupported => (DoctorStatus.Skipped, DoctorReason.CableNotReported),
+            CableDiagFailure.Oversized => (DoctorStatus.Skipped, DoctorReason.CableNotReported),
             CableDiagFailure.DriverOlder => (DoctorStatus.Skipped, DoctorReason.CableNotReported),
             CableDiagFailure.DriverNewer => (DoctorStatus.Skipped, DoctorReason.CableAppOutdated),
             _ => (DoctorStatus.Warn, DoctorReason.CableNoAnswer),

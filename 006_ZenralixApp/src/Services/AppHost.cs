@@ -270,7 +270,7 @@ public sealed class AppHost : IAsyncDisposable
         }
         if (!TryClaimWorkstation())
         {
-            // Failed rather than Off: Off hides the UI's Retry button, and the refusal says
+            // Error rather than Off: Off hides the UI's Retry button, and the refusal says
             // "try again", so a contended boot must still leave a retry.
             State.Update(s => s with
             {
@@ -313,7 +313,7 @@ public sealed class AppHost : IAsyncDisposable
 
             var status = supervisor?.Status;
             // With no enumerator there is no supervisor and the host counts as On. An unmapped
-            // pipeline state counts as Failed.
+            // pipeline state counts as Error.
             var power = status is null
                 ? PowerState.On
                 : PipelineSupervisor.PowerFor(status.State) ?? PowerState.Error;

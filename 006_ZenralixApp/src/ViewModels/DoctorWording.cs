@@ -20,7 +20,7 @@ public static class DoctorWording
         ArgumentNullException.ThrowIfNull(finding);
 
         // A running check is worded before its reason is looked at, so whatever Reason holds while
-        // the status is InProgress is never shown.
+        // the status is Running is never shown.
         return finding.Status is DoctorStatus.Running
             ? Say("DoctorCheckRunning")
             : ReasonSentence(finding);
@@ -96,7 +96,7 @@ public static class DoctorWording
                 break;
 
             case DoctorReason.DriverInternalIsDefault:
-                // DriverDefaultOk and DriverDefaultOff differ only in the flavor passed; both hand
+                // DriverInternalIsDefault and DriverAgentFacingIsDefault differ only in the flavor passed; both hand
                 // over the endpoint as {0} and the previous default as {1}.
                 sentence = DefaultDevice(isInternal: true, Arg(finding, 0), Arg(finding, 1));
                 break;

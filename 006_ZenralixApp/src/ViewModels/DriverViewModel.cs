@@ -112,7 +112,7 @@ public sealed class DriverViewModel : ObservableObject
 
     /// <summary>
     /// This range check relies on the declared order of DriverAttention: every value from
-    /// NotInstalled to Partial shows the banner, and reordering the enum changes which states do.
+    /// Missing to Partial shows the banner, and reordering the enum changes which states do.
     /// </summary>
     public bool ShowSetupBanner =>
         _state.Driver.Attention is >= DriverAttention.Missing and <= DriverAttention.Partial;
@@ -142,7 +142,7 @@ public sealed class DriverViewModel : ObservableObject
 
     /// <summary>
     /// Each status test inside the pattern binds to Status, so this reads as IsBundled and
-    /// (NotInstalled or UpdateAvailable). ShowNotBundled is the same test with IsBundled negated,
+    /// (Missing or NeedsUpdate). ShowNotBundled is the same test with IsBundled negated,
     /// so at most one of the two shows.
     /// </summary>
     public bool ShowInstall => DriverInstaller.IsBundled
@@ -370,7 +370,7 @@ public sealed class DriverViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A missing device result gives a null outcome and so lands in the failure arm. RebootRequired
+    /// A missing device result gives a null outcome and so lands in the failure arm. RestartRequired
     /// counts as removed, and RestartRequired decides whether the text says removal was only
     /// partial.
     /// </summary>

@@ -35,7 +35,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     // When a leg started translating and the session id it carries — the rotation countdown is
     // computed from the leg's ceiling off ITS session's own start. Daemon-pushed snapshots carry
-    // no started-at, so the start is observed from the Translating transition — and re-read on a
+    // no started-at, so the start is observed from the Live transition — and re-read on a
     // NEW sessionId for the same direction: a rotation replaces this leg's session, and its own
     // ceiling runs from ITS start.
     private readonly Dictionary<Direction, (string SessionId, DateTimeOffset Started)> legStarted = new();
@@ -286,7 +286,7 @@ public sealed partial class SessionViewModel : ObservableObject
         Loc.Format(CallerBand.FallbackKey(state.CallerAudio), "Zenralix Meeting Microphone");
 
     /// <summary>
-    /// The fallback confirmation shows for every Unavailable reason except these two. A muted
+    /// The fallback confirmation shows for every Failed reason except these two. A muted
     /// endpoint and an unheard customer have their own wording.
     /// </summary>
     public bool ShowCallerFallback => state.CallerAudio is
@@ -438,7 +438,7 @@ public sealed partial class SessionViewModel : ObservableObject
         // differs, which happens about once a second.
         RotationText = ComputeRotation();
 
-        // Retrying and Degraded texts carry live seconds, so they are rebuilt every tick and not
+        // Recovering and Held texts carry live seconds, so they are rebuilt every tick and not
         // only when state changes.
         RebuildCallerAudio();
 
@@ -584,13 +584,13 @@ public sealed partial class SessionViewModel : ObservableObject
     }
 
     // Observes when each leg is truly producing and with WHICH session — this records the
-    // instant the leg first appears so its own ceiling's countdown runs from it. A Translating
+    // instant the leg first appears so its own ceiling's countdown runs from it. A Live
     // leg WITHOUT a session id is not tracked, and one arriving with a NEW session id is a
     // rotation's replacement — so its clock restarts too.
     private void TrackLegStart(Direction direction, LegState leg)
     {
-        // Any state other than Translating drops the record, and so does a missing or empty
-        // session id. A leg that later returns to Translating starts a fresh clock, even when it
+        // Any state other than Live drops the record, and so does a missing or empty
+        // session id. A leg that later returns to Live starts a fresh clock, even when it
         // carries the same session id.
         if (leg.State != TranslateState.Live || leg.SessionId is not { Length: > 0 } sessionId)
         {
@@ -671,7 +671,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     private static void AddNotice(ObservableCollection<StatusNotice> into, LegState leg, Direction direction)
     {
-        // An Off leg never yields a notice, even if it still reports captions-only or audioless
+        // An Idle leg never yields a notice, even if it still reports captions-only or audioless
         // capabilities.
         if (leg.State == TranslateState.Idle)
         {
@@ -866,7 +866,7 @@ public sealed partial class SessionViewModel : ObservableObject
             return (Loc.T("StatusSettingsUnread"), StatusTone.Warning);
         }
 
-        // The worse of the two legs speaks for the pair. With incoming Translating and outgoing
+        // The worse of the two legs speaks for the pair. With incoming Live and outgoing
         // Reconnecting, the header says reconnecting.
         switch (Worst(state.Incoming.State, state.Outgoing.State))
         {
@@ -875,7 +875,7 @@ public sealed partial class SessionViewModel : ObservableObject
             case TranslateState.Reconnecting:
                 return (Loc.T("StatusReconnecting"), StatusTone.Warning);
             // Muted counts as translating. The session is live even though one side is silent.
-            case TranslateState.Live or TranslateState.Muted:
+            case TranslateState.Live or TranslateState.Rotating or TranslateState.Muted:
                 return (Loc.T("StatusTranslating"), StatusTone.Active);
             // Error also lands here, but a leg in Error normally carries a LastError that
             // DescribeError has already shown above.
@@ -891,11 +891,11 @@ public sealed partial class SessionViewModel : ObservableObject
             TranslateState.Error => 4,
             TranslateState.Reconnecting => 3,
             TranslateState.Connecting => 2,
-            TranslateState.Live or TranslateState.Muted => 1,
+            TranslateState.Live or TranslateState.Rotating or TranslateState.Muted => 1,
             _ => 0,
         };
 
-        // On equal rank the first argument wins. Translating and Muted share a rank, so the
+        // On equal rank the first argument wins. Live, Rotating and Muted share a rank, so the
         // incoming leg's state is kept.
         return Rank(a) >= Rank(b) ? a : b;
     }
