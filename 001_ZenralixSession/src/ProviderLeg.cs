@@ -1565,7 +1565,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 Volatile.Write(ref _lastSpeechSentMs, now);
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -1814,7 +1814,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 messages++;
                 return true;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
@@ -1863,11 +1863,11 @@ public sealed class ProviderLeg : IAsyncDisposable
             await link.Connection.SendEventAsync(payload, isText, ct).ConfigureAwait(false);
             _lastSendMs = Environment.TickCount64;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
-        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or InvalidOperationException)
+        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or InvalidOperationException or OperationCanceledException)
         {
         }
     }

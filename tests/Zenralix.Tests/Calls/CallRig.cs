@@ -100,18 +100,17 @@ internal sealed class CallRig : IAsyncDisposable
     public string? SessionOf(Direction direction) =>
         direction == Direction.Incoming ? State.Current.Incoming.SessionId : State.Current.Outgoing.SessionId;
 
-    /// <summary>Captions of one direction and leg ("source" or "target") in the transcript store.</summary>
-    public int Captions(Direction direction, string leg) =>
-        Transcripts.Items.Count(i => i.Direction == direction && i.Leg == leg);
+    /// <summary>Everything the transcript store holds for one direction.</summary>
+    public string Said(Direction direction) =>
+        string.Join('\n', Transcripts.Items.Where(i => i.Direction == direction).Select(i => i.Text));
 
     /// <summary>Waits for both legs to be live with captions and, where given, played audio in both directions.</summary>
     public async Task UntilTranslatingAsync(bool audio = true)
     {
         await Until(() => Leg(Direction.Incoming) == TranslateState.Live && Leg(Direction.Outgoing) == TranslateState.Live, "both legs live");
         var played = (Audio.PlayedSamples(Direction.Incoming), Audio.PlayedSamples(Direction.Outgoing));
-        var captions = (Transcripts.Items.Count(i => i.Direction == Direction.Incoming), Transcripts.Items.Count(i => i.Direction == Direction.Outgoing));
-        await Until(() => Transcripts.Items.Count(i => i.Direction == Direction.Incoming) > captions.Item1
-            && Transcripts.Items.Count(i => i.Direction == Direction.Outgoing) > captions.Item2, "captions in both directions");
+        var said = (Said(Direction.Incoming), Said(Direction.Outgoing));
+        await Until(() => Said(Direction.Incoming) != said.Item1 && Said(Direction.Outgoing) != said.Item2, "captions in both directions");
         if (audio)
         {
             await Until(() => Audio.PlayedSamples(Direction.Incoming) > played.Item1

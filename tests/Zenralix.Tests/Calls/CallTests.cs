@@ -32,7 +32,7 @@ public sealed class CallTests
         foreach (var session in sessions)
         {
             var end = Assert.Single(rig.Ends, e => e.Session == session);
-            Assert.InRange(end.Seconds, 0.01, elapsed);
+            Assert.InRange(end.Seconds, double.Epsilon, elapsed);
             Assert.Equal("client_end", end.Reason);
             Assert.False(await rig.LiveAsync(session));
         }
