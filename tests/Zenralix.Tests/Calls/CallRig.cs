@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Microsoft.AspNetCore.Builder;
 using Zenralix.Api;
+using Zenralix.Audio;
 using Zenralix.Core;
 using Zenralix.Session;
 using Zenralix.Stubs.Audio;
@@ -34,6 +35,7 @@ internal sealed class CallRig : IAsyncDisposable
     }
 
     private readonly EndRecorder ends;
+    private readonly SystemInterruptionWatcher interruptions = new();
     public StandIn Middleware { get; }
     public WebApplication Providers { get; private set; }
     public WavAudioHost Audio { get; }
@@ -79,7 +81,7 @@ internal sealed class CallRig : IAsyncDisposable
         var rig = new CallRig(folder, heard, middleware, providers, audio, state, new TranscriptStore(), ends);
         rig.Session = new SessionOrchestrator(
             state, rig.Transcripts, audio, (IMiddlewareClient)ends,
-            sink: new Sink(rig.Saved.Enqueue), clock: clock, idleCheck: idleCheck);
+            sink: new Sink(rig.Saved.Enqueue), clock: clock, idleCheck: idleCheck, interruptions: rig.interruptions);
         return rig;
     }
 
@@ -134,6 +136,7 @@ internal sealed class CallRig : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Session.DisposeAsync();
+        interruptions.Dispose();
         await Audio.DisposeAsync();
         await Providers.DisposeAsync();
         await Middleware.DisposeAsync();
