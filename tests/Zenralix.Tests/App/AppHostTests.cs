@@ -145,8 +145,9 @@ public sealed class AppHostTests
         await desk.Host.SignInAsync();
         var doctor = new DiagnosticsViewModel(desk.Host);
 
-        await doctor.RunCommand.ExecuteAsync();
-        await Desk.Until(() => doctor.Checks.Count == 8 && doctor.Checks.All(c => c.Verdict != Loc.T("DoctorCheckRunning")));
+        // The findings arrive through Progress, which the window's dispatcher serialises.
+        await Desk.OnUiThread(() => doctor.RunCommand.ExecuteAsync());
+        Assert.True(doctor.Checks.Count == 8 && doctor.Checks.All(c => c.Verdict != Loc.T("DoctorCheckRunning")));
         var connectivity = doctor.Checks.Single(c => c.CheckId == "connectivity");
         Assert.Equal((Loc.T("DoctorPass"), StatusTone.Active), (connectivity.Verdict, connectivity.Tone));
         Assert.Contains("127.0.0.1", connectivity.Detail);

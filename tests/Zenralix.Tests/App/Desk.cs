@@ -84,6 +84,34 @@ internal sealed class Desk : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Runs view-model work on one thread that posts back to itself, as the UI dispatcher does, so
+    /// progress reports and continuations never run side by side.
+    /// </summary>
+    public static Task OnUiThread(Func<Task> work)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var queue = new System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new UiContext(queue));
+            work().ContinueWith(t => { if (t.Exception is { } e) done.TrySetException(e.InnerExceptions); else done.TrySetResult(); },
+                TaskScheduler.Default);
+            while (!done.Task.IsCompleted || queue.Count > 0)
+            {
+                if (queue.TryTake(out var item, 20)) item.Item1(item.Item2);
+            }
+        }) { IsBackground = true };
+        thread.Start();
+        return done.Task;
+    }
+
+    private sealed class UiContext(System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> queue)
+        : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => queue.Add((d, state));
+    }
+
     public async ValueTask DisposeAsync()
     {
         await Host.DisposeAsync();
