@@ -21,7 +21,7 @@ public sealed class CallerAudioGuard : IDisposable
     private static readonly TimeSpan DefaultRecoveryWindow = TimeSpan.FromSeconds(45);
     /// <summary>
     /// Fires the deadline a little after the window ends, so the re-evaluation sees now past
-    /// RetryUntil and turns Recovering into Silenced instead of re-arming for a few milliseconds.
+    /// RetryUntil and turns Recovering into Failed instead of re-arming for a few milliseconds.
     /// </summary>
     private static readonly TimeSpan DeadlineSlack = TimeSpan.FromMilliseconds(250);
 
@@ -60,12 +60,12 @@ public sealed class CallerAudioGuard : IDisposable
             var now = DateTimeOffset.UtcNow;
             var s = _state.Current;
             var verdict = Decide(s, now);
-            // Only Translated and Connected open the caller's path; On, Held, Bypassed, Recovering
-            // and Silenced all silence it.
+            // Only Live and Idle open the caller's path; Waiting, Held, CaptionsOnly, Recovering
+            // and Failed all silence it.
             bool silenced = verdict.State is not (CallerAudio.Live or CallerAudio.Idle);
             bool notHeld = verdict.State != CallerAudio.Held;
             // Passthrough needs a same-language stop and no detected source language, and applies
-            // only to the On verdict.
+            // only to the Waiting verdict.
             bool passthrough = verdict.State == CallerAudio.Waiting &&
                                s.SameLanguageStopAt is not null &&
                                s.Incoming.DetectedSourceLanguage is null;
@@ -104,7 +104,7 @@ public sealed class CallerAudioGuard : IDisposable
     {
         var levels = s.EndpointLevels;
         var outbound = levels.OutboundClosedBy;
-        // Every verdict but On and Translated keeps its state; a closed outbound endpoint only
+        // Every verdict but Waiting and Live keeps its state; a closed outbound endpoint only
         // withdraws untranslated agent audio.
         if (verdict.State is not (CallerAudio.Waiting or CallerAudio.Live))
             return outbound is null || !verdict.HearsAgentUntranslated
@@ -122,7 +122,7 @@ public sealed class CallerAudioGuard : IDisposable
         // An empty language preference counts the same as none.
         bool heardNothing = string.IsNullOrEmpty(s.Settings.CustomerLanguage)
                             && s.Incoming.DetectedSourceLanguage is null;
-        // Only On is affected: once Translated, a closed inbound endpoint no longer silences the
+        // Only Waiting is affected: once Live, a closed inbound endpoint no longer silences the
         // call.
         if (verdict.State == CallerAudio.Waiting && heardNothing
             && levels.InboundClosedBy is { } closed)
@@ -219,7 +219,7 @@ public sealed class CallerAudioGuard : IDisposable
 
     private CallerAudioState Silent(CallerAudio state)
     {
-        // Held, Bypassed and On end the failing run, so a later failure starts a fresh window.
+        // Held, CaptionsOnly and Waiting end the failing run, so a later failure starts a fresh window.
         _failingSince = null;
         return new CallerAudioState { State = state };
     }
@@ -227,7 +227,7 @@ public sealed class CallerAudioGuard : IDisposable
     private CallerAudioState Recovering(DateTimeOffset now)
     {
         // The window counts from the start of the run, so repeated evaluations cannot extend it.
-        // Example: with the 45 s default, a run starting at 0 s yields Silenced when evaluated at
+        // Example: with the 45 s default, a run starting at 0 s yields Failed when evaluated at
         // 50 s.
         DateTimeOffset since = _failingSince ?? (_failingSince = now).Value;
         DateTimeOffset until = since + _recoveryWindow;

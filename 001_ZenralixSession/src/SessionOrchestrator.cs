@@ -294,7 +294,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
         Volatile.Write(ref _noticedLanguage, null);
         Volatile.Write(ref _pendingCallerNotice, null);
 
-        // The outgoing leg starts Off; it starts only once the customer's language is known.
+        // The outgoing leg starts Idle; it starts only once the customer's language is known.
         _state.Update(s => s with
         {
             TranslateIntent = true,
@@ -472,7 +472,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
         Forget(hold);
         _sessionLog("hold", $"system {interruption}");
 
-        // Suspending may be the last event this process gets before sleep, so the hold is given a
+        // Suspended may be the last event this process gets before sleep, so the hold is given a
         // short budget to land. Going to sleep with frames still flowing is the outage.
         if (response == CallInterruptionResponse.HoldBeforeSleep)
         {
@@ -1501,7 +1501,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
     {
         SessionLog.Write("state", $"{direction} {state}");
 
-        // Interrupted flushes the queue and resets latency pairing; Connecting only resets pairing
+        // Interrupted flushes the queue and resets latency pairing; Connecting and Reconnecting only reset pairing
         // because there is nothing queued to discard.
         if (state == TranslateState.Interrupted)
         {
@@ -1537,7 +1537,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
     /// </summary>
     private void PlayCallerNotice()
     {
-        // Exchange takes the notice exactly once, so two Translating reports cannot play it twice.
+        // Exchange takes the notice exactly once, so two Live reports cannot play it twice.
         var pending = Interlocked.Exchange(ref _pendingCallerNotice, null);
         if (pending is null)
         {
@@ -1707,7 +1707,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
 
         switch (Volatile.Read(ref _languageConfirmation).PhraseEnded())
         {
-            // Order matters: the agent-language case must be tested before the general Matches
+            // Order matters: the agent-language case must be tested before the general Latch
             // case, which would otherwise latch the agent's language as the customer's.
             case { Verdict: PhraseVerdict.Latch, Tag: { } tag } when LanguageTags.Same(tag, _state.Current.Settings.AgentLanguage):
                 ConfirmAgentLanguage(tag);

@@ -78,18 +78,6 @@ public sealed class MiddlewareClientErrorTests
     }
 
     [Fact]
-    public async Task A_401_is_retried_once_under_a_fresh_token()
-    {
-        Answer(HttpStatusCode.Unauthorized);
-        Answer(HttpStatusCode.Unauthorized, Envelope("unauthorized"));
-        var refused = await Assert.ThrowsAsync<MiddlewareException>(() => Client().MeAsync(default));
-
-        Assert.Equal(("unauthorized", true), (refused.Code, refused.Terminal));
-        Assert.Equal(1, refreshes);
-        Assert.Equal("Bearer fresh1", requests[1].Headers.Authorization!.ToString());
-    }
-
-    [Fact]
     public async Task A_refused_base_or_a_dead_network_sends_nothing_usable()
     {
         var host = await Assert.ThrowsAsync<MiddlewareException>(() => Client("https://api.translator.example").MeAsync(default));

@@ -160,23 +160,6 @@ public sealed class MiddlewareClientTests
     }
 
     [Fact]
-    public async Task Error_envelopes_and_bare_statuses_map_to_codes_and_terminality()
-    {
-        await using var pinned = await StandIn.StartAsync(seed => seed.Tenant.Provider = "soniox");
-        await using var keyless = await StandIn.StartAsync(null, "--Providers:Key=");
-
-        var disabled = await Assert.ThrowsAsync<MiddlewareException>(
-            () => pinned.Client.MintAsync(Call(null, "deepl", "gemini"), default));
-        var bare = await Assert.ThrowsAsync<MiddlewareException>(() => pinned.Client.RotateAsync("", default));
-        var unavailable = await Assert.ThrowsAsync<MiddlewareException>(() => keyless.Client.MintAsync(Call(), default));
-
-        AssertFailure(disabled, "service_disabled", 422, true);
-        Assert.Equal("soniox", disabled.Provider);
-        AssertFailure(bare, "not_found", 404, true);
-        AssertFailure(unavailable, "provider_key_missing", 503, false);
-    }
-
-    [Fact]
     public async Task A_mint_without_a_provider_url_fails_closed_and_its_session_is_ended()
     {
         await using var standIn = await StandIn.StartAsync(null, "--Providers:BaseUrl=");

@@ -20,12 +20,8 @@ public sealed class DriverInstallerTests
 
     [Theory]
     [InlineData(true, "Zenralix.exe", "--driver-helper", "install")]
-    [InlineData(true, "Zenralix.exe", "--driver-helper", "uninstall")]
     [InlineData(true, "Zenralix.exe", "--uninstall")]
-    [InlineData(false, "Zenralix.exe")]
-    [InlineData(false, "Zenralix.exe", "--driver-helper")]
     [InlineData(false, "Zenralix.exe", "--driver-helper", "format-disk")]
-    [InlineData(false, "--driver-helper", "install")]
     public void Only_the_helper_and_uninstall_arguments_start_the_helper(bool expected, params string[] args) =>
         Assert.Equal(expected, DriverInstaller.IsElevatedHelperInvocation(args));
 

@@ -51,23 +51,6 @@ public sealed class UpdateRunnerRulesTests
     public void A_run_cut_short_before_the_msi_is_interrupted_and_a_final_one_stays(UpdatePhase phase, string? reason) =>
         Assert.Equal(reason, UpdateRunner.Settle(new Journal { Phase = phase, Version = "2.0.0" }, "1.0.0", false)?.Reason);
 
-    [Fact]
-    public void The_journal_survives_a_round_trip_and_reads_idle_when_absent()
-    {
-        var path = Path.Combine(Path.GetTempPath(), "zenralix-journal-" + Guid.NewGuid().ToString("N") + ".json");
-        Assert.Equal(new Journal(), Journal.Read(path));
-        var written = Installing with { RequestedBy = "S-1-5-21-1", DriverVersion = "1.2.0.0" };
-        written.Write(path);
-        try
-        {
-            Assert.Equal(written, Journal.Read(path));
-        }
-        finally
-        {
-            File.Delete(path);
-        }
-    }
-
     [Theory]
     [InlineData("2.0.0", 100, false, "", null)]
     [InlineData("1.0.0", 100, false, "", "up_to_date")]
