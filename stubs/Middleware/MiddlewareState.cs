@@ -378,6 +378,19 @@ public sealed class MiddlewareState(MiddlewareSeed seed, TimeSpan accessLifetime
             new { Minutes = tenant.MinutesIncluded is { } included ? Math.Max(0, included - used) : (double?)null, tenant.StopsAtZero, Basis = tenant.MinutesBasis });
     }
 
+    /// <summary>
+    /// The provider's stream address. DeepL and Tencent take no setup message, so the mint names the
+    /// target language in the address; Tencent uses the address unchanged, so it also carries the key.
+    /// </summary>
+    private string StreamUrl(string host, Session session)
+    {
+        var query = new List<string>();
+        if (session.Provider == "tencent") query.Add("key=" + Uri.EscapeDataString(providersKey!));
+        if (session.Provider is "deepl" or "tencent" && session.Targets.Count > 0)
+            query.Add("target=" + Uri.EscapeDataString(session.Targets[0]));
+        return $"ws://{host}/{session.Provider}" + (query.Count > 0 ? "?" + string.Join('&', query) : "");
+    }
+
     /// <summary>The mint body: the session, its provider descriptor on the provider stand-in, limits, minutes and policy.</summary>
     private object MintAnswer(Session session)
     {
@@ -402,9 +415,7 @@ public sealed class MiddlewareState(MiddlewareSeed seed, TimeSpan accessLifetime
                 spec.Capabilities,
                 InputFormat = new { spec.Encoding, SampleRate = spec.InRate },
                 OutputFormat = new { Encoding = spec.OutRate > 0 ? spec.Encoding : "none", SampleRate = spec.OutRate },
-                Url = webSocket && host is not null
-                    ? $"ws://{host}/{session.Provider}" + (session.Provider == "tencent" ? "?key=" + Uri.EscapeDataString(providersKey!) : "")
-                    : null,
+                Url = webSocket && host is not null ? StreamUrl(host, session) : null,
                 Credential = webSocket ? new { Placement = "query", spec.Parameter, Value = providersKey } : null,
                 NegotiationUrl = !webSocket && host is not null ? $"http://{host}/openai" : null,
                 ClientSecret = webSocket ? null : providersKey,
