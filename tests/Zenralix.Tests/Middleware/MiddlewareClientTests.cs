@@ -32,7 +32,7 @@ public sealed class MiddlewareClientTests
         var mint = await standIn.Client.MintAsync(Call(), default);
 
         Assert.Equal(("deepl", "websocket"), (mint.Provider.Provider, mint.Provider.Transport));
-        Assert.Equal("ws://127.0.0.1:5081/deepl", mint.Provider.Url);
+        Assert.Equal("ws://127.0.0.1:5081/deepl?target=de", mint.Provider.Url);
         Assert.Equal("test-key", mint.Provider.Credential!.Value);
         Assert.Equal((16000, 24000), (mint.Provider.InputFormat.SampleRate, mint.Provider.OutputFormat.SampleRate));
         Assert.Equal((15, 3600), (mint.Constraints.HeartbeatSeconds, mint.LegCeilingSeconds));
