@@ -47,8 +47,8 @@ public sealed class PipelineSupervisorTests
 
         calling = false;
         supervisor.RequestRepair();
-        await Desk.Until(() => graph.Open[AudioLeg.HeadsetRender] == "h2");
-        Assert.Equal(1, supervisor.Status.Rebuilds);
+        await Desk.Until(() => supervisor.Status is { State: PipelineState.Running, Rebuilds: 1 });
+        Assert.Equal("h2", graph.Open[AudioLeg.HeadsetRender]);
         await supervisor.DisposeAsync();
         Assert.Equal(PipelineState.Stopped, supervisor.Status.State);
     }
