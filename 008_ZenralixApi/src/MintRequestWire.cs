@@ -493,7 +493,6 @@ internal sealed class AudioFormatWire
 {
     public string? Encoding { get; set; }
     public int SampleRate { get; set; }
-    public int? Channels { get; set; }
 }
 
 /// <summary>The signed-in user of a /me answer.</summary>
