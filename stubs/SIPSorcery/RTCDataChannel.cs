@@ -6,13 +6,7 @@ public sealed class RTCDataChannel
 {
     private readonly RTCPeerConnection _owner;
 
-    internal RTCDataChannel(string label, RTCPeerConnection owner)
-    {
-        this.label = label;
-        _owner = owner;
-    }
-
-    public string label { get; }
+    internal RTCDataChannel(RTCPeerConnection owner) => _owner = owner;
 
     public RTCDataChannelState readyState { get; internal set; } = RTCDataChannelState.connecting;
 

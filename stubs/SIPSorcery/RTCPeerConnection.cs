@@ -42,7 +42,7 @@ public sealed class RTCPeerConnection : RTPSession, IDisposable
     /// <summary>A channel created before the offer is carried by the offer's application m-line.</summary>
     public Task<RTCDataChannel> createDataChannel(string label)
     {
-        var channel = new RTCDataChannel(label, this);
+        var channel = new RTCDataChannel(this);
         _channels.Add(channel);
         return Task.FromResult(channel);
     }
