@@ -73,15 +73,7 @@ public sealed class AccountViewModel : ObservableObject
         }
     }
 
-    public string MinutesText
-    {
-        get
-        {
-            var band = MinutesBand.Of(state.Usage);
-            return !band.Shows ? string.Empty
-                : band.Minutes is { } minutes ? Loc.Format(band.Key, Math.Round(minutes)) : Loc.T(band.Key);
-        }
-    }
+    public string MinutesText => MinutesBand.Of(state.Usage).Text;
 
     public bool HasMinutes => MinutesText.Length > 0;
     public StatusTone MinutesTone => MinutesBand.Of(state.Usage).Warns ? StatusTone.Warning : StatusTone.Idle;

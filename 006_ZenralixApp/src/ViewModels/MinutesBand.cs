@@ -1,3 +1,4 @@
+using Zenralix.App.Localization;
 using Zenralix.Core;
 
 namespace Zenralix.App.ViewModels;
@@ -10,6 +11,12 @@ public readonly record struct MinutesBand(string Key, double? Minutes, MinutesSt
     public bool Shows => Key.Length > 0;
 
     public bool Warns => Shows && Standing is MinutesStanding.Low or MinutesStanding.Exhausted;
+
+    /// <summary>The band's words, with the rounded minutes when they are known; empty when it does
+    /// not show. The call page and the account page show the same line.</summary>
+    public string Text => !Shows
+        ? string.Empty
+        : Minutes is { } minutes ? Loc.Format(Key, Math.Round(minutes)) : Loc.T(Key);
 
     public static MinutesBand Of(UsageSummary? usage)
     {

@@ -922,11 +922,7 @@ public sealed partial class SessionViewModel : ObservableObject
     {
         var band = MinutesBand.Of(next.Usage);
 
-        MinutesText = !band.Shows
-            ? string.Empty
-            : band.Minutes is { } minutes
-                ? Loc.Format(band.Key, Math.Round(minutes))
-                : Loc.T(band.Key);
+        MinutesText = band.Text;
 
         // A low balance is a warning, an exhausted one an error, anything else says nothing.
         MinutesTone = !band.Shows
