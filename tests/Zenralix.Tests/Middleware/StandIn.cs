@@ -1,12 +1,12 @@
 using System.Buffers.Text;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.DependencyInjection;
 using Zenralix.Api;
+using Zenralix.App.Services;
+using Zenralix.Platform;
 using Zenralix.Stubs.Middleware;
 
 namespace Zenralix.Tests.Middleware;
@@ -14,13 +14,16 @@ namespace Zenralix.Tests.Middleware;
 /// <summary>
 /// The stand-in middleware on a free loopback port, signed in through its portal with PKCE, and
 /// a MiddlewareClient built as the desktop builds it (the named http clients of
-/// AddDesktopHttpClients). This object is the client's token source and options.
+/// AddDesktopHttpClients). This object is the client's token source and options; the code is
+/// redeemed and the tokens rotated by the app's own AuthCodeExchanger and TokenRefresher.
 /// </summary>
 internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlewareOptions
 {
     private const string Redirect = "http://127.0.0.1:9/zenralix/auth/callback";
     private readonly HttpClient http;
     private readonly ServiceProvider services;
+    private readonly TokenRefresher refresher;
+    private readonly AuthCodeExchanger exchanger;
     private string? refreshToken;
 
     private StandIn(WebApplication app, MiddlewareSeed seed)
@@ -30,7 +33,10 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
         BaseUrl = app.Urls.First();
         http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseUrl) };
         services = new ServiceCollection().AddDesktopHttpClients().BuildServiceProvider();
-        Client = new MiddlewareClient(services.GetRequiredService<IHttpClientFactory>(), this, this);
+        var factory = services.GetRequiredService<IHttpClientFactory>();
+        refresher = new TokenRefresher(factory, () => new Uri(BaseUrl));
+        exchanger = new AuthCodeExchanger(factory, () => new Uri(BaseUrl), refresher);
+        Client = new MiddlewareClient(factory, this, this);
     }
 
     public WebApplication App { get; }
@@ -58,8 +64,8 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
             $"desktop/authorize?response_type=code&redirect_uri={Uri.EscapeDataString(Redirect)}&state=s1"
             + $"&code_challenge={challenge}&code_challenge_method=S256");
         var code = QueryHelpers.ParseQuery(portal.Headers.Location!.Query)["code"].ToString();
-        await standIn.TakeAsync(await standIn.http.PostAsJsonAsync(
-            "v1/auth/exchange", new { code, code_verifier = verifier, redirect_uri = Redirect }));
+        standIn.Take(await standIn.exchanger.ExchangeAsync(
+            new AuthCodeResult { Code = code, CodeVerifier = verifier, RedirectUri = new Uri(Redirect) }, default));
         return standIn;
     }
 
@@ -70,18 +76,12 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
         Refreshes++;
         if (!RefreshFails)
         {
-            await TakeAsync(await http.PostAsJsonAsync(
-                "v1/auth/refresh", new { refresh_token = refreshToken, rotation_attempt = Guid.NewGuid().ToString("N") }, ct));
+            Take(await refresher.RefreshAsync(refreshToken!, Guid.NewGuid().ToString("N"), ct));
         }
         return AccessToken ?? "";
     }
 
-    private async Task TakeAsync(HttpResponseMessage answer)
-    {
-        using var body = JsonDocument.Parse(await answer.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
-        AccessToken = body.RootElement.GetProperty("access_token").GetString();
-        refreshToken = body.RootElement.GetProperty("refresh_token").GetString();
-    }
+    private void Take(TokenSet tokens) => (AccessToken, refreshToken) = (tokens.AccessToken, tokens.RefreshToken);
 
     public async ValueTask DisposeAsync()
     {
