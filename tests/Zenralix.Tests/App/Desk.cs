@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Zenralix.App.Services;
 using Zenralix.Stubs.Middleware;
+using Zenralix.Tests.Middleware;
 
 namespace Zenralix.Tests.App;
 
@@ -54,9 +55,7 @@ internal sealed class Desk : IAsyncDisposable
     {
         var root = Directory.CreateTempSubdirectory("zenralix-app-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
-        var seed = MiddlewareSeed.Load();
-        change?.Invoke(seed);
-        var middleware = await MiddlewareStandIn.StartAsync(["--urls=http://127.0.0.1:0", "--Providers:Key=test-key"], seed);
+        var (middleware, seed) = await StandIn.ServeAsync(change);
         Directory.CreateDirectory(Path.Combine(root, "Zenralix"));
         await File.WriteAllTextAsync(Path.Combine(root, "Zenralix", "settings.json"),
             JsonSerializer.Serialize(new { middlewareBaseUrl = middleware.Urls.First() }));

@@ -23,7 +23,6 @@ namespace Zenralix.Tests.Calls;
 /// </summary>
 internal sealed class CallRig : IAsyncDisposable
 {
-    private const string Key = "test-key";
     private readonly string folder;
     private readonly string? heard;
 
@@ -60,7 +59,7 @@ internal sealed class CallRig : IAsyncDisposable
             WavFile.Write(speech = Path.Combine(folder, "speech.wav"), pcm, 16_000);
         }
 
-        var providers = ProviderStandIn.Start("http://127.0.0.1:0", Key, heard);
+        var providers = ProviderStandIn.Start("http://127.0.0.1:0", StandIn.ProviderKey, heard);
         var middleware = await StandIn.StartAsync(s => { s.Tenant.Provider = provider; seed?.Invoke(s); },
             "--Providers:BaseUrl=" + providers.Urls.First());
         var audio = new WavAudioHost(speech, speech, Path.Combine(folder, "played"));
@@ -130,7 +129,7 @@ internal sealed class CallRig : IAsyncDisposable
         var url = Providers.Urls.First();
         await Providers.StopAsync(new CancellationToken(true));
         await Providers.DisposeAsync();
-        Providers = ProviderStandIn.Start(url, Key, heard);
+        Providers = ProviderStandIn.Start(url, StandIn.ProviderKey, heard);
     }
 
     public async ValueTask DisposeAsync()

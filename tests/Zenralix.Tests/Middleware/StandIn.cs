@@ -19,6 +19,8 @@ namespace Zenralix.Tests.Middleware;
 /// </summary>
 internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlewareOptions
 {
+    /// <summary>The provider key the stand-in's mints carry: the one the provider stand-ins accept.</summary>
+    public const string ProviderKey = "test-key";
     private const string Redirect = "http://127.0.0.1:9/zenralix/auth/callback";
     private readonly HttpClient http;
     private readonly ServiceProvider services;
@@ -50,13 +52,20 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
     /// <summary>When set, a refresh hands back the token it was asked to replace.</summary>
     public bool RefreshFails { get; set; }
 
-    /// <summary>Starts a stand-in on the shipped seed, changed as the test needs, with extra settings.</summary>
-    public static async Task<StandIn> StartAsync(Action<MiddlewareSeed>? change = null, params string[] settings)
+    /// <summary>Starts the stand-in alone on a free port, on the shipped seed changed as the test needs, with extra settings.</summary>
+    public static async Task<(WebApplication App, MiddlewareSeed Seed)> ServeAsync(Action<MiddlewareSeed>? change = null, params string[] settings)
     {
         var seed = MiddlewareSeed.Load();
         change?.Invoke(seed);
         var app = await MiddlewareStandIn.StartAsync(
-            ["--urls=http://127.0.0.1:0", "--Providers:Key=test-key", .. settings], seed);
+            ["--urls=http://127.0.0.1:0", "--Providers:Key=" + ProviderKey, .. settings], seed);
+        return (app, seed);
+    }
+
+    /// <summary>Starts a stand-in as <see cref="ServeAsync"/> does and signs in through its portal.</summary>
+    public static async Task<StandIn> StartAsync(Action<MiddlewareSeed>? change = null, params string[] settings)
+    {
+        var (app, seed) = await ServeAsync(change, settings);
         var standIn = new StandIn(app, seed);
         var verifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
         var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
