@@ -2,6 +2,7 @@ using System.Text.Json;
 using Zenralix.App.Localization;
 using Zenralix.App.ViewModels;
 using Zenralix.Core;
+using Zenralix.Tests.Calls;
 
 namespace Zenralix.Tests.App;
 
@@ -177,7 +178,7 @@ public sealed class AppHostTests
         Assert.Contains("\"app_start\"", await File.ReadAllTextAsync(usage));
 
         await desk.Host.SignInAsync();
-        await Desk.Until(() => !desk.Served.Received.IsEmpty);
+        await CallRig.Until(() => !desk.Served.Received.IsEmpty, "the shared usage batch");
         var batch = Assert.Single(desk.Served.Received);
         Assert.Equal("agent-1", batch.GetProperty("user_id").GetString());
         Assert.Contains("sign_in", batch.GetProperty("events").GetRawText());

@@ -74,15 +74,6 @@ internal sealed class Desk : IAsyncDisposable
         Host = new AppHost();
     }
 
-    public static async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; !done(); waited += 20)
-        {
-            Assert.True(waited < 15_000, "timed out");
-            await Task.Delay(20);
-        }
-    }
-
     /// <summary>
     /// Runs view-model work on one thread that posts back to itself, as the UI dispatcher does, so
     /// progress reports and continuations never run side by side.

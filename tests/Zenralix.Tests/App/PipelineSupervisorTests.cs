@@ -3,6 +3,7 @@ using System.Reflection;
 using Zenralix.App.Services;
 using Zenralix.Audio;
 using Zenralix.Core;
+using Zenralix.Tests.Calls;
 
 namespace Zenralix.Tests.App;
 
@@ -20,7 +21,7 @@ public sealed class PipelineSupervisorTests
         endpoints.Devices = [.. endpoints.Devices.Where(d => d.Id != "m1")];
         graph.Open.TryRemove(AudioLeg.AgentMic, out _);
         graph.Faulted!(AudioLeg.AgentMic, new IOException("unplugged"));
-        await Desk.Until(() => supervisor.Status is { State: PipelineState.Degraded, Rebuilds: 1 });
+        await CallRig.Until(() => supervisor.Status is { State: PipelineState.Degraded, Rebuilds: 1 }, "the fallback");
         Assert.Equal("m2", graph.Open[AudioLeg.AgentMic]);
         var fallback = Assert.Single(fallbacks);
         Assert.Equal(("microphone", "Headset mic", "Desk mic"), (fallback.Role, fallback.MissingName, fallback.AppliedName));
@@ -28,7 +29,7 @@ public sealed class PipelineSupervisorTests
 
         endpoints.Devices = [.. endpoints.Devices, Device("m1", "Headset mic", capture: true)];
         endpoints.Changed!();
-        await Desk.Until(() => supervisor.Status.State == PipelineState.Running);
+        await CallRig.Until(() => supervisor.Status.State == PipelineState.Running, "the chosen device back");
         Assert.Equal("m1", graph.Open[AudioLeg.AgentMic]);
         await supervisor.DisposeAsync();
     }
@@ -47,7 +48,7 @@ public sealed class PipelineSupervisorTests
 
         calling = false;
         supervisor.RequestRepair();
-        await Desk.Until(() => supervisor.Status is { State: PipelineState.Running, Rebuilds: 1 });
+        await CallRig.Until(() => supervisor.Status is { State: PipelineState.Running, Rebuilds: 1 }, "the repair");
         Assert.Equal("h2", graph.Open[AudioLeg.HeadsetRender]);
         await supervisor.DisposeAsync();
         Assert.Equal(PipelineState.Stopped, supervisor.Status.State);

@@ -3,6 +3,7 @@ using Zenralix.Api;
 using Zenralix.Audio;
 using Zenralix.Core;
 using Zenralix.Session;
+using Zenralix.Tests.Calls;
 
 namespace Zenralix.Tests.Session;
 
@@ -33,22 +34,13 @@ public sealed class CallRulesTests
         return new Call(session, state, audio, (RefusingMiddleware)(object)middleware);
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 10)
-        {
-            Assert.True(waited < 5000, "the condition did not come true within 5 s");
-            await Task.Delay(10);
-        }
-    }
-
     [Fact]
     public async Task A_customer_language_pinned_to_the_agents_own_stops_the_call()
     {
         var call = await StartAsync("en-GB");
         await using var _ = call.Session;
 
-        await Until(() => call.Refusal == "same_language" && !call.State.Current.TranslateIntent);
+        await CallRig.Until(() => call.Refusal == "same_language" && !call.State.Current.TranslateIntent, "the same-language stop", seconds: 5);
         Assert.Single(call.Middleware.Mints);
     }
 
@@ -64,7 +56,7 @@ public sealed class CallRulesTests
         call.Observer.OnDetectedLanguage(Direction.Incoming, "en");
         call.Observer.OnPhraseEnded(Direction.Incoming);
 
-        await Until(() => call.Refusal == "same_language");
+        await CallRig.Until(() => call.Refusal == "same_language", "the same-language stop", seconds: 5);
     }
 
     [Fact]
@@ -76,7 +68,7 @@ public sealed class CallRulesTests
         call.Observer.OnDetectedLanguage(Direction.Incoming, "en");
         call.Observer.OnPhraseEnded(Direction.Incoming);
 
-        await Until(() => call.Refusal == "same_language");
+        await CallRig.Until(() => call.Refusal == "same_language", "the same-language stop", seconds: 5);
     }
 
     [Fact]
@@ -86,7 +78,7 @@ public sealed class CallRulesTests
         await using var _ = call.Session;
 
         call.Observer.OnDetectedLanguage(Direction.Incoming, "de-DE");
-        await Until(() => call.Middleware.Mints.Count == 2 && call.State.Current.Outgoing.State == TranslateState.Error);
+        await CallRig.Until(() => call.Middleware.Mints.Count == 2 && call.State.Current.Outgoing.State == TranslateState.Error, "the outgoing leg's refused mint", seconds: 5);
         var outgoing = call.Middleware.Mints.Last();
         Assert.Equal(("en", "de-DE"), (outgoing.SourceLanguage, outgoing.TargetLanguages.Single()));
         Assert.Equal("de-DE", call.State.Current.Incoming.DetectedSourceLanguage);
