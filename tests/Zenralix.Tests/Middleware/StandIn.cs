@@ -1,8 +1,4 @@
-using System.Buffers.Text;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.DependencyInjection;
 using Zenralix.Api;
 using Zenralix.App.Services;
@@ -14,15 +10,14 @@ namespace Zenralix.Tests.Middleware;
 /// <summary>
 /// The stand-in middleware on a free loopback port, signed in through its portal with PKCE, and
 /// a MiddlewareClient built as the desktop builds it (the named http clients of
-/// AddDesktopHttpClients). This object is the client's token source and options; the code is
-/// redeemed and the tokens rotated by the app's own AuthCodeExchanger and TokenRefresher.
+/// AddDesktopHttpClients). This object is the client's token source and options; the sign-in,
+/// the code's redemption and the token rotation are the app's own DesktopAuthFlow,
+/// AuthCodeExchanger and TokenRefresher.
 /// </summary>
 internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlewareOptions
 {
     /// <summary>The provider key the stand-in's mints carry: the one the provider stand-ins accept.</summary>
     public const string ProviderKey = "test-key";
-    private const string Redirect = "http://127.0.0.1:9/zenralix/auth/callback";
-    private readonly HttpClient http;
     private readonly ServiceProvider services;
     private readonly TokenRefresher refresher;
     private readonly AuthCodeExchanger exchanger;
@@ -33,7 +28,6 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
         App = app;
         Seed = seed;
         BaseUrl = app.Urls.First();
-        http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseUrl) };
         services = new ServiceCollection().AddDesktopHttpClients().BuildServiceProvider();
         var factory = services.GetRequiredService<IHttpClientFactory>();
         refresher = new TokenRefresher(factory, () => new Uri(BaseUrl));
@@ -67,14 +61,12 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
     {
         var (app, seed) = await ServeAsync(change, settings);
         var standIn = new StandIn(app, seed);
-        var verifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
-        var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
-        using var portal = await standIn.http.GetAsync(
-            $"desktop/authorize?response_type=code&redirect_uri={Uri.EscapeDataString(Redirect)}&state=s1"
-            + $"&code_challenge={challenge}&code_challenge_method=S256");
-        var code = QueryHelpers.ParseQuery(portal.Headers.Location!.Query)["code"].ToString();
-        standIn.Take(await standIn.exchanger.ExchangeAsync(
-            new AuthCodeResult { Code = code, CodeVerifier = verifier, RedirectUri = new Uri(Redirect) }, default));
+        // The browser visits the portal and follows its redirect to the flow's loopback callback.
+        using var browser = new HttpClient();
+        Task<HttpResponseMessage>? visit = null;
+        var code = await new DesktopAuthFlow(new Uri(standIn.BaseUrl), url => visit = browser.GetAsync(url)).SignInAsync(default);
+        using var _ = await visit!;
+        standIn.Take(await standIn.exchanger.ExchangeAsync(code, default));
         return standIn;
     }
 
@@ -94,7 +86,6 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
 
     public async ValueTask DisposeAsync()
     {
-        http.Dispose();
         await services.DisposeAsync();
         await App.DisposeAsync();
     }
