@@ -1,12 +1,8 @@
-using System.Buffers.Text;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.DependencyInjection;
 using Zenralix.Api;
+using Zenralix.App.Services;
+using Zenralix.Platform;
 using Zenralix.Stubs.Middleware;
 
 namespace Zenralix.Tests.Middleware;
@@ -14,13 +10,17 @@ namespace Zenralix.Tests.Middleware;
 /// <summary>
 /// The stand-in middleware on a free loopback port, signed in through its portal with PKCE, and
 /// a MiddlewareClient built as the desktop builds it (the named http clients of
-/// AddDesktopHttpClients). This object is the client's token source and options.
+/// AddDesktopHttpClients). This object is the client's token source and options; the sign-in,
+/// the code's redemption and the token rotation are the app's own DesktopAuthFlow,
+/// AuthCodeExchanger and TokenRefresher.
 /// </summary>
 internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlewareOptions
 {
-    private const string Redirect = "http://127.0.0.1:9/zenralix/auth/callback";
-    private readonly HttpClient http;
+    /// <summary>The provider key the stand-in's mints carry: the one the provider stand-ins accept.</summary>
+    public const string ProviderKey = "test-key";
     private readonly ServiceProvider services;
+    private readonly TokenRefresher refresher;
+    private readonly AuthCodeExchanger exchanger;
     private string? refreshToken;
 
     private StandIn(WebApplication app, MiddlewareSeed seed)
@@ -28,9 +28,11 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
         App = app;
         Seed = seed;
         BaseUrl = app.Urls.First();
-        http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseUrl) };
         services = new ServiceCollection().AddDesktopHttpClients().BuildServiceProvider();
-        Client = new MiddlewareClient(services.GetRequiredService<IHttpClientFactory>(), this, this);
+        var factory = services.GetRequiredService<IHttpClientFactory>();
+        refresher = new TokenRefresher(factory, () => new Uri(BaseUrl));
+        exchanger = new AuthCodeExchanger(factory, () => new Uri(BaseUrl), refresher);
+        Client = new MiddlewareClient(factory, this, this);
     }
 
     public WebApplication App { get; }
@@ -44,22 +46,27 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
     /// <summary>When set, a refresh hands back the token it was asked to replace.</summary>
     public bool RefreshFails { get; set; }
 
-    /// <summary>Starts a stand-in on the shipped seed, changed as the test needs, with extra settings.</summary>
-    public static async Task<StandIn> StartAsync(Action<MiddlewareSeed>? change = null, params string[] settings)
+    /// <summary>Starts the stand-in alone on a free port, on the shipped seed changed as the test needs, with extra settings.</summary>
+    public static async Task<(WebApplication App, MiddlewareSeed Seed)> ServeAsync(Action<MiddlewareSeed>? change = null, params string[] settings)
     {
         var seed = MiddlewareSeed.Load();
         change?.Invoke(seed);
         var app = await MiddlewareStandIn.StartAsync(
-            ["--urls=http://127.0.0.1:0", "--Providers:Key=test-key", .. settings], seed);
+            ["--urls=http://127.0.0.1:0", "--Providers:Key=" + ProviderKey, .. settings], seed);
+        return (app, seed);
+    }
+
+    /// <summary>Starts a stand-in as <see cref="ServeAsync"/> does and signs in through its portal.</summary>
+    public static async Task<StandIn> StartAsync(Action<MiddlewareSeed>? change = null, params string[] settings)
+    {
+        var (app, seed) = await ServeAsync(change, settings);
         var standIn = new StandIn(app, seed);
-        var verifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
-        var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
-        using var portal = await standIn.http.GetAsync(
-            $"desktop/authorize?response_type=code&redirect_uri={Uri.EscapeDataString(Redirect)}&state=s1"
-            + $"&code_challenge={challenge}&code_challenge_method=S256");
-        var code = QueryHelpers.ParseQuery(portal.Headers.Location!.Query)["code"].ToString();
-        await standIn.TakeAsync(await standIn.http.PostAsJsonAsync(
-            "v1/auth/exchange", new { code, code_verifier = verifier, redirect_uri = Redirect }));
+        // The browser visits the portal and follows its redirect to the flow's loopback callback.
+        using var browser = new HttpClient();
+        Task<HttpResponseMessage>? visit = null;
+        var code = await new DesktopAuthFlow(new Uri(standIn.BaseUrl), url => visit = browser.GetAsync(url)).SignInAsync(default);
+        using var _ = await visit!;
+        standIn.Take(await standIn.exchanger.ExchangeAsync(code, default));
         return standIn;
     }
 
@@ -70,22 +77,15 @@ internal sealed class StandIn : IAsyncDisposable, IAccessTokenProvider, IMiddlew
         Refreshes++;
         if (!RefreshFails)
         {
-            await TakeAsync(await http.PostAsJsonAsync(
-                "v1/auth/refresh", new { refresh_token = refreshToken, rotation_attempt = Guid.NewGuid().ToString("N") }, ct));
+            Take(await refresher.RefreshAsync(refreshToken!, Guid.NewGuid().ToString("N"), ct));
         }
         return AccessToken ?? "";
     }
 
-    private async Task TakeAsync(HttpResponseMessage answer)
-    {
-        using var body = JsonDocument.Parse(await answer.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
-        AccessToken = body.RootElement.GetProperty("access_token").GetString();
-        refreshToken = body.RootElement.GetProperty("refresh_token").GetString();
-    }
+    private void Take(TokenSet tokens) => (AccessToken, refreshToken) = (tokens.AccessToken, tokens.RefreshToken);
 
     public async ValueTask DisposeAsync()
     {
-        http.Dispose();
         await services.DisposeAsync();
         await App.DisposeAsync();
     }
