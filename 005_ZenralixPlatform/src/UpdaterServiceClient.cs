@@ -28,6 +28,8 @@ public sealed class UpdaterServiceClient : IUpdaterService
         NamedPipeClientStream? pipe = null;
         try
         {
+            // The service is started on demand, so a stopped one is started before the connect.
+            await EnsureRunningAsync(ct).ConfigureAwait(false);
             // On Windows the service's identity is checked below; elsewhere CurrentUserOnly makes
             // the connect itself refuse a server run by anyone else.
             pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut,
