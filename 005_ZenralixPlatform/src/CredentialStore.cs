@@ -77,10 +77,12 @@ public sealed class CredentialStore : IDisposable
         return Auth;
     }
 
+    /// <summary>Every saved agent; an entry that cannot be read is left out.</summary>
+    /// <exception cref="CredentialStoreException">the saved sign-ins cannot be listed</exception>
     public IReadOnlyList<KnownAgent> KnownAgents() =>
     [
         .. CredentialVault.Targets(agentPrefix)
-            .Select(target => Load(target[agentPrefix.Length..]))
+            .Select(target => LoadReadable(target[agentPrefix.Length..]))
             .OfType<SavedAgent>()
             .Select(agent => new KnownAgent(agent.UserId, agent.Email ?? agent.UserId)),
     ];
@@ -244,6 +246,18 @@ public sealed class CredentialStore : IDisposable
         catch (JsonException ex)
         {
             throw new CredentialStoreException("A saved sign-in is damaged.", ex);
+        }
+    }
+
+    private SavedAgent? LoadReadable(string userId)
+    {
+        try
+        {
+            return Load(userId);
+        }
+        catch (CredentialStoreException)
+        {
+            return null;
         }
     }
 

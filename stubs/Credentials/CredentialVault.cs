@@ -18,7 +18,10 @@ internal static class CredentialVault
     public static void Write(string target, string userName, string secret) => Guard("save", () =>
     {
         Directory.CreateDirectory(Folder);
-        File.WriteAllText(FileOf(target), secret);
+        // Replaced whole, as Credential Manager replaces an entry, so a reader never sees half of it.
+        var temporary = FileOf(target) + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        File.WriteAllText(temporary, secret);
+        File.Move(temporary, FileOf(target), overwrite: true);
         return 0;
     });
 
@@ -34,6 +37,7 @@ internal static class CredentialVault
     public static IReadOnlyList<string> Targets(string prefix) => Guard("list", () =>
         Directory.Exists(Folder)
             ? Directory.EnumerateFiles(Folder)
+                .Where(path => !path.EndsWith(".tmp", StringComparison.Ordinal))
                 .Select(path => Encoding.UTF8.GetString(Base64Url.DecodeFromChars(Path.GetFileName(path))))
                 .Where(target => target.StartsWith(prefix, StringComparison.Ordinal))
                 .ToList()

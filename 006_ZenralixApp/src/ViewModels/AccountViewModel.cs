@@ -2,6 +2,7 @@ using Zenralix.App.Localization;
 using Zenralix.App.Mvvm;
 using Zenralix.App.Services;
 using Zenralix.Core;
+using Zenralix.Platform;
 
 namespace Zenralix.App.ViewModels;
 
@@ -115,7 +116,17 @@ public sealed class AccountViewModel : ObservableObject
 
     private void ListAgents()
     {
-        Agents = [.. host.KnownAgents().Select(a => new AgentOption(a.UserId, a.Label, a.UserId == host.State.Current.Auth.UserId))];
+        IReadOnlyList<KnownAgent> known;
+        try
+        {
+            known = host.KnownAgents();
+        }
+        catch (CredentialStoreException)
+        {
+            // Saved sign-ins that cannot be listed are not offered; signing in stays possible.
+            known = [];
+        }
+        Agents = [.. known.Select(a => new AgentOption(a.UserId, a.Label, a.UserId == host.State.Current.Auth.UserId))];
         SelectedAgent = null;
         RaiseAll(nameof(Agents), nameof(HasOtherAgents));
     }
