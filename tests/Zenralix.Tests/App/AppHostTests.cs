@@ -44,6 +44,22 @@ public sealed class AppHostTests
     }
 
     [Fact]
+    public async Task An_unreadable_saved_sign_in_is_left_out_of_the_agents()
+    {
+        await using var desk = await Desk.StartAsync();
+        await desk.Host.SignInAsync();
+        desk.Seed.CurrentUser = "owner-1";
+        await desk.Host.SignInAsync();
+        var credentials = Path.Combine(desk.Folder, "credentials");
+        File.WriteAllText(Directory.GetFiles(credentials).Single(f => File.ReadAllText(f).Contains("agent@northwind")), "{");
+
+        await desk.RestartAsync();
+        desk.Host.Credentials.Restore();
+        var account = new AccountViewModel(desk.Host, desk.Report);
+        Assert.Equal(["owner-1"], account.Agents.Select(a => a.UserId));
+    }
+
+    [Fact]
     public async Task Account_refresh_reads_minutes_and_terminology()
     {
         await using var desk = await Desk.StartAsync();
