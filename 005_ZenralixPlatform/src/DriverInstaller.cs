@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace Zenralix.Platform;
@@ -55,6 +56,7 @@ public sealed class DriverInstaller
     public const string UninstallSwitch = "--uninstall";
     private const int RestartCode = 3010;
     private const int CancelledByUser = 1223;
+    private const int AttachParentProcess = -1;
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private static readonly object HelperGate = new();
@@ -88,6 +90,8 @@ public sealed class DriverInstaller
     {
         exitCode = 0;
         if (!IsElevatedHelperInvocation(args)) return false;
+        // The app is a WinExe: the console mode writes to the console that started it.
+        if (args[1] == UninstallSwitch && OperatingSystem.IsWindows()) AttachConsole(AttachParentProcess);
         exitCode = args[1] == UninstallSwitch
             ? Task.Run(() => Uninstaller.RunConsoleAsync(Console.Out)).GetAwaiter().GetResult()
             : RunHelper(args[2]);
@@ -206,4 +210,7 @@ public sealed class DriverInstaller
         File.WriteAllText(RecordPath + ".tmp", JsonSerializer.Serialize(updated, Json));
         File.Move(RecordPath + ".tmp", RecordPath, overwrite: true);
     }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool AttachConsole(int processId);
 }

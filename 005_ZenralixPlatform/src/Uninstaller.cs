@@ -162,7 +162,8 @@ public sealed class Uninstaller
         var report = await new Uninstaller(installer, new WindowsUninstallMachine(installer),
                 new AppFootprint(ct => credentials.ForgetAllAgentsAsync((_, _) => Task.CompletedTask, ct)))
             .RunAsync(RemovalScope.AudioDevices | RemovalScope.AppData).ConfigureAwait(false);
-        output.WriteLine($"audio devices: {report.Devices?.Outcome} ({report.EndpointsRemaining} still present)");
+        var devices = report.Devices is { Succeeded: true } ? "Removed" : report.Devices?.Outcome.ToString();
+        output.WriteLine($"audio devices: {devices} ({report.EndpointsRemaining} still present)");
         foreach (var removed in report.AppData?.Removed ?? []) output.WriteLine("removed: " + removed);
         foreach (var failed in report.AppData?.Failed ?? []) output.WriteLine("not removed: " + failed);
         return !report.Succeeded ? 1 : report.RestartRequired ? 3010 : 0;

@@ -142,11 +142,11 @@ public sealed class DriverViewModel : ObservableObject
 
     /// <summary>
     /// Each status test inside the pattern binds to Status, so this reads as IsBundled and
-    /// (Missing or NeedsUpdate). ShowNotBundled is the same test with IsBundled negated,
+    /// (Missing, Partial or NeedsUpdate). ShowNotBundled is the same test with IsBundled negated,
     /// so at most one of the two shows.
     /// </summary>
     public bool ShowInstall => DriverInstaller.IsBundled
-        && _state.Driver.Status is DriverStatus.Missing or DriverStatus.NeedsUpdate;
+        && _state.Driver.Status is DriverStatus.Missing or DriverStatus.Partial or DriverStatus.NeedsUpdate;
 
     public string InstallButtonText =>
         Loc.T(_state.Driver.Status == DriverStatus.NeedsUpdate ? "BtnUpdateDriver" : "BtnInstallDriver");
@@ -154,7 +154,7 @@ public sealed class DriverViewModel : ObservableObject
     public string ElevationNoticeText => Loc.T("DriverElevationNotice");
 
     public bool ShowNotBundled => !DriverInstaller.IsBundled
-        && _state.Driver.Status is DriverStatus.Missing or DriverStatus.NeedsUpdate;
+        && _state.Driver.Status is DriverStatus.Missing or DriverStatus.Partial or DriverStatus.NeedsUpdate;
 
     public string NotBundledText => Loc.T("DriverNotBundled");
 

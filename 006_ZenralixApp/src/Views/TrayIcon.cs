@@ -10,7 +10,7 @@ namespace Zenralix.App.Views;
 /// <summary>
 /// The notification-area icon (WinUI has none of its own): its menu opens the window, the compact
 /// controls, the transcript, or quits, and its tooltip carries the session's status. The icon's art
-/// is missing, so it shows a blank placeholder whatever the tone.
+/// is missing, so it shows a placeholder, one plain opaque square, whatever the tone.
 /// </summary>
 public sealed class TrayIcon : IDisposable
 {
@@ -27,6 +27,10 @@ public sealed class TrayIcon : IDisposable
         dispatcher = DispatcherQueue.GetForCurrentThread();
         using (Bitmap empty = new(16, 16))
         {
+            using (Graphics fill = Graphics.FromImage(empty))
+            {
+                fill.Clear(Color.FromArgb(0x00, 0x5F, 0xB8));
+            }
             blank = empty.GetHicon();
         }
 
@@ -63,7 +67,7 @@ public sealed class TrayIcon : IDisposable
     public void Show() => icon.Create();
 
     /// <summary>Puts the session's status in the tooltip. The tone would pick the icon's art, which
-    /// is a blank placeholder for every tone.</summary>
+    /// is one placeholder for every tone.</summary>
     public void SetState(StatusTone tone, string text) => icon.UpdateToolTip($"Zenralix: {text}");
 
     public void Dispose()

@@ -126,6 +126,10 @@ public sealed class AppHostTests
         Assert.Equal(Loc.T("DriverNotInstalled"), driver.StatusText);
         Assert.True(driver.ShowNotBundled);
         Assert.False(driver.ShowInstall || driver.ShowRemove);
+        // Some devices missing: offered as a missing driver is, here as not bundled.
+        var now = desk.Host.State.Current;
+        driver.Apply(now with { Driver = now.Driver with { Status = DriverStatus.Partial } });
+        Assert.True(driver.ShowNotBundled);
 
         await driver.InstallCommand.ExecuteAsync();
         Assert.Equal(Loc.T("DriverNotBundled"), driver.ResultText);
