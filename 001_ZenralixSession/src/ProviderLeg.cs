@@ -1206,6 +1206,12 @@ public sealed class ProviderLeg : IAsyncDisposable
         {
             return;
         }
+        catch (Exception ex)
+        {
+            // Any other fault of the link or of a message's handling ends the link as a drop, so
+            // recovery still runs.
+            closeReason = ex.Message;
+        }
         finally
         {
             ArrayPool<byte>.Shared.Return(scratch);

@@ -116,6 +116,10 @@ internal sealed class WebRtcLink : IProviderLink
 
     private int _closed;
 
+    /// <summary>The record of the message being handed over, and its bytes not yet handed over.</summary>
+    private LinkReceive _message;
+    private ReadOnlyMemory<byte> _rest;
+
     public static async Task<IProviderLink> ConnectAsync(
         IWebRtcTransport transport, Uri endpoint, string credential, CancellationToken ct, HttpClient? http = null, TimeSpan? connectDeadline = null)
     {
@@ -237,17 +241,23 @@ internal sealed class WebRtcLink : IProviderLink
 
     public async ValueTask<LinkReceive> ReceiveAsync(Memory<byte> buffer, CancellationToken ct)
     {
-        var got = await _inbound.Reader.ReadAsync(ct).ConfigureAwait(false);
-        // A Close record has no payload queued, so reading one here would wait forever.
-        if (got.Kind == LinkFrameKind.Close)
-            return got;   // the adapter reads CloseCode/CloseReason from the record; no payload
+        // The rest of a message longer than the last buffer is handed over before the next record.
+        if (_rest.IsEmpty)
+        {
+            var got = await _inbound.Reader.ReadAsync(ct).ConfigureAwait(false);
+            // A Close record has no payload queued, so reading one here would wait forever.
+            if (got.Kind == LinkFrameKind.Close)
+                return got;   // the adapter reads CloseCode/CloseReason from the record; no payload
 
-        var payload = await _payloads.Reader.ReadAsync(ct).ConfigureAwait(false);
-        // Messages longer than the buffer are cut to its length, and EndOfMessage stays true, so
-        // the rest is lost.
-        var count = Math.Min(payload.Length, buffer.Length);
-        payload.AsSpan(0, count).CopyTo(buffer.Span);
-        return got with { Count = count };
+            _message = got;
+            _rest = await _payloads.Reader.ReadAsync(ct).ConfigureAwait(false);
+        }
+        // Messages longer than the buffer are handed over in parts; only the last part carries
+        // EndOfMessage.
+        var count = Math.Min(_rest.Length, buffer.Length);
+        _rest.Span[..count].CopyTo(buffer.Span);
+        _rest = _rest[count..];
+        return _message with { Count = count, EndOfMessage = _rest.IsEmpty };
     }
 
     public ValueTask SendAudioAsync(ReadOnlyMemory<short> pcm, CancellationToken ct)

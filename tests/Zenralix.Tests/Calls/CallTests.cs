@@ -1,7 +1,10 @@
-using System.Diagnostics;
+using System.Text.Json;
 using Zenralix.Core;
+using Zenralix.Providers;
 using Zenralix.Session;
 using Zenralix.Stubs.Audio;
+using Zenralix.Stubs.Providers;
+using Zenralix.Tests.Middleware;
 
 namespace Zenralix.Tests.Calls;
 
@@ -17,7 +20,8 @@ public sealed class CallTests
     public async Task A_call_translates_both_ways_then_ends_its_sessions_and_saves_its_transcript(string provider)
     {
         await using var rig = await CallRig.StartAsync(provider);
-        var clock = Stopwatch.StartNew();
+        // The legs time their sessions on this clock, so a session never reads longer than the call.
+        var started = Environment.TickCount64;
 
         Assert.Equal(StartOutcome.Started, await rig.Session.StartAsync());
         // Soniox answers with captions alone.
@@ -25,7 +29,7 @@ public sealed class CallTests
         await rig.UntilTranslatingAsync(speaks);
         string[] sessions = [rig.SessionOf(Direction.Incoming)!, rig.SessionOf(Direction.Outgoing)!];
         await rig.Session.StopAsync();
-        var elapsed = clock.Elapsed.TotalSeconds;
+        var elapsed = (Environment.TickCount64 - started) / 1000.0;
 
         Assert.Equal((TranslateState.Idle, TranslateState.Idle), (rig.Leg(Direction.Incoming), rig.Leg(Direction.Outgoing)));
         Assert.True(rig.Audio.PassThrough);
@@ -50,6 +54,25 @@ public sealed class CallTests
                 Assert.True(pcm.Max(s => Math.Abs((int)s)) > 4000, $"{direction} played only silence");
             }
         }
+    }
+
+    [Fact]
+    public async Task An_openai_event_longer_than_the_read_buffer_arrives_whole_over_several_reads()
+    {
+        await using var providers = ProviderStandIn.Start("http://127.0.0.1:0", StandIn.ProviderKey);
+        await using var link = await WebRtcLink.ConnectAsync(
+            new OpenAiTransport(), new Uri(providers.Urls.First() + "/openai"), StandIn.ProviderKey, default);
+        var message = new List<byte>();
+        var buffer = new byte[8];
+        LinkReceive part;
+        do
+        {
+            part = await link.ReceiveAsync(buffer, default);
+            message.AddRange(buffer.Take(part.Count));
+        }
+        while (!part.EndOfMessage);
+
+        Assert.Equal("session.created", JsonDocument.Parse(message.ToArray()).RootElement.GetProperty("type").GetString());
     }
 
     [Fact]
