@@ -41,6 +41,11 @@ public sealed class CoalescingRunner
             while (Interlocked.Exchange(ref _requested, 0) == 1)
                 _work();
         }
+        catch (Exception)
+        {
+            // A failed run must not end the process from the pool; a later request runs the work
+            // again.
+        }
         finally
         {
             // Running is cleared even when the work throws, so later requests can still start a

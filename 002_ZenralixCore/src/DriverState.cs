@@ -72,7 +72,7 @@ public sealed record DriverState
         DriverStatus.Missing => DriverAttention.Missing,
         _ when DefaultEndpointIsInternal => DriverAttention.InternalIsDefault,
         DriverStatus.Partial => DriverAttention.Partial,
-        _ when DefaultEndpoint is not null => DriverAttention.AgentFacingIsDefault,
+        _ when DefaultEndpoint is not null && Endpoints.AgentFacing.Contains(DefaultEndpoint) => DriverAttention.AgentFacingIsDefault,
         DriverStatus.NeedsUpdate => DriverAttention.NeedsUpdate,
         _ => DriverAttention.None
     };

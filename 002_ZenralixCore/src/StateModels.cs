@@ -21,6 +21,7 @@ public sealed record CallRefusal
     /// whole minutes, so a help screen can show the number instead of
     /// asking whether the speaker gets another day.
     /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? LimitMinutes { get; init; }
 
 }

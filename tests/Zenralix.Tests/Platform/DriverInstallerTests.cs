@@ -39,6 +39,9 @@ public sealed class DriverInstallerTests
 
         var state = probe.Probe("1.0.0", "1.1.0", "Speakers", "Microphone");
         Assert.Equal((DriverStatus.NeedsUpdate, Endpoints.MeetingSpeaker, "Speakers"), (state.Status, state.DefaultEndpoint, state.DefaultPreviousName));
+        Assert.Equal(DriverAttention.AgentFacingIsDefault, state.Attention);
+        // An ordinary default device is none of the driver's business.
+        Assert.Equal(DriverAttention.NeedsUpdate, (state with { DefaultEndpoint = "Speakers" }).Attention);
         Assert.Equal(DriverStatus.Installed, probe.Probe("1.1.0", "1.1.0").Status);
         // A capture endpoint under a render name is not the driver's.
         var wrongWay = new DriverProbe(new Zenralix.Platform.Doctor.FixedDevices([Device(Endpoints.MeetingSpeaker, true)])).Probe();
