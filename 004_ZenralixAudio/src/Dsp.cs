@@ -124,10 +124,10 @@ public sealed class Upsampler
         int phases = outputRate / g, decimate = inputRate / g;
         _history = new float[TapsPerPhase - 1];
         _work = new float[_history.Length + 1024];
-        // Interpolation only pays off when the reduced ratio has more than one phase. Equal rates,
-        // or integer decimation with phases = 1, plus any ratio over 512 phases, leave the kernel
-        // null and use the linear path. Example: 16000→48000 reduces to phases 3, decimate 1.
-        if (phases > 1 && phases <= MaxPhases)
+        // Equal rates, and any ratio over 512 phases, leave the kernel null and use the linear
+        // path. Integer decimation (phases 1) is filtered too, so its downsample step does not
+        // fold. Example: 16000→48000 reduces to phases 3, decimate 1.
+        if ((phases > 1 || decimate > 1) && phases <= MaxPhases)
         {
             _phases = phases;
             _decimate = decimate;

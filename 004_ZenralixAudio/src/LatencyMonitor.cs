@@ -77,7 +77,7 @@ public sealed class LatencyMonitor
         Volatile.Write(ref leg.Carried, 0);
         // Expiry runs before onset detection so a stale onset is cleared and a new one can be
         // armed on this same chunk.
-        ExpireUnanswered(leg, now, carried);
+        ExpireUnanswered(leg, now);
 
         if (rms >= SpeechOpenRms)
         {
@@ -249,7 +249,7 @@ public sealed class LatencyMonitor
         return max;
     }
 
-    private void ExpireUnanswered(Leg leg, long now, bool carried)
+    private void ExpireUnanswered(Leg leg, long now)
     {
         var onset = Interlocked.Read(ref leg.PendingOnsetTicks);
         // Nothing pending, or still inside the window: leave the onset for MarkProviderAudio.
@@ -265,9 +265,9 @@ public sealed class LatencyMonitor
             return;
         }
 
-        // A carried chunk whose answer never came is a dropped turn. One that said nothing was
-        // only a pause, and counting it would make the figure mean nothing.
-        if (carried && Interlocked.Read(ref leg.LastProviderTicks) < onset)
+        // An onset whose answer never came is a dropped turn, whether or not the chunk that finds
+        // it expired was carried.
+        if (Interlocked.Read(ref leg.LastProviderTicks) < onset)
         {
             CountUnpaired(leg);
         }

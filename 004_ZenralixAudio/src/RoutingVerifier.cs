@@ -154,6 +154,8 @@ public static class RoutingVerifier
             strayIn?.Drain();
             pairIn.Stop();
             strayIn?.Stop();
+            // A cut-short run is not classified as a cable that was not heard.
+            ct.ThrowIfCancellationRequested();
 
             var pairSignal = pairIn.Detect();
             // A stray listener that is absent or could not be opened scores 0.

@@ -52,6 +52,22 @@ public sealed class DspTests
     }
 
     [Fact]
+    public void An_integer_downsample_removes_what_would_fold_into_the_lower_band()
+    {
+        var downsampler = new Upsampler(48_000, 16_000);
+        var output = new float[downsampler.MaxOutput(480)];
+        var peak = 0f;
+        for (var block = 0; block < 10; block++)
+        {
+            var produced = downsampler.Process(Pcm(12_000, 48_000, 480), output);
+            if (block > 1) peak = Math.Max(peak, output.Take(produced).Max(Math.Abs));
+        }
+
+        Assert.True(downsampler.IsFiltered);
+        Assert.True(peak < 0.1, $"12 kHz folded in at {peak}");
+    }
+
+    [Fact]
     public void The_stretcher_passes_audio_untouched_at_rate_one()
     {
         var stretcher = new TimeStretcher(480);

@@ -37,4 +37,17 @@ public sealed class LatencyMonitorTests
         Assert.Equal(0, summary.Count);
         Assert.Equal(1, summary.Unpaired);
     }
+
+    [Fact]
+    public void A_turn_never_answered_is_counted_unpaired_once_its_window_passes()
+    {
+        var monitor = new LatencyMonitor(0, null, maxPairingMs: 150);
+        monitor.MarkCarried(Direction.Incoming);
+        monitor.MarkCaptured(Direction.Incoming, rms: 0.1);
+        Thread.Sleep(200);
+        // The chunk that finds the window passed was not sent, as on hold.
+        monitor.MarkCaptured(Direction.Incoming, rms: 0.0);
+
+        Assert.Equal((0, 1L), (monitor.Summarise(Direction.Incoming)?.Count, monitor.Summarise(Direction.Incoming)?.Unpaired));
+    }
 }
