@@ -216,7 +216,8 @@ public sealed class DesktopAuthFlow
         string? error = query["error"];
         if (!string.IsNullOrEmpty(error))
         {
-            string? description = query["error_description"];
+            // An empty description counts as none.
+            string? description = query["error_description"] is { Length: > 0 } given ? given : null;
             await RespondAsync(context, HttpStatusCode.BadRequest,
                 Page("Sign-in was refused", description ?? "Your organisation declined the request.")).ConfigureAwait(false);
             // The portal's description is preferred and the bare error code used only without one.

@@ -81,8 +81,9 @@ public sealed class AgentDevicesCheck : IDoctorCheck
 
         // Settings take precedence and the state's roles are the fallback. Resolve then falls back
         // to the default device, then to the first device.
-        var remembered = Resolve(roles.AgentMicId ?? fallbacks.AgentMicId, captures);
-        var current = Resolve(roles.AgentHeadsetId ?? fallbacks.AgentHeadsetId, renders);
+        // An empty id is unset, as in IsGone.
+        var remembered = Resolve(roles.AgentMicId is { Length: > 0 } mic ? mic : fallbacks.AgentMicId, captures);
+        var current = Resolve(roles.AgentHeadsetId is { Length: > 0 } set ? set : fallbacks.AgentHeadsetId, renders);
         return Task.FromResult(new DoctorFinding
         {
             CheckId = Id,
