@@ -353,8 +353,17 @@ public partial class App : Application
 
         if (closing is not null)
         {
-            // This handler is synchronous, so it blocks for at most the budget. When QuitAsync got
-            // here first, host is already null and nothing is disposed twice.
+            // This handler is synchronous, so each step blocks for at most the budget. When
+            // QuitAsync got here first, host is already null and nothing is disposed twice. As
+            // there, power-off runs first so a live call is ended and the devices released.
+            try
+            {
+                closing.PowerOffAsync().Wait(TeardownBudget);
+            }
+            catch (Exception ex)
+            {
+                StartupLog.Write("shutdown-power", ex);
+            }
             closing.DisposeAsync().AsTask().Wait(TeardownBudget);
         }
     }

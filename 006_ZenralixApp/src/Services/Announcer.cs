@@ -39,11 +39,16 @@ public sealed class Announcer
         UIElement? source = null;
         for (var i = 0; i < sources.Count;)
         {
-            // An element without a XamlRoot is out of a live tree and cannot be heard, so it is
-            // pruned and the next is tried.
-            if (!sources[i].TryGetTarget(out var e) || e.XamlRoot is null)
+            // A collected element is pruned. One without a XamlRoot is out of a live tree for now
+            // and cannot be heard, so it is kept for when it is shown and the next is tried.
+            if (!sources[i].TryGetTarget(out var e))
             {
                 sources.RemoveAt(i);
+                continue;
+            }
+            if (e.XamlRoot is null)
+            {
+                i++;
                 continue;
             }
 

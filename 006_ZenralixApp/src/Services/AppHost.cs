@@ -340,10 +340,11 @@ public sealed class AppHost : IAsyncDisposable
         }
         catch
         {
-            // Rollback runs in the reverse order of setup: supervisor first, then state, then the
-            // lock, so another instance can claim the workstation only once this one has stopped
-            // driving the devices.
+            // Rollback runs in the reverse order of setup: supervisor first, then the audio, then
+            // state, then the lock, so another instance can claim the workstation only once this
+            // one has stopped driving the devices.
             await DetachSupervisorAsync().ConfigureAwait(false);
+            await audio.CloseAsync().ConfigureAwait(false);
             State.Update(s => s with { Power = PowerState.Error });
             ReleaseWorkstation();
             Session?.RefreshCallerAudio();

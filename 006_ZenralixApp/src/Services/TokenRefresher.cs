@@ -48,7 +48,7 @@ public sealed class TokenRefresher : ITokenRefresher
 
 	/// <summary>
 	/// Terminates the session family at the middleware. A transport
-	/// fault propagates to the caller.
+	/// fault or a refused request propagates to the caller.
 	/// </summary>
 	public async Task RevokeAsync(string refreshToken, CancellationToken ct)
 	{
@@ -60,7 +60,8 @@ public sealed class TokenRefresher : ITokenRefresher
 		{
 			Content = JsonContent.Create(new LogoutBody(RefreshToken: refreshToken)),
 		};
-		using HttpResponseMessage ignored = await http.SendAsync(request, ct).ConfigureAwait(false);
+		using HttpResponseMessage response = await http.SendAsync(request, ct).ConfigureAwait(false);
+		response.EnsureSuccessStatusCode();
 	}
 
 	public async Task<TokenSet> RefreshAsync(string refreshToken, string rotationAttempt, CancellationToken ct)

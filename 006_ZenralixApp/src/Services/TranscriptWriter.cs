@@ -245,7 +245,8 @@ public sealed class TranscriptWriter : ITranscriptSink
             RetentionDays = call.RetentionDays,
             // Stamped at write time: the absolute expiry survives later
             // retention edits (each file keeps the window it was born in).
-            DeleteAfter = call.EndedAt.AddDays(call.RetentionDays),
+            // Clamped to a day, as the purge is, so the purge after the write keeps it.
+            DeleteAfter = call.EndedAt.AddDays(Math.Max(call.RetentionDays, 1)),
         });
         foreach (TranscriptItem item in call.Items)
         {

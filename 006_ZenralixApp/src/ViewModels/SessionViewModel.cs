@@ -440,6 +440,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
         // Recovering and Held texts carry live seconds, so they are rebuilt every tick and not
         // only when state changes.
+        var callerShown = callerAudioText;
         RebuildCallerAudio();
 
         // The idle countdown (§2.4): recomputed every tick off the daemon's deadline, the status
@@ -447,7 +448,9 @@ public sealed partial class SessionViewModel : ObservableObject
         var warning = IdleWarningText;
         // Ordinal comparison against the last text shown. The status line is rebuilt once per
         // visible change, roughly once a second during a countdown, and not 30 times a second.
-        if (!string.Equals(warning, idleWarningShown, StringComparison.Ordinal))
+        // The caller-audio text it may carry counts down the same way.
+        if (!string.Equals(warning, idleWarningShown, StringComparison.Ordinal)
+            || !string.Equals(callerShown, callerAudioText, StringComparison.Ordinal))
         {
             idleWarningShown = warning;
             RebuildStatus(state);

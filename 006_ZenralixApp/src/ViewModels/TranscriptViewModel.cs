@@ -190,6 +190,11 @@ public sealed class TranscriptViewModel : ObservableObject
                 {
                     existing.TranslatedText = item.Text;
                     existing.TranslatedMeta = Describe(item);
+                    // A line this translation opened on its own turns final with it.
+                    if (existing.Id == item.Id)
+                    {
+                        existing.IsFinal = item.Final;
+                    }
                 }
 
                 if (isSource)

@@ -90,6 +90,16 @@ public sealed class MiddlewareClientErrorTests
     }
 
     [Fact]
+    public async Task A_revoke_the_service_refuses_is_not_taken_for_done()
+    {
+        Answer(HttpStatusCode.InternalServerError);
+        var refresher = new Zenralix.App.Services.TokenRefresher(new Factory(new Handler(this)), () => new Uri("http://127.0.0.1:9"));
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => refresher.RevokeAsync("r1", default));
+        Assert.Equal("http://127.0.0.1:9/v1/auth/revoke", Assert.Single(requests).RequestUri!.ToString());
+    }
+
+    [Fact]
     public async Task Only_a_holds_no_leg_refusal_ends_a_heartbeat()
     {
         Answer(HttpStatusCode.Forbidden, Envelope("tenant_suspended"));

@@ -225,18 +225,25 @@ public sealed class AppHostTests
         Assert.True(settings.CanChooseTranscriptSaving);
         settings.TranscriptLoggingEnabled = true;
         Assert.True(desk.Host.State.Current.Settings.SavesTranscriptsFor("agent-1"));
+        // The translation heard first as a draft, then final.
+        desk.Host.Transcripts.Apply(Direction.Incoming, new DecodedTranscript
+        {
+            Leg = "target", Tentative = [new TranscriptSegment { Text = "Good" }],
+        });
         desk.Host.Transcripts.Apply(Direction.Incoming, new DecodedTranscript
         {
             Leg = "target", Concluded = [new TranscriptSegment { Text = "Good morning." }], EndsTurn = true,
         });
         transcript.SetVisible(desk.Host.State.Current.TranscriptPolicyNow.VisibilityAllowed, desk.Host.Transcripts.Items);
-        Assert.Equal("Good morning.", Assert.Single(transcript.Lines).PrimaryText);
+        var line = Assert.Single(transcript.Lines);
+        Assert.Equal(("Good morning.", true), (line.PrimaryText, line.IsFinal));
 
-        // The sink the host hands the session, as a call's end writes it.
+        // The sink the host hands the session, as a call's end writes it; a retention under a day
+        // keeps the file a day.
         desk.Host.TranscriptFile.Write(new CallTranscript
         {
             CallId = "call-1", StartedAt = DateTimeOffset.UtcNow, EndedAt = DateTimeOffset.UtcNow,
-            Items = desk.Host.Transcripts.Items, RetentionDays = 7,
+            Items = desk.Host.Transcripts.Items, RetentionDays = 0,
         });
         var saved = Directory.GetFiles(Path.Combine(desk.Folder, "transcripts"), "*", SearchOption.AllDirectories);
         Assert.Contains("Good morning.", await File.ReadAllTextAsync(Assert.Single(saved)));
