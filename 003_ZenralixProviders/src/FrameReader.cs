@@ -68,7 +68,7 @@ internal static class FrameReader
             return null;
 
         if (element.ValueKind == JsonValueKind.String)
-            return element.TryGetBytesFromBase64(out var single) && single.Length != 0 ? single : null;
+            return element.TryGetBytesFromBase64(out var single) && single.Length != 0 ? single : (ReadOnlyMemory<byte>?)null;
 
         if (element.ValueKind != JsonValueKind.Array)
             return null;

@@ -278,7 +278,8 @@ public sealed class GeminiTransport : IFinalisableTransport, IWebSocketTransport
     public TransportCapabilities Capabilities { get; } = new()
     {
         Transcripts = true,
-        SessionResumption = true,
+        // The setup asks for no resumption handle and none is kept, so a session cannot resume.
+        SessionResumption = false,
         MidSessionTargetChange = false, // target language is fixed by the setup frame
         MaxConnectionSeconds = MaxConnectionSeconds,
         SilenceTimeoutSeconds = null,
