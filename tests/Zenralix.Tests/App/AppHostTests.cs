@@ -126,6 +126,12 @@ public sealed class AppHostTests
         Assert.Equal(Loc.T("DriverNotInstalled"), driver.StatusText);
         Assert.True(driver.ShowNotBundled);
         Assert.False(driver.ShowInstall || driver.ShowRemove);
+        // A microphone picked while the saved headset is unplugged keeps the headset's choice.
+        var roles = new DeviceRoles { AgentMicId = "mic-1", AgentHeadsetId = "hs" };
+        var unplugged = desk.Host.State.Current with { Settings = desk.Host.State.Current.Settings with { Roles = roles } };
+        devices.Apply(unplugged with { Devices = unplugged.Devices with { Captures = [new AudioDevice { Id = "mic-2", Name = "USB mic", IsCapture = true }], Roles = roles } });
+        devices.Microphone = devices.Microphones[0];
+        Assert.Equal(("mic-2", "hs"), (desk.Host.State.Current.Settings.Roles.AgentMicId, desk.Host.State.Current.Settings.Roles.AgentHeadsetId));
         // Some devices missing: offered as a missing driver is, here as not bundled.
         var now = desk.Host.State.Current;
         driver.Apply(now with { Driver = now.Driver with { Status = DriverStatus.Partial } });
