@@ -5,7 +5,7 @@ namespace Zenralix.Platform;
 
 /// <summary>
 /// STAND-IN for Windows Credential Manager, compiled instead of
-/// 005_ZenralixPlatform/src/CredentialVault.cs when the build is not on Windows (see
+/// Zenralix.Platform/src/CredentialVault.cs when the build is not on Windows (see
 /// Zenralix.Platform.csproj). Same members; each entry is one file under
 /// <c>LocalApplicationData/Zenralix/credentials</c>, named by its target. Not protected the way
 /// Credential Manager protects a secret: for running and testing off Windows only.
