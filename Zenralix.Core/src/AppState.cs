@@ -90,17 +90,17 @@ public sealed record AppState
     public UsageSummary? Usage { get; init; }
 
     /// <summary>How much of the running call to keep as text, for this moment
-    /// (§4.17.2) — the account's answer.</summary>
+    /// — the account's answer.</summary>
     public TranscriptPolicy TranscriptPolicy { get; init; } = TranscriptPolicy.Unread;
 
     /// <summary>What applies NOW: <see cref="TranscriptPolicy"/> if it was
     /// given for the account that is actually signed in, otherwise
     /// <c>Unread</c>. The policy must never cross into a different
-    /// account (§4.17.2) — the same rule as <see cref="TerminologyNow"/>.</summary>
+    /// account — the same rule as <see cref="TerminologyNow"/>.</summary>
     public TranscriptPolicy TranscriptPolicyNow =>
         TranscriptPolicy.AppliesTo(Auth.UserId) ? TranscriptPolicy : TranscriptPolicy.Unread;
 
-    /// <summary>Sharing anonymous usage (§4.3) — this Mac's choice, not the account's.</summary>
+    /// <summary>Sharing anonymous usage — this Mac's choice, not the account's.</summary>
     public UsageSharing UsageSharing { get; init; } = UsageSharing.Off;
 
     /// <summary>Until when this Mac will share for the signed-in account, read
@@ -111,7 +111,7 @@ public sealed record AppState
         Auth.Kind == AuthKind.SignedIn ? UsageSharing.UntilFor(Auth.UserId, now) : null;
 
     /// <summary>Whether this account's sharing window is running and its notice
-    /// has not yet been seen for this exact window (§4.3).</summary>
+    /// has not yet been seen for this exact window.</summary>
     public bool UsageSharingNoticeDue(DateTimeOffset now)
     {
         // Nobody signed in, or no running window for this account, means no notice is due.

@@ -31,8 +31,7 @@ public sealed record EndpointLevel
     /// <summary>Actually muted, by scalar OR mute.</summary>
     public bool IsSilent => Muted || Scalar < SilentScalar;
 
-    /// <summary>Lowered but not silenced — a mute is silence, not reduction
-    /// (§4.30.22).</summary>
+    /// <summary>Lowered but not silenced — a mute is silence, not reduction.</summary>
     public bool IsReduced => !IsSilent && Decibels < ReducedDecibels;
 
     /// <summary>The percent the client shows.</summary>

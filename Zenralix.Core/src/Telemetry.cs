@@ -17,7 +17,7 @@ public sealed class Telemetry
     private readonly bool blockedByPolicy;
     /// <summary>What the sink or the usage share threw. Counted, never surfaced through telemetry — see <see cref="SinkFaults" />.</summary>
     private long sinkFaults;
-    /// <summary>The live conversation's id, absent on every event from before one was handed to the backend (hyp-23).</summary>
+    /// <summary>The live conversation's id, absent on every event from before one was handed to the backend.</summary>
     private string? callId;
     /// <summary>A guard that reads the agent's setting at every event and therefore cannot start measuring without it.</summary>
     /// <param name="sink">Where events go. Must not send off this device — there is no sink that would be accepted.</param>
@@ -30,10 +30,10 @@ public sealed class Telemetry
         // rather than a NullReferenceException on reading Scope.
         ArgumentNullException.ThrowIfNull(sink);
         ArgumentNullException.ThrowIfNull(agentAllows);
-        // Refused outright, as the privacy contract says (DESKTOP-APP-PLAN.md §7.5).
+        // Refused outright, as the privacy contract says.
         if (sink.Scope == TelemetrySinkScope.LeavesThisMachine)
             throw new NotSupportedException(
-                "No sink that sends telemetry off this machine may be wired. See DESKTOP-APP-PLAN.md §7.5. The one path by which an event leaves this computer is IUsageShare (hyp-1): it has its own gate, the tenant's hypercare period and the agent's notice, and the settings screen says when it is on.");
+                "No sink that sends telemetry off this machine may be wired. The one path by which an event leaves this computer is IUsageShare: it has its own gate, the tenant's hypercare period and the agent's notice, and the settings screen says when it is on.");
         this.sink = sink;
         this.agentAllows = agentAllows;
         this.blockedByPolicy = blockedByPolicy;

@@ -1,13 +1,13 @@
 using System;
 namespace Zenralix.Core;
 /// <summary>
-///     What the organisation will allow a user to see or save (hyp-17).
+///     What the organisation will allow a user to see or save.
 ///     Three states, not two, and the third is the one that protects the user: before the reader has
 ///     been pointed at a tenant this app may show them anything, because the user's own save
 ///     preference is still in force and "yes" is what a user who has never been asked has
 ///     implicitly chosen. A display that then hid the transcript would be a regression against that
 ///     shipped behaviour with no policy having asked for it. The moment a tenant answers — and an
-///     unreadable answer is an answer, exactly as for hyp-1 — the organisation's word is final.
+///     unreadable answer is an answer, exactly as for usage sharing — the organisation's word is final.
 /// </summary>
 public sealed record TranscriptPolicy
 {
@@ -77,7 +77,7 @@ public sealed record TranscriptPolicy
     ///     before showing a transcript, because a <see cref="Unread" /> policy that reached it by
     ///     way of a sign-out must not make the next user's conversation visible. Fails shut on a
     ///     policy with no owner at all, which is what <see cref="Unread" /> is — the conservative
-    ///     answer (hyp-13 / hyp-17).
+    ///     answer.
     /// </summary>
     public bool AppliesTo(string? userId)
     {

@@ -44,7 +44,7 @@ public sealed record ZenralixEvent
     public int? Attempt { get; private init; }
     /// <summary>
     ///     The numeric operating-system code behind a failure whose <b>number</b> the documentation
-    ///     explains (hr-30). The number only — never the system's text for it. <see langword="null" />
+    ///     explains. The number only — never the system's text for it. <see langword="null" />
     ///     when the failure did not carry one, which is the honest answer, not a missing field.
     /// </summary>
     public int? WindowsError { get; private init; }
