@@ -97,15 +97,12 @@ public sealed class Telemetry
             // event.
             Interlocked.Increment(ref sinkFaults);
         }
-        // share is readonly, so the local copy only keeps the null test and the call on the same
-        // reference.
-        var shareClosure = share;
-        if (shareClosure != null)
+        if (share != null)
             try
             {
                 // CallId is read at offer time, not when the event was built, so an event emitted
                 // after the id changes carries the new one.
-                shareClosure.Offer(zenralixEvent, CallId);
+                share.Offer(zenralixEvent, CallId);
             }
             catch (Exception)
             {
