@@ -81,7 +81,7 @@ public sealed record AppState
         {
             // A same_language_pair refusal is hidden only while translation is intended; every
             // other refusal, and this one once intent drops, passes through unchanged.
-            if (!TranslateIntent || Refusal?.Code != "same_language_pair") return Refusal;
+            if (!TranslateIntent || Refusal?.Code != CallRefusalCodes.SameLanguagePair) return Refusal;
             return null;
         }
     }

@@ -41,7 +41,7 @@ public static class EndpointLevelNotices
         foreach (string name in Outbound)
         {
             EndpointLevelNotice? notice = Notice(levels.For(name), name, onBand,
-                mutedKey: "LevelMutedOutbound", reducedKey: "LevelReducedOutbound", sayReduced: true);
+                mutedKey: EndpointLevelNoticeKeys.MutedOutbound, reducedKey: EndpointLevelNoticeKeys.ReducedOutbound, sayReduced: true);
             if (notice is not null)
             {
                 result.Add(notice);
@@ -53,7 +53,7 @@ public static class EndpointLevelNotices
         foreach (string name in Inbound)
         {
             EndpointLevelNotice? notice = Notice(levels.For(name), name, onBand,
-                mutedKey: "LevelMutedInbound", reducedKey: "LevelReducedInbound",
+                mutedKey: EndpointLevelNoticeKeys.MutedInbound, reducedKey: EndpointLevelNoticeKeys.ReducedInbound,
                 sayReduced: s.TranslateIntent);
             if (notice is not null)
             {
