@@ -210,11 +210,11 @@ public sealed record ZenralixEvent
         {
             // ASCII ranges are written out rather than char.IsLetterOrDigit, which would accept
             // letters and digits from any script.
-            var letter = ch is >= 'a' and <= 'z'
+            var allowed = ch is >= 'a' and <= 'z'
                                          || ch is >= 'A' and <= 'Z'
                                          || ch is >= '0' and <= '9'
                                          || ch is '-' or '.' or '_';
-            if (!letter)
+            if (!allowed)
                 return Unrecognised;
         }
         // Lower-casing comes after validation, so "OK" and "ok" record the same token; only ASCII
