@@ -158,7 +158,7 @@ public sealed class LanguageConfirmation
         this._won[topLanguage] = won;
 
         // A second exchange won by the same language makes the decision final.
-        if (won >= 2)
+        if (won >= Phrases)
         {
             this._done = true;
             return new PhraseOutcome(PhraseVerdict.Latch, top.Tag);
