@@ -4,8 +4,7 @@ using System.Text.Json.Serialization;
 namespace Zenralix.Api;
 
 /// <summary>
-/// Wire shape of the mint request body (.docs/api.md §§8, 8.7, tiered in
-/// .docs/api - by tier.md): all session configuration rides with the single
+/// Wire shape of the mint request body: all session configuration rides with the single
 /// mint. languages[0] is the source, the rest are targets;
 /// sourceLanguage: "auto" opts into detection. The forward additions along for
 /// the ride: clientProviders and probe on every mint (additive; omitted =
@@ -35,13 +34,13 @@ internal sealed class MintRequestWire
     /// </summary>
     public List<string>? TargetLanguages { get; set; }
 
-    /// <summary>Per-target media (.docs/api.md §8.7): mints translate+speak
+    /// <summary>Per-target media: mints translate+speak
     /// per distinct entry. Required for every target when the session mode is
     /// media; omitted on non-media sessions.</summary>
     public List<string>? TargetMediaLanguages { get; set; }
 
-    /// <summary>Named voice for the spoken target (.docs/Logging - observability.md §4.4;
-    /// a mid-session, same-provider change rides the Mid patch).
+    /// <summary>Named voice for the spoken target (a mid-session, same-provider change
+    /// rides the Mid patch).
     /// One per media session; omitted keeps the provider default.</summary>
     public string? TargetMediaVoice { get; set; }
 
@@ -51,30 +50,29 @@ internal sealed class MintRequestWire
     public string? TargetMediaContentType { get; set; }
     public string? SourceMediaContentType { get; set; }
 
-    /// <summary>Client-generated call lineage (.docs/Logging - observability.md §5):
+    /// <summary>Client-generated call lineage:
     /// one value spans mint, a provider change's redeem, and reconnect redeems
     /// so audit.jsonl groups them. Omitted = the pre-lineage behavior.</summary>
     public string? CallId { get; set; }
 
     /// <summary>The client's authorized providers + transport hints, in the
-    /// client's preference order (CORE - client-apis.md §2.5 rule 1). Omitted =
+    /// client's preference order. Omitted =
     /// the service's defaults. A mint where nothing the request names is
     /// operative is a distinct mint.</summary>
     public List<ClientProviderWire>? ClientProviders { get; set; }
 
-    /// <summary>Renegotiation probe (CORE - client-apis.md §6.2): the live
+    /// <summary>Renegotiation probe: the live
     /// pair and device set remain in place — not created, nothing transferred,
     /// the displaced session closed after bounded confirmed admission. The
     /// response is the same live-session mint body with probe set and
     /// desiredOperativePair and selection echoed; validation messages match a
-    /// real request exactly. Omitted/false = normal provisional start
-    /// (code/core-transport.md §1).</summary>
+    /// real request exactly. Omitted/false = normal provisional start.</summary>
     public bool? Probe { get; set; }
 }
 
-/// <summary>One authorized-provider entry (client-apis.md §2.5): provider name
+/// <summary>One authorized-provider entry: provider name
 /// with the client's per-client transport hint ("websocket" | "webrtc"),
-/// omitted where the client has no preference. (contracts client-apis.md §2.5)</summary>
+/// omitted where the client has no preference.</summary>
 internal sealed class ClientProviderWire
 {
     /// <summary>
@@ -85,7 +83,7 @@ internal sealed class ClientProviderWire
     public string? Transport { get; set; }
 }
 
-/// <summary>Reconnect renewal carrier (.docs/api.md §9): the last accepted
+/// <summary>Reconnect renewal carrier: the last accepted
 /// resumption token (omitted when none has been accepted).</summary>
 internal sealed class ReconnectWire
 {
@@ -95,7 +93,7 @@ internal sealed class ReconnectWire
     public string? LastToken { get; set; }
 }
 
-/// <summary>Heartbeat request body (.docs/api.md §9): the detected source
+/// <summary>Heartbeat request body: the detected source
 /// language, once known, and the client's session-quality report.</summary>
 internal sealed class HeartbeatWire
 {
@@ -106,7 +104,7 @@ internal sealed class HeartbeatWire
     public QualityWire? Quality { get; set; }
 }
 
-/// <summary>Session-quality report (.docs/Logging - observability.md §5): the
+/// <summary>Session-quality report: the
 /// client's view of the degraded-operation signals the characterization
 /// pretrial adjudicates, carried on the heartbeat. All fields optional —
 /// rows from older clients lack them.</summary>
@@ -123,8 +121,8 @@ internal sealed class QualityWire
     public int? FirstAudioMs { get; set; }
 }
 
-/// <summary>The discrete API's one stateful call is the session's last act
-/// (.docs/api.md §8.2): the client-measured duration of the session that
+/// <summary>The discrete API's one stateful call is the session's last act:
+/// the client-measured duration of the session that
 /// actually ran (through deviceLost and provider-switch legs) and the leg
 /// plus reason that ended it. For called audio legs the provider's reported
 /// duration supersedes and the client value is diagnostic. An unclean close
@@ -138,13 +136,13 @@ internal sealed class EndWire
     /// </summary>
     public int DurationSeconds { get; set; }
 
-    /// <summary>Leg-qualified end reason (.docs/api.md §8.5); the bare last
+    /// <summary>Leg-qualified end reason; the bare last
     /// "end" is accepted on read for one release.</summary>
     public string? Reason { get; set; }
 }
 
-/// <summary>Mint response (.docs/api.md §8): the per-session body. The
-/// descriptor's shape (.docs/openai - api.md §8.1.3) is unconditional across
+/// <summary>Mint response: the per-session body. The
+/// descriptor's shape is unconditional across
 /// transports — Url and Credential (or the negotiation URL + secret, plus
 /// MediaContentType on realtime media sessions) are populated as the transport
 /// needs.</summary>
@@ -161,16 +159,15 @@ internal sealed class MintResponseWire
     public UsageWire Usage { get; set; } = default!;
     public MinutesLeftWire MinutesLeft { get; set; } = default!;
 
-    /// <summary>The caller's transcript contract (.docs/api.md §8.6): a
+    /// <summary>The caller's transcript contract: a
     /// media session is a named deal with the operator; the nothing-saved
-    /// guarantee binds an audio call only (Logging - observability.md §7).
+    /// guarantee binds an audio call only.
     /// Absent for
-    /// pre-slice deployments.</summary>
+    /// deployments that predate it.</summary>
     public TranscriptPolicyWire? TranscriptPolicy { get; set; }
 }
 
-/// <summary>Named transcript holds (.docs/Logging - observability.md §7;
-/// honor-enforced): a media session is a named deal; the
+/// <summary>Named transcript holds (honor-enforced): a media session is a named deal; the
 /// no-recording guarantee binds an audio call.</summary>
 internal sealed class TranscriptPolicyWire
 {
@@ -181,8 +178,8 @@ internal sealed class TranscriptPolicyWire
     public string Visibility { get; set; } = default!;
 }
 
-/// <summary>Probe response: the non-disturbing shape (CORE - client-apis.md §6.2
-/// rule 6.3): no descriptor; probe: true, the present session's id, and the
+/// <summary>Probe response: the non-disturbing shape, with
+/// no descriptor; probe: true, the present session's id, and the
 /// named provider + per-provider transport directive.</summary>
 internal sealed class ProbeResponseWire
 {
@@ -194,21 +191,21 @@ internal sealed class ProbeResponseWire
     public ProbeProviderWire Provider { get; set; } = default!;
 }
 
-/// <summary>Probe's named provider directive (client-apis.md §6.2 rule 6.3).</summary>
+/// <summary>Probe's named provider directive.</summary>
 internal sealed class ProbeProviderWire
 {
     public string Provider { get; set; } = default!;
     public string? Transport { get; set; }
 }
 
-/// <summary>The applied configuration (.docs/api.md §8.6) as the caller saw it.</summary>
+/// <summary>The applied configuration as the caller saw it.</summary>
 internal sealed class AppliedConfigWire
 {
     /// <summary>
     /// Non-null by declaration only; an echo without the list leaves it null.
     /// </summary>
     public List<string> TargetLanguages { get; set; } = default!;
-    /// <summary>Whitelisted dictated media (.docs/api.md §8.7):
+    /// <summary>Whitelisted dictated media:
     /// require:live mints echo the negotiated --source rendering; omitted on
     /// plain audio sessions.</summary>
     public string? SourceMediaContentType { get; set; }
@@ -217,18 +214,17 @@ internal sealed class AppliedConfigWire
     /// <summary>A runtime modality came back with an accounting model
     /// the client cannot meter from the event stream (bare model names have
     /// no token-cost entry); the modality resolved to its own named model
-    /// while the other kept its configured one (.docs/api.md §8.6).</summary>
+    /// while the other kept its configured one.</summary>
     public bool PoolCapped { get; set; }
 }
 
-/// <summary>The applied workspace (.docs/api.md §8.4 corpus / terminology;
-/// context/data/user/workspace.md §3): its terminology half.</summary>
+/// <summary>The applied workspace: its terminology half.</summary>
 internal sealed class WorkspaceWire
 {
     public WorkspaceTerminologyWire? Terminology { get; set; }
 }
 
-/// <summary>The terminology half (glossary.md §6): the applied echo carries
+/// <summary>The terminology half: the applied echo carries
 /// no per-term list, only the resource name, the term counts and the
 /// translation-skipped pair directions.</summary>
 internal sealed class WorkspaceTerminologyWire
@@ -243,25 +239,24 @@ internal sealed class WorkspaceTerminologyWire
     /// <summary>Translation-skipped pair directions (pairing-ordered
     /// source-lang"→"target-lang) the tenant's linked glossary resources
     /// exalt beyond the named resource's pair set — "name:Nterms" with N the
-    /// pair's translation-skipped count (glossary.md §9.7; exalted translation.md
-    /// fallback). The inline applied echo carries the same shape.</summary>
+    /// pair's translation-skipped count. The inline applied echo carries the same shape.</summary>
     public List<string>? Pairs { get; set; }
 
     /// <summary>True iff a workspace id was accepted and echoed providers
-    /// were honored — the contract-echo assertion (.docs/api.md §8.4; glossary.md §9.4).</summary>
+    /// were honored — the contract-echo assertion.</summary>
     public bool? Applied { get; set; }
 
     /// <summary>True iff a dashboard change published to this replica after
-    /// this process last read the terminology tables (glossary.md §9.5) —
+    /// this process last read the terminology tables —
     /// the durable read had not run and ran during this call. Absent when
     /// the terminology was not durably resolved (no workspace, error).</summary>
     public bool? Synced { get; set; }
 
     /// <summary>The corpora the tenant's linked glossary resources supply
     /// that contributed translation-skipped terms
-    /// (exalted translation.md fallback) — a translation-skipped bundle echoes
+    /// (the exalted fallback) — a translation-skipped bundle echoes
     /// both resources here so the posited ensure-exists invariant is visible
-    /// from the client (Logging - observability.md §3.3's telemetry rail names
+    /// from the client (the telemetry rail names
     /// the workspace's whole effective set; the
     /// exalted fallback resolves BEYOND it). Absent when no
     /// translation-skipped term came from a linked resource.</summary>
@@ -269,7 +264,7 @@ internal sealed class WorkspaceTerminologyWire
 }
 
 /// <summary>A linked corpus the workspace's pairing-time consultation
-/// resolved against (translation.md fallback — the posited ensure-exists
+/// resolved against (the fallback — the posited ensure-exists
 /// invariant's witness).</summary>
 internal sealed class LinkedGlossaryWire
 {
@@ -280,7 +275,7 @@ internal sealed class LinkedGlossaryWire
     public List<string>? Pairs { get; set; }
 }
 
-/// <summary>Applied limits (.docs/api.md §8.6).</summary>
+/// <summary>Applied limits.</summary>
 internal sealed class ConstraintsWire
 {
     /// <summary>
@@ -293,21 +288,21 @@ internal sealed class ConstraintsWire
     public int? MaxLegSeconds { get; set; }
 
     /// <summary>False only for a tenant that turned the notice off: no
-    /// notice at call start, regardless of locale (.docs/api.md §8.6). Absent for
+    /// notice at call start, regardless of locale. Absent for
     /// pre-change services; the client defaults it to true.</summary>
     public bool? CallerNotice { get; set; }
 }
 
-/// <summary>Heartbeat response (.docs/api.md §9).</summary>
+/// <summary>Heartbeat response.</summary>
 internal sealed class HeartbeatResponseWire
 {
-    /// <summary>True when the session is still open (.docs/api.md §8.1.4: the
+    /// <summary>True when the session is still open (the
     /// patch publishes a KeepAlive). Absent on responses from a service
     /// that predates the wire extension; treated as true.</summary>
     public bool? Live { get; set; }
 }
 
-/// <summary>The provider session descriptor (.docs/openai - api.md §8.1.3):
+/// <summary>The provider session descriptor:
 /// transport is the discriminator, capabilities divide per transport; exactly
 /// one credential family rides a descriptor.</summary>
 internal sealed class ProviderDescriptorWire
@@ -318,7 +313,7 @@ internal sealed class ProviderDescriptorWire
     public AudioFormatWire InputFormat { get; set; } = default!;
     public AudioFormatWire? OutputFormat { get; set; }
 
-    /// <summary>Carrier-internal session identity (api.md §8.1): the
+    /// <summary>Carrier-internal session identity: the
     /// negotiation path segment for control-plane issuance; the audio
     /// call id for called legs.</summary>
     public string? SessionId { get; set; }
@@ -342,7 +337,7 @@ internal sealed class CredentialWire
     public string? Value { get; set; }
 }
 
-/// <summary>Transport-divided capabilities (.docs/openai - api.md §8.1.5): every
+/// <summary>Transport-divided capabilities: every
 /// execution dimension lives here inside the descriptor.</summary>
 internal sealed class CapabilitiesWire
 {
@@ -359,7 +354,7 @@ internal sealed class CapabilitiesWire
     [JsonPropertyName("emitsAudio")] public bool EmitsAudio { get; set; }
 }
 
-/// <summary>The usage block (.docs/api.md §8.3).</summary>
+/// <summary>The usage block.</summary>
 internal sealed class UsageWire
 {
     /// <summary>
@@ -371,7 +366,7 @@ internal sealed class UsageWire
     public string? State { get; set; }
 }
 
-/// <summary>The advisory budget summary (.docs/api.md §8.6): Minutes maps the
+/// <summary>The advisory budget summary: Minutes maps the
 /// remaining credit-dollar balance through the configured cost-per-minute,
 /// null when the state enforces nothing or the rate is unconfigured;
 /// StopsAtZero is true only under hard_cap.</summary>
@@ -395,8 +390,8 @@ internal sealed class VoiceCapabilitiesWire
     public List<string>? Voices { get; set; }
 }
 
-/// <summary>A client session's own metering (.docs/client-api.md §2.10 rule
-/// four): the caller's identity, tenant, usage counters and minutes left —
+/// <summary>A client session's own metering: the caller's identity,
+/// tenant, usage counters and minutes left —
 /// mint-class gate, counters only (never call/chat bodies).</summary>
 internal sealed class MeResponseWire
 {
@@ -408,8 +403,8 @@ internal sealed class MeResponseWire
     public UsageSharingWire? UsageSharing { get; set; }
 }
 
-/// <summary>The member's sharing posture restated (.docs/client-api.md §2.10 rule
-/// four): until is the ISO UTC instant sharing ends (null ⇒ indefinite) —
+/// <summary>The member's sharing posture restated: until is the ISO UTC
+/// instant sharing ends (null ⇒ indefinite) —
 /// the client renders its floating banner from mint and /me responses in
 /// either modality.</summary>
 internal sealed class UsageSharingWire
@@ -421,10 +416,10 @@ internal sealed class UsageSharingWire
     public string? Until { get; set; }
 }
 
-/// <summary>One usage-event notice (.docs/client-api.md §5 UsageNotice): carrier of
+/// <summary>One usage-event notice: carrier of
 /// all six kinds; unknown kind forward-compatibly ignored client-side. The two
 /// *Throttled kinds are provider-sourced per-leg verdicts with their own
-/// Code (.docs/client-api.md §2.8.2).</summary>
+/// Code.</summary>
 internal sealed class UsageEventWire
 {
     /// <summary>
@@ -461,9 +456,9 @@ internal sealed class UsageEventWire
     [JsonPropertyName("failed")] public int? Failed { get; set; }
 }
 
-/// <summary>The service's structured error body (.docs/api.md §11): the common
+/// <summary>The service's structured error body: the common
 /// failure envelope, also the discrete API's carrier for the errors a
-/// degradation slice attaches details to (device_absent, budget_exhausted).</summary>
+/// degradation attaches details to (device_absent, budget_exhausted).</summary>
 internal sealed class ErrorEnvelopeWire
 {
     /// <summary>
