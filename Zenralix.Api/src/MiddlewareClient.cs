@@ -1001,8 +1001,8 @@ public sealed partial class MiddlewareClient : IMiddlewareClient
         throw new MiddlewareException(
             code,
             message,
-            (int)res.StatusCode,
-            MiddlewareException.IsTerminalStatus((int)res.StatusCode, code))
+            status,
+            MiddlewareException.IsTerminalStatus(status, code))
         {
             Provider = provider,
         };
