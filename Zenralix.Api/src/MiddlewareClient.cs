@@ -1012,8 +1012,8 @@ public sealed partial class MiddlewareClient : IMiddlewareClient
     /// A body's details.provider string, or null when the details carry none.
     /// </summary>
     private static string? ProviderIn(System.Text.Json.JsonElement? details) =>
-        details is { ValueKind: System.Text.Json.JsonValueKind.Object } object_
-            && object_.TryGetProperty("provider", out var provider)
+        details is { ValueKind: System.Text.Json.JsonValueKind.Object } detailsObject
+            && detailsObject.TryGetProperty("provider", out var provider)
             && provider.ValueKind == System.Text.Json.JsonValueKind.String
                 ? provider.GetString()
                 : null;
