@@ -3,7 +3,7 @@ using Zenralix.Core;
 namespace Zenralix.Providers;
 
 /// <summary>
-/// An adapter for one concrete realtime voice API (§8.1) — the <b>provider
+/// An adapter for one concrete realtime voice API — the <b>provider
 /// axis</b> of the adapter contract. Each transport exposes this member set
 /// plus either <see cref="IWebRtcTransport"/> (OpenAI) or
 /// <see cref="IWebSocketTransport"/> (Soniox, Speechmatics) for the carriage
@@ -14,8 +14,8 @@ namespace Zenralix.Providers;
 /// <b>connected</b> members belong on all three (<see cref="Id"/>,
 /// <see cref="Kind"/>, <see cref="Capabilities"/>, <see cref="Decode"/>) and
 /// the rest are <b>prepare-phase</b> — they only inform how the caller builds
-/// the request, never leaving a dead transport connected (§8.2 4/5).
-/// <c>Decode</c> is the canonical §8.2 5/5 name; it replaces the pre-rework
+/// the request, never leaving a dead transport connected.
+/// <c>Decode</c> is the canonical name; it replaces the pre-rework
 /// <c>ParseServerEvent</c>.
 /// </remarks>
 public interface IVoiceTransport
@@ -32,7 +32,7 @@ public interface IVoiceTransport
     /// <summary>
     /// The wire format this provider expects on its uplink. The sample rate is
     /// a <i>preferred</i> rate that a transport must reconcile with the fixed
-    /// rate its encoding requires (<c>OPENAI_REALTIME.md</c> §4).
+    /// rate its encoding requires.
     /// </summary>
     AudioFormat InputFormat(int sampleRate);
 
@@ -41,15 +41,15 @@ public interface IVoiceTransport
 
     /// <summary>
     /// Parses one inbound frame into a structured result, doing the bounded
-    /// work here so machines act only on structured events (§8.2 5/5,
-    /// LAYERED_ARCHITECTURE §3.3). <paramref name="isText"/> is whether the
+    /// work here so machines act only on structured events.
+    /// <paramref name="isText"/> is whether the
     /// frame arrived as JSON text.
     /// </summary>
     DecodedMessage Decode(ReadOnlyMemory<byte> frame, bool isText);
 
     /// <summary>
-    /// Classifies a peer close into caller-owned recovery policy
-    /// (LAYERED_ARCHITECTURE §3.2), threading the most recent provider error
+    /// Classifies a peer close into caller-owned recovery policy,
+    /// threading the most recent provider error
     /// code so terminal (do-not-retry) provider errors arriving via a code
     /// frame classify identically to the same code reported at close time.
     /// </summary>
@@ -57,7 +57,7 @@ public interface IVoiceTransport
 
     /// <summary>
     /// The samples-per-frame unit of this provider's uplink pump, in the
-    /// §3.11a 20 ms convention. Default 4096 (256 ms).
+    /// 20 ms convention. Default 4096 (256 ms).
     /// </summary>
     int UplinkChunkSamples => 4096;
 }

@@ -4,10 +4,10 @@ using Zenralix.Core;
 
 namespace Zenralix.Providers;
 
-/// <summary>WebRTC transport for OpenAI Realtime translation (§8.1).</summary>
+/// <summary>WebRTC transport for OpenAI Realtime translation.</summary>
 public sealed class OpenAiTransport : IWebRtcTransport
 {
-    /// <summary>Prepare-phase bound for session creation and SDP exchange (§4.3).</summary>
+    /// <summary>Prepare-phase bound for session creation and SDP exchange.</summary>
     public const int NegotiationTimeoutMs = 10_000;
 
     /// <summary>The fixed Opus/WebRTC rate both legs require.</summary>
@@ -31,7 +31,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
         => new() { Encoding = "opus", SampleRate = OpusRate, Channels = 1, ContentType = "audio/opus" };
 
     /// <summary>
-    /// Session-creation inputs and the SDP negotiation (§4.3): the client
+    /// Session-creation inputs and the SDP negotiation: the client
     /// secret fetched from the relay and the realtime-calls endpoint the SDP
     /// offer is posted to together with the answer. Both are bounded by
     /// <see cref="NegotiationTimeoutMs"/>; closing the peer connection from the
@@ -46,7 +46,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
         return (endpoint, credential);
     }
 
-    /// <summary>Translates one frame per the OpenAI §4.5.3 state machine.</summary>
+    /// <summary>Translates one frame per the OpenAI state machine.</summary>
     /// <remarks>
     /// Transcript and turn events are attributed to the target leg.
     /// <see cref="MessageKind.Unknown"/> returns with no other member populated,
@@ -177,10 +177,10 @@ public sealed class OpenAiTransport : IWebRtcTransport
     }
 
     /// <summary>
-    /// OpenAI close-policy table (§8.2). 401/403 are deliberately classified *as
+    /// OpenAI close-policy table. 401/403 are deliberately classified *as
     /// credential/authorization failures* rather than as clean shutdowns, so a
     /// persistent state machine can surface the consent prompt that an old
-    /// bridge swallowed (§4.3).
+    /// bridge swallowed.
     /// </summary>
     public CloseVerdict ClassifyClose(int code, string reason, string? lastErrorCode = null)
         => new()
@@ -198,7 +198,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
         VoiceSelection = "none",
         SessionResumption = false,
         MidSessionTargetChange = false,
-        MaxConnectionSeconds = null, // none known (§4.5.1)
+        MaxConnectionSeconds = null, // none known
         SilenceTimeoutSeconds = null,
         EmitsAudio = true,
     };

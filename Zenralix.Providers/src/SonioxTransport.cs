@@ -9,9 +9,9 @@ using Zenralix.Core;
 namespace Zenralix.Providers;
 
 /// <summary>
-/// WebSocket transport for Soniox real-time speech translation (§8.1).
+/// WebSocket transport for Soniox real-time speech translation.
 /// Sufficient only for translation *output*, not for conversation-presence
-/// output (<c>TransportManager.md</c> §3).
+/// output.
 /// </summary>
 public sealed class SonioxTransport : IFinalisableTransport
 {
@@ -26,10 +26,10 @@ public sealed class SonioxTransport : IFinalisableTransport
 
     private const string Model = "stt-rt-v5";
 
-    /// <summary>The translation model's 5-hour maximum stream duration (§4.4.1).</summary>
+    /// <summary>The translation model's 5-hour maximum stream duration.</summary>
     private const int MaxConnectionSeconds = 5 * 60 * 60;
 
-    /// <summary>Server error codes that must not be reconnected (§4.4, §15.5).</summary>
+    /// <summary>Server error codes that must not be reconnected.</summary>
     private static readonly FrozenSet<string> TerminalErrors = FrozenSet.ToFrozenSet(
         ["unauthenticated", "organization_balance_exhausted", "organization_monthly_budget_exhausted", "project_monthly_budget_exhausted", "invalid_request", "model_not_available"],
         StringComparer.Ordinal);
@@ -47,10 +47,10 @@ public sealed class SonioxTransport : IFinalisableTransport
     public AudioFormat OutputFormat()
         => new() { Encoding = "none", SampleRate = 0, Channels = 0, ContentType = string.Empty };
 
-    /// <summary>There is exactly one streaming endpoint; no negotiation exchange exists (§4.4.1).</summary>
+    /// <summary>There is exactly one streaming endpoint; no negotiation exchange exists.</summary>
     public Uri StreamUrl(Uri endpoint, string? credential) => endpoint;
 
-    /// <summary>The stream-configuration message sent as the first frame (§4.4.2).</summary>
+    /// <summary>The stream-configuration message sent as the first frame.</summary>
     public string SetupMessage(SessionSetup setup)
     {
         ArgumentNullException.ThrowIfNull(setup);
@@ -70,12 +70,12 @@ public sealed class SonioxTransport : IFinalisableTransport
             writer.WriteNumber("sample_rate", setup.InputFormat.SampleRate);
             writer.WriteNumber("num_channels", 1);
             // Fixed false produced the right language unnamed and its own
-            // translation labelled with that room language (§15.14); identify
+            // translation labelled with that room language; identify
             // the input rather than repeating the translation output's answer.
             writer.WriteBoolean("enable_language_identification", true);
             writer.WriteStartObject("translation");
             writer.WriteString("type", "one_way");
-            // Unqualified for the same reason as voice (§5): propagation of one
+            // Unqualified for the same reason as voice: propagation of one
             // listener's qualifier across the cohort is provider behaviour.
             writer.WriteString("target_language", setup.TargetLanguage);
             writer.WriteEndObject();
@@ -87,18 +87,18 @@ public sealed class SonioxTransport : IFinalisableTransport
         return Encoding.UTF8.GetString(buffer.WrittenSpan);
     }
 
-    /// <summary>Encodes a PCM casing for the wire; never keepalive (§4.4.2).</summary>
+    /// <summary>Encodes a PCM casing for the wire; never keepalive.</summary>
     public (ReadOnlyMemory<byte> Payload, bool IsText) EncodeAudio(ReadOnlySpan<short> pcm)
         => (MemoryMarshal.AsBytes(pcm).ToArray(), false);
 
-    /// <summary>Silence must be <i>sent</i> at rtSourceStreamIdleS <b>20</b>, verified via its own idle control (§4.4.4).</summary>
+    /// <summary>Silence must be <i>sent</i> at rtSourceStreamIdleS <b>20</b>, verified via its own idle control.</summary>
     public (ReadOnlyMemory<byte> Payload, bool IsText)? SilenceFrame(int sampleRate)
         => (KeepaliveFrame, true);
 
     /// <inheritdoc />
     public bool SignalsStreamEnd => true;
     // Finalise stays an empty frame: the live service rejects Finalize as an
-    // unrecognized control message (EVIDENCE_PASS_008.md).
+    // unrecognized control message.
 
     /// <inheritdoc />
     public (ReadOnlyMemory<byte> Payload, bool IsText)? Finalise()
@@ -106,7 +106,7 @@ public sealed class SonioxTransport : IFinalisableTransport
 
     /// <summary>
     /// Decodes one inbound frame, or <see cref="UnknownMessage"/> for keepalives
-    /// and anything this protocol does not recognise (§4.4.2).
+    /// and anything this protocol does not recognise.
     /// </summary>
     public DecodedMessage Decode(ReadOnlyMemory<byte> frame, bool isText)
     {
@@ -172,9 +172,9 @@ public sealed class SonioxTransport : IFinalisableTransport
 
     /// <summary>
     /// Splits tokens by <c>translation_status</c>, so tokens arriving without
-    /// the field (text, source and target are optional — §4.4.2) count as
+    /// the field (text, source and target are optional) count as
     /// source and translated ones preempt them. A &lt;end&gt; marker stays in
-    /// the segment text and is removed at display (§4.4.2).
+    /// the segment text and is removed at display.
     /// </summary>
     private static DecodedMessage DecodeTokens(JsonElement tokens)
     {
@@ -241,8 +241,8 @@ public sealed class SonioxTransport : IFinalisableTransport
     }
 
     /// <summary>
-    /// Declared origins of the frame's translated tokens
-    /// (<c>TRANSLATION_CONTRACT.md</c> §6): final tokens carry
+    /// Declared origins of the frame's translated tokens:
+    /// final tokens carry
     /// <c>source_language</c>; under auto-detect non-final translated tokens
     /// do not, so absence keeps whatever the call already declared.
     /// </summary>
@@ -257,7 +257,7 @@ public sealed class SonioxTransport : IFinalisableTransport
         }
 
         // No translation in the frame: what was spoken in the envelope's
-        // origin is the only thing it amounts to (§6.2 of the contract).
+        // origin is the only thing it amounts to.
         var spokenLanguages = new List<string?>(spoken.Count);
         // Only final spoken tokens contribute. Duplicates are kept in order, one per token, so
         // three final "en" tokens give three entries.
@@ -277,8 +277,7 @@ public sealed class SonioxTransport : IFinalisableTransport
     }
 
     /// <summary>
-    /// First declared origin in the frame — envelopes have one primary origin
-    /// (§3.1, §6.3 of the contract).
+    /// First declared origin in the frame — envelopes have one primary origin.
     /// </summary>
     private static string? FirstSourceLanguage(List<JsonElement> translated, List<JsonElement> spoken)
     {
@@ -326,7 +325,7 @@ public sealed class SonioxTransport : IFinalisableTransport
         EmitsAudio = false,
     };
 
-    /// <summary>The frame <see cref="Decode"/> returns for frames that mean nothing (§4.4.2).</summary>
+    /// <summary>The frame <see cref="Decode"/> returns for frames that mean nothing.</summary>
     private static readonly DecodedMessage UnknownMessage = new() { Kind = MessageKind.Unknown };
 
     /// <summary>Tiny token frame that produces no transcript and does not reset the stream timer.</summary>

@@ -2,8 +2,7 @@ namespace Zenralix.Providers;
 
 /// <summary>
 /// What a transport can do, read by the session state machines and the UI for
-/// gating individual controls rather than hard-coding provider names
-/// (<c>TransportManager.md</c> maintenance contract). A §8.2 5/5.
+/// gating individual controls rather than hard-coding provider names.
 /// </summary>
 public sealed record TransportCapabilities
 {
@@ -31,7 +30,7 @@ public sealed record TransportCapabilities
 
 /// <summary>
 /// The connection setup parameters consumed by negotiation and message
-/// encoding (§8.2).
+/// encoding.
 /// </summary>
 public sealed record SessionSetup
 {
