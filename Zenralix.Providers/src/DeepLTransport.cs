@@ -120,26 +120,26 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
 
                 // Frames are a single JSON object with exactly one property —
                 // the property name names the frame type. Anything else is not ours.
-                JsonProperty frame_ = default;
+                JsonProperty frameProperty = default;
                 int count = 0;
                 foreach (var property in root.EnumerateObject())
                 {
                     // Stops at the second property, so {"a":1,"b":2} is Unknown even when one name
                     // is known. A repeated name also counts twice.
                     if (++count > 1) return UnknownMessage;
-                    frame_ = property;
+                    frameProperty = property;
                 }
                 // An empty object {} names no frame type.
                 if (count == 0) return UnknownMessage;
 
-                var data = frame_.Value;
-                switch (frame_.Name)
+                var data = frameProperty.Value;
+                switch (frameProperty.Name)
                 {
                     case "target_media_chunk":
                         return DecodeMediaChunk(data);
                     case "source_transcript_update":
                     case "target_transcript_update":
-                        return DecodeTranscript(data, frame_.Name);
+                        return DecodeTranscript(data, frameProperty.Name);
                     case "end_of_stream":
                         return new DecodedMessage { Kind = MessageKind.StreamEnd };
                     case "end_of_target_transcript":
