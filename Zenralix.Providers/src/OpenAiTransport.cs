@@ -124,7 +124,7 @@ public sealed class OpenAiTransport : IWebRtcTransport
                 // never both.
                 bool isFinal = eventType.EndsWith(".done", StringComparison.Ordinal)
                                || eventType.EndsWith(".completed", StringComparison.Ordinal);
-                var segment = new TranscriptSegment { Text = text! };
+                var segment = new TranscriptSegment { Text = text };
                 return new DecodedMessage
                 {
                     Kind = MessageKind.Transcript,

@@ -136,7 +136,7 @@ public sealed class TencentTransport : IFinalisableTransport
         // Empty target text gives no segments, but the frame still decodes as a transcript, so
         // EndsTurn can close a turn with nothing in it.
         var segments = target.Length > 0
-            ? (IReadOnlyList<TranscriptSegment>)[new TranscriptSegment { Text = target, Language = language }]
+            ? [new TranscriptSegment { Text = target, Language = language }]
             : NoSegments;
 
         return new DecodedMessage
