@@ -33,7 +33,7 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
         /// </summary>
         public AudioFormat InputFormat(int sampleRate)
         {
-            var rate = sampleRate > 0 ? sampleRate : 16_000;
+            var rate = sampleRate > 0 ? sampleRate : Endpoints.UplinkSampleRate;
             if (Array.IndexOf(UplinkRates, rate) < 0)
                 throw new ArgumentOutOfRangeException(nameof(sampleRate), rate,
                     "DeepL accepts " + string.Join(", ", UplinkRates) + " on the uplink. Resample first.");
@@ -78,7 +78,7 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
         /// never shorter than 160 samples. An unset rate means 16 kHz.</summary>
         public (ReadOnlyMemory<byte> Payload, bool IsText)? SilenceFrame(int sampleRate)
         {
-            int rate = sampleRate > 0 ? sampleRate : 16_000;
+            int rate = sampleRate > 0 ? sampleRate : Endpoints.UplinkSampleRate;
             // 16 kHz gives 160 samples (10 ms) and 48 kHz gives 480. 8 kHz also gives 160, which
             // is 20 ms. The rate is not checked against UplinkRates here.
             int samples = Math.Max(160, rate / 100); // ≥10 ms

@@ -39,7 +39,7 @@ public sealed class SonioxTransport : IFinalisableTransport
     {
         // A non-positive preferred rate falls back to 16000. For example, 0 gives
         // "audio/pcm;rate=16000", and 44100 is passed through unchanged.
-        int rate = sampleRate > 0 ? sampleRate : 16000;
+        int rate = sampleRate > 0 ? sampleRate : Endpoints.UplinkSampleRate;
         return new AudioFormat { Encoding = "pcm_s16le", SampleRate = rate, Channels = 1, ContentType = $"audio/pcm;rate={rate}" };
     }
 
