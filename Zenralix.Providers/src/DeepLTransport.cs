@@ -33,7 +33,7 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
         /// </summary>
         public AudioFormat InputFormat(int sampleRate)
         {
-            var rate = sampleRate > 0 ? sampleRate : 16_000;
+            var rate = sampleRate > 0 ? sampleRate : Endpoints.UplinkSampleRate;
             if (Array.IndexOf(UplinkRates, rate) < 0)
                 throw new ArgumentOutOfRangeException(nameof(sampleRate), rate,
                     "DeepL accepts " + string.Join(", ", UplinkRates) + " on the uplink. Resample first.");
@@ -78,7 +78,7 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
         /// never shorter than 160 samples. An unset rate means 16 kHz.</summary>
         public (ReadOnlyMemory<byte> Payload, bool IsText)? SilenceFrame(int sampleRate)
         {
-            int rate = sampleRate > 0 ? sampleRate : 16_000;
+            int rate = sampleRate > 0 ? sampleRate : Endpoints.UplinkSampleRate;
             // 16 kHz gives 160 samples (10 ms) and 48 kHz gives 480. 8 kHz also gives 160, which
             // is 20 ms. The rate is not checked against UplinkRates here.
             int samples = Math.Max(160, rate / 100); // ≥10 ms
@@ -120,26 +120,26 @@ public sealed class DeepLTransport : IFinalisableTransport, IWebSocketTransport,
 
                 // Frames are a single JSON object with exactly one property —
                 // the property name names the frame type. Anything else is not ours.
-                JsonProperty frame_ = default;
+                JsonProperty frameProperty = default;
                 int count = 0;
                 foreach (var property in root.EnumerateObject())
                 {
                     // Stops at the second property, so {"a":1,"b":2} is Unknown even when one name
                     // is known. A repeated name also counts twice.
                     if (++count > 1) return UnknownMessage;
-                    frame_ = property;
+                    frameProperty = property;
                 }
                 // An empty object {} names no frame type.
                 if (count == 0) return UnknownMessage;
 
-                var data = frame_.Value;
-                switch (frame_.Name)
+                var data = frameProperty.Value;
+                switch (frameProperty.Name)
                 {
                     case "target_media_chunk":
                         return DecodeMediaChunk(data);
                     case "source_transcript_update":
                     case "target_transcript_update":
-                        return DecodeTranscript(data, frame_.Name);
+                        return DecodeTranscript(data, frameProperty.Name);
                     case "end_of_stream":
                         return new DecodedMessage { Kind = MessageKind.StreamEnd };
                     case "end_of_target_transcript":
