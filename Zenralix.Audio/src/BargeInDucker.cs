@@ -22,13 +22,13 @@ internal sealed class BargeInDucker
     private double _gain = 1.0;
 
     public BargeInDucker(int sampleRate, double duckedGain, int attackMs, int holdMs,
-        double thresholdRms, double caneRearmRms, int rearmHoldMs)
+        double thresholdRms, double rearmRms, int rearmHoldMs)
     {
         _duckedGain = Math.Clamp(duckedGain, 0, 1);
         _step = (1.0 - _duckedGain) / Math.Max(1.0, attackMs * (double)sampleRate / 1000);
         _holdSamples = (long)holdMs * sampleRate / 1000;
         _thresholdRms = thresholdRms;
-        _rearmRms = caneRearmRms;
+        _rearmRms = rearmRms;
         _rearmSamples = (long)rearmHoldMs * sampleRate / 1000;
     }
 

@@ -1235,7 +1235,7 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
         ctx.OriginalMix = new float[ctx.BufferFrames];
         ctx.Ducker = new BargeInDucker(
             DeviceRate, duckedGain: 0.2, attackMs: 120, holdMs: 500,
-            thresholdRms: 0.020, caneRearmRms: 0.008, rearmHoldMs: 250);
+            thresholdRms: 0.020, rearmRms: 0.008, rearmHoldMs: 250);
 
         // Prefill one buffer of silence; a first failure gets one retry after 1 ms.
         var hr = ctx.Render.GetBuffer(ctx.BufferFrames, out _);

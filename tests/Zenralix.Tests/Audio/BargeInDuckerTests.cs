@@ -7,7 +7,7 @@ public sealed class BargeInDuckerTests
     // As the render leg builds it: 10 ms blocks at 48 kHz.
     private static BargeInDucker Ducker() => new(
         48_000, duckedGain: 0.2, attackMs: 120, holdMs: 500,
-        thresholdRms: 0.020, caneRearmRms: 0.008, rearmHoldMs: 250);
+        thresholdRms: 0.020, rearmRms: 0.008, rearmHoldMs: 250);
 
     private static float Run(BargeInDucker ducker, int blocks, double otherSideRms)
     {
