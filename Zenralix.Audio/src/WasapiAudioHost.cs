@@ -1657,11 +1657,11 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
             // the caller, the headset against the agent.
             ducker.Enabled = (isMicFeed ? Volatile.Read(ref _bargeInOutgoing) : Volatile.Read(ref _bargeInIncoming)) != 0;
 
-            var callerRms = isMicFeed
+            var otherSideRms = isMicFeed
                 ? Volatile.Read(ref _callerRms)
                 : Volatile.Read(ref _agentRms);
 
-            ducker.Process(live, callerRms);
+            ducker.Process(live, otherSideRms);
             // The raw ring is read here every translated period, even at zero gain, so the
             // original bed stays aligned with the present and does not pile up behind the
             // translation.
