@@ -10,7 +10,7 @@ namespace Zenralix.Audio;
 public sealed class DeviceEnumerator : IDisposable, IEndpointSource
 {
     // CLSCTX_ALL.
-    internal const int ClsctxAll = 23;
+    internal const int ClsctxAll = Wasapi.CLSCTX_ALL;
 
     private readonly IMMDeviceEnumerator _enumerator;
     private readonly NotificationSink _sink;

@@ -333,7 +333,7 @@ public static class RoutingVerifier
                 }
 
                 // AUTOCONVERTPCM | SRC_DEFAULT_QUALITY | NOPERSIST, the same in either direction.
-                var flags = unchecked((int)0x88080000);
+                var flags = Wasapi.STREAMFLAGS_AUTOCONVERTPCM | Wasapi.STREAMFLAGS_SRC_DEFAULT_QUALITY | Wasapi.STREAMFLAGS_NOPERSIST;
 
                 Hr.Check(Initialize(flags), "IAudioClient::Initialize(48 kHz mono float)");
                 Hr.Check(Client.GetBufferSize(out var bufferFrames), "IAudioClient::GetBufferSize");
@@ -399,7 +399,7 @@ public static class RoutingVerifier
                     Size = 22,
                 },
                 SamplesUnion = 32,
-                ChannelMask = 0x4u,
+                ChannelMask = Wasapi.SPEAKER_FRONT_CENTER,
                 SubFormat = Wasapi.SubtypeIeeeFloat,
             };
 
@@ -497,7 +497,7 @@ public static class RoutingVerifier
                 if (room > 0)
                 {
                     // 2 is AUDCLNT_BUFFERFLAGS_SILENT.
-                    if ((flags & 2) != 0 || data == 0)
+                    if ((flags & Wasapi.AUDCLNT_BUFFERFLAGS_SILENT) != 0 || data == 0)
                         Array.Clear(_recorded, _count, room);
                     else
                         new Span<float>((void*)data, room).CopyTo(_recorded.AsSpan(_count));
