@@ -392,8 +392,8 @@ public static class RoutingVerifier
                 {
                     FormatTag = Wasapi.WAVE_FORMAT_EXTENSIBLE,
                     Channels = 1,
-                    SamplesPerSec = (uint)Rate,
-                    AvgBytesPerSec = (uint)(Rate * 1 * sizeof(float)),
+                    SamplesPerSec = Rate,
+                    AvgBytesPerSec = Rate * 1 * sizeof(float),
                     BlockAlign = sizeof(float),
                     BitsPerSample = 32,
                     Size = 22,
@@ -439,7 +439,7 @@ public static class RoutingVerifier
             if (Client.GetCurrentPadding(out var padding) < 0) return;
             // Padding is what the engine still holds unplayed, so only the free part of the buffer
             // is filled.
-            var room = BufferFrames - (int)padding;
+            var room = BufferFrames - padding;
             if (room > 0) Fill(room);
         }
 
@@ -456,8 +456,8 @@ public static class RoutingVerifier
                 // across fills. The two tones at 0.02 each peak at 0.04 together.
                 var t = (_sample + i) / (double)Rate;
                 samples[i] = (float)(
-                    ((double)ToneAmplitude * Math.Sin(2 * Math.PI * ToneAHz * t)) +
-                    ((double)ToneAmplitude * Math.Sin(2 * Math.PI * ToneBHz * t)));
+                    (ToneAmplitude * Math.Sin(2 * Math.PI * ToneAHz * t)) +
+                    (ToneAmplitude * Math.Sin(2 * Math.PI * ToneBHz * t)));
             }
 
             _sample += frames;

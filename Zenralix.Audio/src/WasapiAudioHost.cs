@@ -1011,7 +1011,7 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
             Hr.Check(ctx.Client.GetBufferSize(out var frames), "IAudioClient::GetBufferSize");
 
             // The render loop fills up to the engine's actual buffer size.
-            ctx.BufferFrames = (int)frames;
+            ctx.BufferFrames = frames;
 
             if (ctx.IsCapture)
                 OpenCaptureSide(ctx);
@@ -1895,7 +1895,7 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
 
         if (timeouts >= StallFaultTimeouts)
             throw new AudioHostException(
-                $"{ctx.Leg}: no buffer event for {timeouts * (long)WaitTimeoutMs} ms, and the client " +
+                $"{ctx.Leg}: no buffer event for {timeouts * WaitTimeoutMs} ms, and the client " +
                 $"reports no error (0x{hr:X8}).",
                 hr < 0 ? hr : 0);
     }
