@@ -333,7 +333,7 @@ public static class RoutingVerifier
                 }
 
                 // AUTOCONVERTPCM | SRC_DEFAULT_QUALITY | NOPERSIST, the same in either direction.
-                var flags = unchecked((int)0x88080000);
+                var flags = Wasapi.STREAMFLAGS_AUTOCONVERTPCM | Wasapi.STREAMFLAGS_SRC_DEFAULT_QUALITY | Wasapi.STREAMFLAGS_NOPERSIST;
 
                 Hr.Check(Initialize(flags), "IAudioClient::Initialize(48 kHz mono float)");
                 Hr.Check(Client.GetBufferSize(out var bufferFrames), "IAudioClient::GetBufferSize");
@@ -392,14 +392,14 @@ public static class RoutingVerifier
                 {
                     FormatTag = Wasapi.WAVE_FORMAT_EXTENSIBLE,
                     Channels = 1,
-                    SamplesPerSec = (uint)Rate,
-                    AvgBytesPerSec = (uint)(Rate * 1 * sizeof(float)),
+                    SamplesPerSec = Rate,
+                    AvgBytesPerSec = Rate * 1 * sizeof(float),
                     BlockAlign = sizeof(float),
                     BitsPerSample = 32,
                     Size = 22,
                 },
                 SamplesUnion = 32,
-                ChannelMask = 0x4u,
+                ChannelMask = Wasapi.SPEAKER_FRONT_CENTER,
                 SubFormat = Wasapi.SubtypeIeeeFloat,
             };
 
@@ -439,7 +439,7 @@ public static class RoutingVerifier
             if (Client.GetCurrentPadding(out var padding) < 0) return;
             // Padding is what the engine still holds unplayed, so only the free part of the buffer
             // is filled.
-            var room = BufferFrames - (int)padding;
+            var room = BufferFrames - padding;
             if (room > 0) Fill(room);
         }
 
@@ -456,8 +456,8 @@ public static class RoutingVerifier
                 // across fills. The two tones at 0.02 each peak at 0.04 together.
                 var t = (_sample + i) / (double)Rate;
                 samples[i] = (float)(
-                    ((double)ToneAmplitude * Math.Sin(2 * Math.PI * ToneAHz * t)) +
-                    ((double)ToneAmplitude * Math.Sin(2 * Math.PI * ToneBHz * t)));
+                    (ToneAmplitude * Math.Sin(2 * Math.PI * ToneAHz * t)) +
+                    (ToneAmplitude * Math.Sin(2 * Math.PI * ToneBHz * t)));
             }
 
             _sample += frames;
@@ -497,7 +497,7 @@ public static class RoutingVerifier
                 if (room > 0)
                 {
                     // 2 is AUDCLNT_BUFFERFLAGS_SILENT.
-                    if ((flags & 2) != 0 || data == 0)
+                    if ((flags & Wasapi.AUDCLNT_BUFFERFLAGS_SILENT) != 0 || data == 0)
                         Array.Clear(_recorded, _count, room);
                     else
                         new Span<float>((void*)data, room).CopyTo(_recorded.AsSpan(_count));

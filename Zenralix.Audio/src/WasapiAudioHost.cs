@@ -1011,7 +1011,7 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
             Hr.Check(ctx.Client.GetBufferSize(out var frames), "IAudioClient::GetBufferSize");
 
             // The render loop fills up to the engine's actual buffer size.
-            ctx.BufferFrames = (int)frames;
+            ctx.BufferFrames = frames;
 
             if (ctx.IsCapture)
                 OpenCaptureSide(ctx);
@@ -1235,7 +1235,7 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
         ctx.OriginalMix = new float[ctx.BufferFrames];
         ctx.Ducker = new BargeInDucker(
             DeviceRate, duckedGain: 0.2, attackMs: 120, holdMs: 500,
-            thresholdRms: 0.020, caneRearmRms: 0.008, rearmHoldMs: 250);
+            thresholdRms: 0.020, rearmRms: 0.008, rearmHoldMs: 250);
 
         // Prefill one buffer of silence; a first failure gets one retry after 1 ms.
         var hr = ctx.Render.GetBuffer(ctx.BufferFrames, out _);
@@ -1657,11 +1657,11 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
             // the caller, the headset against the agent.
             ducker.Enabled = (isMicFeed ? Volatile.Read(ref _bargeInOutgoing) : Volatile.Read(ref _bargeInIncoming)) != 0;
 
-            var callerRms = isMicFeed
+            var otherSideRms = isMicFeed
                 ? Volatile.Read(ref _callerRms)
                 : Volatile.Read(ref _agentRms);
 
-            ducker.Process(live, callerRms);
+            ducker.Process(live, otherSideRms);
             // The raw ring is read here every translated period, even at zero gain, so the
             // original bed stays aligned with the present and does not pile up behind the
             // translation.
@@ -1895,7 +1895,7 @@ public sealed partial class WasapiAudioHost : IAudioHost, IAsyncDisposable, ISup
 
         if (timeouts >= StallFaultTimeouts)
             throw new AudioHostException(
-                $"{ctx.Leg}: no buffer event for {timeouts * (long)WaitTimeoutMs} ms, and the client " +
+                $"{ctx.Leg}: no buffer event for {timeouts * WaitTimeoutMs} ms, and the client " +
                 $"reports no error (0x{hr:X8}).",
                 hr < 0 ? hr : 0);
     }
