@@ -51,7 +51,7 @@ public sealed class DriverEndpointsCheck : IDoctorCheck
         var technical = $"present={presentCount}/{Endpoints.All.Count}{missingPart}{defaultPart}";
         // Null names become empty strings so the argument array always has two entries for the
         // message to fill.
-        var invalid = new[] { result.DefaultEndpoint ?? string.Empty, result.DefaultPreviousName ?? string.Empty };
+        var defaultNames = new[] { result.DefaultEndpoint ?? string.Empty, result.DefaultPreviousName ?? string.Empty };
 
         // The driver's attention value alone chooses the verdict; the missing list only feeds the
         // wording. The two default cases pass the same two names but carry different reasons and
@@ -70,7 +70,7 @@ public sealed class DriverEndpointsCheck : IDoctorCheck
                 CheckId = Id,
                 Status = DoctorStatus.Fail,
                 Reason = DoctorReason.DriverInternalIsDefault,
-                Args = invalid,
+                Args = defaultNames,
                 Technical = technical,
             },
             DriverAttention.Partial => new DoctorFinding
@@ -86,7 +86,7 @@ public sealed class DriverEndpointsCheck : IDoctorCheck
                 CheckId = Id,
                 Status = DoctorStatus.Warn,
                 Reason = DoctorReason.DriverAgentFacingIsDefault,
-                Args = invalid,
+                Args = defaultNames,
                 Technical = technical,
             },
             DriverAttention.NeedsUpdate => new DoctorFinding
