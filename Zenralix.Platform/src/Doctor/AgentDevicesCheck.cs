@@ -82,14 +82,14 @@ public sealed class AgentDevicesCheck : IDoctorCheck
         // Settings take precedence and the state's roles are the fallback. Resolve then falls back
         // to the default device, then to the first device.
         // An empty id is unset, as in IsGone.
-        var remembered = Resolve(roles.AgentMicId is { Length: > 0 } mic ? mic : fallbacks.AgentMicId, captures);
-        var current = Resolve(roles.AgentHeadsetId is { Length: > 0 } set ? set : fallbacks.AgentHeadsetId, renders);
+        var microphone = Resolve(roles.AgentMicId is { Length: > 0 } mic ? mic : fallbacks.AgentMicId, captures);
+        var headset = Resolve(roles.AgentHeadsetId is { Length: > 0 } set ? set : fallbacks.AgentHeadsetId, renders);
         return Task.FromResult(new DoctorFinding
         {
             CheckId = Id,
             Status = DoctorStatus.Pass,
             Reason = DoctorReason.DevicesOk,
-            Args = new[] { remembered, current },
+            Args = new[] { microphone, headset },
             Technical = counts,
         });
     }
