@@ -41,20 +41,20 @@ public sealed class AecReferenceCheck : IDoctorCheck
             });
         }
 
-        var present = context.State.Devices.AecReferenceControllable;
+        var controllable = context.State.Devices.AecReferenceControllable;
         var hr = context.State.Devices.AecReferenceHr;
         return Task.FromResult(new DoctorFinding
         {
             CheckId = Id,
-            Status = present ? DoctorStatus.Pass : DoctorStatus.Warn,
-            Reason = present
+            Status = controllable ? DoctorStatus.Pass : DoctorStatus.Warn,
+            Reason = controllable
                 ? DoctorReason.AecControlled
                 : DoctorReason.AecUncontrollable,
             Args = new[] { name },
             // Technical names the HRESULT rather than a verdict: the control
             // is per endpoint, and a refusal does not mean the endpoint is
             // broken.
-            Technical = present
+            Technical = controllable
                 ? "IAcousticEchoCancellationControl acquired"
                 : "IAcousticEchoCancellationControl unavailable ("
                     + Hresult(hr) + "). Per endpoint, not per machine: a physical wired microphone can refuse it too",
