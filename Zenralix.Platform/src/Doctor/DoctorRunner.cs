@@ -140,8 +140,8 @@ public sealed class DoctorRunner
     /// </summary>
     private static (IReadOnlyList<AudioDevice> Devices, string? Error) WithDefaultEnumerator()
     {
-        using DeviceEnumerator default_enumerator = new(false);
-        return (default_enumerator.Enumerate(), null);
+        using DeviceEnumerator defaultEnumerator = new(false);
+        return (defaultEnumerator.Enumerate(), null);
     }
 }
 
