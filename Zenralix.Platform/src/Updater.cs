@@ -353,8 +353,7 @@ public sealed class Updater
     /// <remarks>Unparseable is neither, which is what makes a corrupt manifest a silent non-event.</remarks>
     public static bool IsNewer(string current, string offered)
     {
-        int? cmp = CompareVersions(offered, current);
-        return cmp > 0;
+        return CompareVersions(offered, current) > 0;
     }
 
     /// <summary>
