@@ -68,7 +68,7 @@ internal static class DeviceSetup
         foreach (var package in packages.Where(p => p.StartsWith("oem", StringComparison.OrdinalIgnoreCase)))
         {
             var code = Pnputil($"/delete-driver {package} /uninstall /force");
-            if (code != 0 && result is 0 or 3010) result = code;
+            if (code != 0 && result is 0 or DriverInstaller.RestartCode) result = code;
         }
         return result;
     }

@@ -54,7 +54,7 @@ public sealed class DriverInstaller
 {
     public const string HelperSwitch = "--driver-helper";
     public const string UninstallSwitch = "--uninstall";
-    private const int RestartCode = 3010;
+    internal const int RestartCode = 3010;
     private const int CancelledByUser = 1223;
     private const int AttachParentProcess = -1;
 

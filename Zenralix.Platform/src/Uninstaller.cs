@@ -166,6 +166,6 @@ public sealed class Uninstaller
         output.WriteLine($"audio devices: {devices} ({report.EndpointsRemaining} still present)");
         foreach (var removed in report.AppData?.Removed ?? []) output.WriteLine("removed: " + removed);
         foreach (var failed in report.AppData?.Failed ?? []) output.WriteLine("not removed: " + failed);
-        return !report.Succeeded ? 1 : report.RestartRequired ? 3010 : 0;
+        return !report.Succeeded ? 1 : report.RestartRequired ? DriverInstaller.RestartCode : 0;
     }
 }
