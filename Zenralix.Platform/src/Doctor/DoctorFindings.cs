@@ -65,11 +65,10 @@ internal static class DoctorFindings
 
     public static string RemoteTechnical(int seen)
     {
-        IFormatProvider culture = System.Globalization.CultureInfo.InvariantCulture;
         // Invariant formatting keeps the counts as plain digits, e.g. "SM_REMOTESESSION=1
         // zenralix_endpoints=2/4" when the endpoint list holds four.
         return string.Create(
-            culture,
+            System.Globalization.CultureInfo.InvariantCulture,
             $"SM_REMOTESESSION=1 zenralix_endpoints={seen}/{Zenralix.Core.Endpoints.All.Count}");
     }
 }
