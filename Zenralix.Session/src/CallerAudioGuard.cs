@@ -179,14 +179,14 @@ public sealed class CallerAudioGuard : IDisposable
         if (s.Auth.Kind != AuthKind.SignedIn)
             return Failed("entitlement", now);
 
-        var out_ = s.Outgoing;
-        switch (out_.State)
+        var outgoing = s.Outgoing;
+        switch (outgoing.State)
         {
             // A running session stays healthy unless its last error says its audio cannot be
             // played; otherwise it falls through to the passthrough check.
             case TranslateState.Live:
             case TranslateState.Rotating:
-                if (string.Equals(out_.LastError?.Code, "unplayable_audio", StringComparison.Ordinal))
+                if (string.Equals(outgoing.LastError?.Code, "unplayable_audio", StringComparison.Ordinal))
                     return Failed("provider", now);
                 break;
 
@@ -194,22 +194,22 @@ public sealed class CallerAudioGuard : IDisposable
             case TranslateState.Reconnecting:
                 // A session or an error means translation had been running, so the recovery window
                 // applies; neither means it has not started yet.
-                if (out_.SessionId is not null || out_.LastError is not null)
+                if (outgoing.SessionId is not null || outgoing.LastError is not null)
                     return Recovering(now);
                 return Silent(CallerAudio.Waiting);
 
             default:
                 // Any other state after a session or an error is a provider failure with no
                 // recovery window.
-                if (out_.SessionId is not null || out_.LastError is not null)
+                if (outgoing.SessionId is not null || outgoing.LastError is not null)
                     return Failed("provider", now);
                 return Silent(CallerAudio.Waiting);
         }
 
         // Captions-only output, or a provider that emits no audio, leaves nothing to play to the
         // caller.
-        bool passthrough = string.Equals(out_.OutputMode, "captions_only", StringComparison.Ordinal)
-                           || out_.Capabilities is { EmitsAudio: false };
+        bool passthrough = string.Equals(outgoing.OutputMode, "captions_only", StringComparison.Ordinal)
+                           || outgoing.Capabilities is { EmitsAudio: false };
         if (passthrough)
             return Silent(CallerAudio.CaptionsOnly);
 
