@@ -246,7 +246,7 @@ public sealed class CallerAudioGuard : IDisposable
         // Starts the run without resetting it, so time already spent failing counts against a
         // later recovery window: failing from 0 s and loading again at 30 s leaves 15 s of
         // Recovering.
-        _ = _failingSince ??= now;
+        _failingSince ??= now;
         return new CallerAudioState { State = CallerAudio.Failed, ReasonCode = reason };
     }
 }

@@ -1368,7 +1368,7 @@ public sealed class ProviderLeg : IAsyncDisposable
         // Holds audio captured while no link is open, up to MaxPendingFrames items.
         var backlog = new Queue<PumpItem>(MaxPendingFrames);
 
-        ProviderLeg.PumpItem snapshot;
+        PumpItem snapshot;
         try
         {
             while (true)

@@ -109,7 +109,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
     private string? _detectedCustomerLanguage;
 
     // Decides, phrase by phrase, whether the caller speaks the agent's language.
-    private LanguageConfirmation _languageConfirmation = new((string?)null);
+    private LanguageConfirmation _languageConfirmation = new(null);
 
     // The window the agent's language has to hold the call's opening words before the call is
     // treated as a same-language call. A seam rather than a tuning knob: tests shorten it.
@@ -1594,7 +1594,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
             _sessionLog("notice", "off: the tenant forbids the caller's notice");
         }
 
-        Zenralix.Core.SessionLog.Write("mint", $"{direction} provider={mint.Provider.Provider} transport={mint.Provider.Transport} " +
+        SessionLog.Write("mint", $"{direction} provider={mint.Provider.Provider} transport={mint.Provider.Transport} " +
             $"session={mint.SessionId} outputMode={mint.AppliedConfig.OutputMode} " +
             $"poolCapped={mint.AppliedConfig.PoolCapped}");
         _state.Update(state =>

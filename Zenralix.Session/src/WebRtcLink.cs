@@ -75,7 +75,7 @@ internal sealed class WebRtcLink : IProviderLink
                 });
         };
 
-        ((RTPSession)_pc).OnRtpPacketReceived += (_, media, packet) =>
+        _pc.OnRtpPacketReceived += (_, media, packet) =>
         {
             // Only audio RTP is decoded; any other media type is dropped.
             if (media != SDPMediaTypesEnum.audio) return;
