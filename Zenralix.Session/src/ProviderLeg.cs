@@ -1021,7 +1021,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                     SourceLanguage = request.SourceLanguage,
                     TargetLanguage = request.TargetLanguage,
                     VoiceGender = request.VoiceGender,
-                    InputFormat = streaming.InputFormat(16000),
+                    InputFormat = streaming.InputFormat(Endpoints.UplinkSampleRate),
                     Credential = credential,
                 })
                 : null;
@@ -1921,7 +1921,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             return;
         }
 
-        var payload = socketTransport.SilenceFrame(16000);
+        var payload = socketTransport.SilenceFrame(Endpoints.UplinkSampleRate);
         if (payload is not { } silence)
         {
             return;

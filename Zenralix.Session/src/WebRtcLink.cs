@@ -36,7 +36,7 @@ internal sealed class WebRtcLink : IProviderLink
     /// Legs send 16 kHz PCM, so the framer upsamples to 48 kHz; one 20 ms frame is 320 input
     /// samples out and 960 samples in.
     /// </summary>
-    private readonly OpusFramer _framer = new OpusFramer(16000, OpusRate);
+    private readonly OpusFramer _framer = new OpusFramer(Endpoints.UplinkSampleRate, OpusRate);
     private readonly IOpusDecoder _decoder;
 
     /// <summary>

@@ -23,7 +23,7 @@ internal sealed class WebSocketLink(ClientWebSocket socket, IWebSocketTransport 
             return new LinkReceive
             {
                 Kind = LinkFrameKind.Close,
-                CloseCode = (int?)_socket.CloseStatus ?? 1005,
+                CloseCode = (int?)_socket.CloseStatus ?? (int)WebSocketCloseStatus.Empty,
                 CloseReason = _socket.CloseStatusDescription,
             };
 
