@@ -2212,7 +2212,7 @@ public sealed class ProviderLeg : IAsyncDisposable
 
         // Half the provider's silence timeout, in milliseconds, with a 1 s floor. A 10 s timeout
         // gives a 5 s period.
-        var period = Math.Max(ReconnectBaseDelayMs, timeout * ReconnectBaseDelayMs / 2);
+        var period = Math.Max(1000, timeout * 1000 / 2);
         var timer = new Timer(_ => Guarded(() =>
         {
             // Skipped while real audio or events were sent within the period.
