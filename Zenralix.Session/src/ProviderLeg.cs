@@ -2519,7 +2519,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 // Reading Exception marks the fault as observed. Only faulted tasks reach here,
                 // and they are counted in BackgroundFaults.
                 _ = completed.Exception;
-                ((ProviderLeg)state!).Bump();
+                ((ProviderLeg)state!).CountBackgroundFault();
             },
             this,
             CancellationToken.None,
@@ -2529,7 +2529,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             TaskScheduler.Default);
     }
 
-    private void Bump() => Interlocked.Increment(ref _backgroundFaults);
+    private void CountBackgroundFault() => Interlocked.Increment(ref _backgroundFaults);
 
     /// <summary>
     /// Per-session quality accounting reported on heartbeats. The pending

@@ -1970,7 +1970,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
             static (t, s) =>
             {
                 _ = t.Exception;
-                ((SessionOrchestrator)s!).Bump();
+                ((SessionOrchestrator)s!).CountBackgroundFault();
             },
             this,
             CancellationToken.None,
@@ -1978,7 +1978,7 @@ public sealed class SessionOrchestrator : IAsyncDisposable, ILegObserver
                 TaskContinuationOptions.ExecuteSynchronously,
             TaskScheduler.Default);
 
-    private void Bump() => Interlocked.Increment(ref _backgroundFaults);
+    private void CountBackgroundFault() => Interlocked.Increment(ref _backgroundFaults);
 
     /// <summary>
     /// The generation passed in is the one current when the outgoing leg was asked for; a restart
