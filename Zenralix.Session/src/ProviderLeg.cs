@@ -307,8 +307,8 @@ public sealed class ProviderLeg : IAsyncDisposable
         }
 
         // A slot from the fixed pool is preferred. On exhaustion the frame falls back to
-        // ArrayPool, and Release tells the two apart by Slot >= 0.
-        var slot = _frames.TryRent(pcm.Length, out var buffer);
+        // ArrayPool, and Release tells the two apart by Lease >= 0.
+        var lease = _frames.TryRent(pcm.Length, out var buffer);
         if (buffer is null)
         {
             buffer = ArrayPool<short>.Shared.Rent(pcm.Length);
@@ -316,7 +316,7 @@ public sealed class ProviderLeg : IAsyncDisposable
 
         pcm.CopyTo(buffer);
         Interlocked.Add(ref _queuedBytes, bytes);
-        var item = new PumpItem(PumpItemKind.Audio, buffer, pcm.Length, Environment.TickCount64, slot, sequence, 0, speech);
+        var item = new PumpItem(PumpItemKind.Audio, buffer, pcm.Length, Environment.TickCount64, lease, sequence, 0, speech);
         var started = Stopwatch.GetTimestamp();
         // A bounded DropOldest channel normally accepts the write. It returns false once the
         // writer has been completed by StopAsync.
@@ -1980,9 +1980,9 @@ public sealed class ProviderLeg : IAsyncDisposable
         // Buffer-less items are control items. They never counted towards _queuedBytes.
         Interlocked.Add(ref _queuedBytes, -(item.Length * 2L));
 
-        if (item.Slot >= 0)
+        if (item.Lease >= 0)
         {
-            _frames.Return(item.Slot);
+            _frames.Return(item.Lease);
             return;
         }
 
@@ -2678,7 +2678,7 @@ public sealed class ProviderLeg : IAsyncDisposable
         short[]? Buffer,
         int Length,
         long AtMs,
-        long Slot = -1,
+        long Lease = -1,
         long Sequence = 0,
         int Requeues = 0,
         bool Speech = false)
