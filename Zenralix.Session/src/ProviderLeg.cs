@@ -527,7 +527,7 @@ public sealed class ProviderLeg : IAsyncDisposable
         using var _ = _mintGate.EnterScope();
         // A timer armed under an older epoch fires as a no-op. Some other transition has already
         // moved the leg on.
-        if (armedEpoch is { } charge && charge != Volatile.Read(ref _epoch))
+        if (armedEpoch is { } armed && armed != Volatile.Read(ref _epoch))
         {
             epoch = 0;
             return false;
