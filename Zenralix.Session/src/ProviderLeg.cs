@@ -643,7 +643,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                     Beat(epoch, result, tally);
                 }
 
-                await OpenSocketAsync(epoch, request, result, tally, transport, why, sameSession, ct).ConfigureAwait(false);
+                await OpenLinkAsync(epoch, request, result, tally, transport, why, sameSession, ct).ConfigureAwait(false);
             }
             finally
             {
@@ -949,7 +949,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             ClientProviders = _clientProviders,
         };
 
-    private async Task OpenSocketAsync(int epoch, LegRequest request, MintResult mint, SessionTally tally,
+    private async Task OpenLinkAsync(int epoch, LegRequest request, MintResult mint, SessionTally tally,
         IVoiceTransport transport, LegConnectReason why, bool successor, CancellationToken ct)
     {
         var descriptor = mint.Provider;
