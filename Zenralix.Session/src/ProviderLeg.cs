@@ -307,8 +307,8 @@ public sealed class ProviderLeg : IAsyncDisposable
         }
 
         // A slot from the fixed pool is preferred. On exhaustion the frame falls back to
-        // ArrayPool, and Release tells the two apart by Slot >= 0.
-        var slot = _frames.TryRent(pcm.Length, out var buffer);
+        // ArrayPool, and Release tells the two apart by Lease >= 0.
+        var lease = _frames.TryRent(pcm.Length, out var buffer);
         if (buffer is null)
         {
             buffer = ArrayPool<short>.Shared.Rent(pcm.Length);
@@ -316,7 +316,7 @@ public sealed class ProviderLeg : IAsyncDisposable
 
         pcm.CopyTo(buffer);
         Interlocked.Add(ref _queuedBytes, bytes);
-        var item = new PumpItem(PumpItemKind.Audio, buffer, pcm.Length, Environment.TickCount64, slot, sequence, 0, speech);
+        var item = new PumpItem(PumpItemKind.Audio, buffer, pcm.Length, Environment.TickCount64, lease, sequence, 0, speech);
         var started = Stopwatch.GetTimestamp();
         // A bounded DropOldest channel normally accepts the write. It returns false once the
         // writer has been completed by StopAsync.
@@ -527,7 +527,7 @@ public sealed class ProviderLeg : IAsyncDisposable
         using var _ = _mintGate.EnterScope();
         // A timer armed under an older epoch fires as a no-op. Some other transition has already
         // moved the leg on.
-        if (armedEpoch is { } charge && charge != Volatile.Read(ref _epoch))
+        if (armedEpoch is { } armed && armed != Volatile.Read(ref _epoch))
         {
             epoch = 0;
             return false;
@@ -643,7 +643,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                     Beat(epoch, result, tally);
                 }
 
-                await OpenSocketAsync(epoch, request, result, tally, transport, why, sameSession, ct).ConfigureAwait(false);
+                await OpenLinkAsync(epoch, request, result, tally, transport, why, sameSession, ct).ConfigureAwait(false);
             }
             finally
             {
@@ -949,7 +949,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             ClientProviders = _clientProviders,
         };
 
-    private async Task OpenSocketAsync(int epoch, LegRequest request, MintResult mint, SessionTally tally,
+    private async Task OpenLinkAsync(int epoch, LegRequest request, MintResult mint, SessionTally tally,
         IVoiceTransport transport, LegConnectReason why, bool successor, CancellationToken ct)
     {
         var descriptor = mint.Provider;
@@ -1021,7 +1021,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                     SourceLanguage = request.SourceLanguage,
                     TargetLanguage = request.TargetLanguage,
                     VoiceGender = request.VoiceGender,
-                    InputFormat = streaming.InputFormat(16000),
+                    InputFormat = streaming.InputFormat(Endpoints.UplinkSampleRate),
                     Credential = credential,
                 })
                 : null;
@@ -1368,7 +1368,7 @@ public sealed class ProviderLeg : IAsyncDisposable
         // Holds audio captured while no link is open, up to MaxPendingFrames items.
         var backlog = new Queue<PumpItem>(MaxPendingFrames);
 
-        ProviderLeg.PumpItem snapshot;
+        PumpItem snapshot;
         try
         {
             while (true)
@@ -1921,7 +1921,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             return;
         }
 
-        var payload = socketTransport.SilenceFrame(16000);
+        var payload = socketTransport.SilenceFrame(Endpoints.UplinkSampleRate);
         if (payload is not { } silence)
         {
             return;
@@ -1980,9 +1980,9 @@ public sealed class ProviderLeg : IAsyncDisposable
         // Buffer-less items are control items. They never counted towards _queuedBytes.
         Interlocked.Add(ref _queuedBytes, -(item.Length * 2L));
 
-        if (item.Slot >= 0)
+        if (item.Lease >= 0)
         {
-            _frames.Return(item.Slot);
+            _frames.Return(item.Lease);
             return;
         }
 
@@ -2212,7 +2212,7 @@ public sealed class ProviderLeg : IAsyncDisposable
 
         // Half the provider's silence timeout, in milliseconds, with a 1 s floor. A 10 s timeout
         // gives a 5 s period.
-        var period = Math.Max(ReconnectBaseDelayMs, timeout * ReconnectBaseDelayMs / 2);
+        var period = Math.Max(1000, timeout * 1000 / 2);
         var timer = new Timer(_ => Guarded(() =>
         {
             // Skipped while real audio or events were sent within the period.
@@ -2519,7 +2519,7 @@ public sealed class ProviderLeg : IAsyncDisposable
                 // Reading Exception marks the fault as observed. Only faulted tasks reach here,
                 // and they are counted in BackgroundFaults.
                 _ = completed.Exception;
-                ((ProviderLeg)state!).Bump();
+                ((ProviderLeg)state!).CountBackgroundFault();
             },
             this,
             CancellationToken.None,
@@ -2529,7 +2529,7 @@ public sealed class ProviderLeg : IAsyncDisposable
             TaskScheduler.Default);
     }
 
-    private void Bump() => Interlocked.Increment(ref _backgroundFaults);
+    private void CountBackgroundFault() => Interlocked.Increment(ref _backgroundFaults);
 
     /// <summary>
     /// Per-session quality accounting reported on heartbeats. The pending
@@ -2678,7 +2678,7 @@ public sealed class ProviderLeg : IAsyncDisposable
         short[]? Buffer,
         int Length,
         long AtMs,
-        long Slot = -1,
+        long Lease = -1,
         long Sequence = 0,
         int Requeues = 0,
         bool Speech = false)
