@@ -4,7 +4,7 @@ namespace Zenralix.App.ViewModels;
 
 /// <summary>
 /// Maps the caller's audio story to localization keys. The presentation never infers
-/// the audience of an untranslated signal (Ra-09); it names what ships.
+/// the audience of an untranslated signal; it names what ships.
 /// </summary>
 public static class CallerBand
 {
@@ -58,7 +58,7 @@ public static class CallerBand
         switch (caller.ReasonCode)
         {
             // Entitlement and audio-graph failures sit above the provider path: the
-            // provider may be healthy, so naming the provider here would mislead (Ra-27).
+            // provider may be healthy, so naming the provider here would mislead.
             case "entitlement":
                 key = caller.HearsAgentUntranslated
                     ? "CallerHearsRawFailedEntitlement"
@@ -75,7 +75,7 @@ public static class CallerBand
                 key = "CallerSilentEndpointMuted";
                 break;
             // The caller's audio path to the bridge is the problem; say so instead of
-            // defaulting to a provider or session claim (Ra-C-09).
+            // defaulting to a provider or session claim.
             case "customer_unheard":
                 key = caller.HearsAgentUntranslated
                     ? "CallerHearsRawCustomerUnheard"

@@ -101,7 +101,7 @@ public sealed class DevicesViewModel : ObservableObject
     public bool HasHeadsets => Headsets.Count > 0;
 
     /// <summary>
-    /// Echo-cleanup line. States the documented default fallback plainly (Ra-B-17).
+    /// Echo-cleanup line. States the documented default fallback plainly.
     /// </summary>
     public string AecText => state.Devices.AecReferenceControllable
         ? Loc.T("AecControlled") : Loc.T("AecDefaultFallback");
@@ -112,7 +112,7 @@ public sealed class DevicesViewModel : ObservableObject
 
     /// <summary>
     /// Whether the app runs in a remote session and sees at most one microphone, so
-    /// devices may be hidden from it (Ra-DT-01).
+    /// devices may be hidden from it.
     /// </summary>
     public bool ShowRemoteSessionNotice => state.Devices.IsRemoteSession && Microphones.Count <= 1;
 

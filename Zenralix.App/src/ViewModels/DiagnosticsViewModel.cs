@@ -15,9 +15,9 @@ using Zenralix.Platform.Doctor;
 namespace Zenralix.App.ViewModels;
 
 /// <summary>
-/// Doctor (SPEC §4.2.6): a staggered list, each row its check, its verdict and
+/// Doctor: a staggered list, each row its check, its verdict and
 /// one sentence of guidance the user can act on, and a copyable report with the
-/// skipped lines kept and the secrets dropped. It must run without a call (§3.4).
+/// skipped lines kept and the secrets dropped. It must run without a call.
 /// </summary>
 public sealed class DiagnosticsViewModel : ObservableObject
 {
@@ -96,7 +96,7 @@ public sealed class DiagnosticsViewModel : ObservableObject
     /// </summary>
     public string NoticeScopeText => Loc.T("AudioNoticeScope");
 
-    /// <summary>True while a conversation is running (SPEC §10.7).</summary>
+    /// <summary>True while a conversation is running.</summary>
     public bool SessionLive =>
         state.TranslateIntent
         || state.Incoming.State != TranslateState.Idle
@@ -165,7 +165,7 @@ public sealed class DiagnosticsViewModel : ObservableObject
         }
 
         // One event per run, with counts only - never the address, the account
-        // or a check's detail (SPEC §26.3).
+        // or a check's detail.
         host.Telemetry.Emit(ZenralixEvent.DoctorRun(
             findings.Count(f => f.Status == DoctorStatus.Pass),
             findings.Count(f => f.Status == DoctorStatus.Warn),

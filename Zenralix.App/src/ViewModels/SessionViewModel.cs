@@ -7,11 +7,11 @@ using Zenralix.Session;
 
 namespace Zenralix.App.ViewModels;
 
-// The session page, §2 V7-1.9. This is the only screen a step has, and it is assembled from
+// The session page. This is the only screen a step has, and it is assembled from
 // what the session orchestrator decided rather than from what the screen believes: the state
 // it shows is `AppHost.State.Current`, and failures of its commands reach the report callback.
 // The level bars are polled at ~30 Hz off the window clock — a view state the audio layer
-// publishes, not a clock this code owns (no_safety_clocks_in_app).
+// publishes, not a clock this code owns.
 public sealed partial class SessionViewModel : ObservableObject
 {
     private readonly AppHost host;
@@ -29,7 +29,7 @@ public sealed partial class SessionViewModel : ObservableObject
     private double incomingLevel;
     private double outgoingLevel;
 
-    // The caller-audio element's tone (§5.6.2): set in RebuildCallerAudio exactly as the status
+    // The caller-audio element's tone: set in RebuildCallerAudio exactly as the status
     // indicator's is in RebuildStatus. Idle says nothing — the element is absent.
     private StatusTone callerAudioTone;
 
@@ -48,7 +48,7 @@ public sealed partial class SessionViewModel : ObservableObject
     private string rotationText = string.Empty;
     private string callerAudioText = string.Empty;
 
-    // The idle warning's text the last refresh wrote (§2.4) — the countdown is recomputed 30
+    // The idle warning's text the last refresh wrote — the countdown is recomputed 30
     // times a second, and the status indicator is rebuilt with it only when the text changes.
     private string idleWarningShown = string.Empty;
 
@@ -96,7 +96,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     public IReadOnlyList<LanguageOption> CustomerLanguages { get; }
 
-    // The built-in voice choices (V7-8). "match" is offered only when the auth answer grants
+    // The built-in voice choices. "match" is offered only when the auth answer grants
     // this agent's voice.
     public IReadOnlyList<VoiceOption> Voices
     {
@@ -142,7 +142,7 @@ public sealed partial class SessionViewModel : ObservableObject
         }
     }
 
-    // The language heard on the incoming leg (V7-8) — text only, not control.
+    // The language heard on the incoming leg — text only, not control.
     public string DetectedLanguageText =>
         state.Incoming.DetectedSourceLanguage is { Length: > 0 } language
             ? Loc.Format("DetectedLanguage", Loc.LanguageName(language))
@@ -174,7 +174,7 @@ public sealed partial class SessionViewModel : ObservableObject
         }
     }
 
-    // Whether the selected voice applies (§2 V7-8): when the daemon reports a VoiceSelection
+    // Whether the selected voice applies: when the daemon reports a VoiceSelection
     // other than "gender", voice selection is unavailable and the UI must say so instead of
     // offering a control the child would ignore. Absent capabilities never narrow.
     public bool IsVoiceSelectable
@@ -257,7 +257,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     public string SecurePauseDescription => Loc.T("DescSecurePause");
 
-    // The caller-audio indicator (§5.6.2): text and tone both come off the daemon's one
+    // The caller-audio indicator: text and tone both come off the daemon's one
     // truth, and the tone is the information carrier. Idle says nothing, and the band hides then.
     public string CallerAudioText
     {
@@ -281,7 +281,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     public bool ShowCallerAudio => callerAudioText.Length > 0;
 
-    // The probe's last-resort confirmation (§5.6.3) — the sentence names the device.
+    // The probe's last-resort confirmation — the sentence names the device.
     public string CallerFallbackText =>
         Loc.Format(CallerBand.FallbackKey(state.CallerAudio), "Zenralix Meeting Microphone");
 
@@ -295,7 +295,7 @@ public sealed partial class SessionViewModel : ObservableObject
         ReasonCode: not ("endpoint_muted" or "customer_unheard"),
     };
 
-    // The refusal/notice the refused user SEES, named in the language this UI is in (§1 G9, G10):
+    // The refusal/notice the refused user SEES, named in the language this UI is in:
     // the wording is this UI's, from the daemon's code, so the opaque audit string never
     // reaches the screen. Empty when none (or no code the UI names).
     public string RefusalText => state.Refusal?.Code switch
@@ -312,7 +312,7 @@ public sealed partial class SessionViewModel : ObservableObject
 
     public bool HasRefusal => RefusalText.Length > 0;
 
-    // The idle-stop warning (§2.4): recomputed off the engine's one deadline, so the
+    // The idle-stop warning: recomputed off the engine's one deadline, so the
     // countdowns cannot disagree. Empty when no warning is in force.
     public string IdleWarningText => IdleWarning(state);
 
@@ -378,7 +378,7 @@ public sealed partial class SessionViewModel : ObservableObject
             CustomerLanguage = CustomerLanguages.FirstOrDefault(o => o.Code == next.Settings.CustomerLanguage) ?? CustomerLanguages[0];
 
             // "match" is offered only when the auth answer grants this agent's voice — the list
-            // rebuilds on that answer, so a denied agent's screen never lists it (V7-8).
+            // rebuilds on that answer, so a denied agent's screen never lists it.
             if (next.Auth.AcceptsSpeakerMatch != Voices.Any(v => v.Code == "match"))
             {
                 Voices = VoiceOption.All(next.Auth.AcceptsSpeakerMatch);
@@ -443,7 +443,7 @@ public sealed partial class SessionViewModel : ObservableObject
         var callerShown = callerAudioText;
         RebuildCallerAudio();
 
-        // The idle countdown (§2.4): recomputed every tick off the daemon's deadline, the status
+        // The idle countdown: recomputed every tick off the daemon's deadline, the status
         // indicator carrying it rebuilt only when its text changes.
         var warning = IdleWarningText;
         // Ordinal comparison against the last text shown. The status line is rebuilt once per
@@ -486,7 +486,7 @@ public sealed partial class SessionViewModel : ObservableObject
         }
     }
 
-    // The hold (§2.4): one control, labeled both ways.
+    // The hold: one control, labeled both ways.
     private async Task ToggleHoldAsync()
     {
         if (host.Session is not { } session)
@@ -516,7 +516,7 @@ public sealed partial class SessionViewModel : ObservableObject
         await session.KeepTranslatingAsync();
     }
 
-    // Secure mode (§3): one control, labeled both ways.
+    // Secure mode: one control, labeled both ways.
     private async Task ToggleSecurePauseAsync()
     {
         if (host.Session is not { } session)
@@ -611,7 +611,7 @@ public sealed partial class SessionViewModel : ObservableObject
         }
     }
 
-    // The nearest leg ceiling in view, off the ceiling's own session's clock (§4.11).
+    // The nearest leg ceiling in view, off the ceiling's own session's clock.
     private string ComputeRotation()
     {
         TimeSpan? nearest = null;
@@ -703,7 +703,7 @@ public sealed partial class SessionViewModel : ObservableObject
         into.Add(new StatusNotice(Loc.T(key), StatusTone.Warning));
     }
 
-    // The caller-audio indicator (§5.6.2): silence during a live call is the failure the eye
+    // The caller-audio indicator: silence during a live call is the failure the eye
     // cannot catch, so the caller-audio state is the whole of its content. Idle says nothing
     // (the band hides).
     private void RebuildCallerAudio()
@@ -722,7 +722,7 @@ public sealed partial class SessionViewModel : ObservableObject
             _ => (string.Empty, StatusTone.Idle),
         };
 
-        // Secure mode stops speaking by the operator's own act (§5.6.1): the indicator states
+        // Secure mode stops speaking by the operator's own act: the indicator states
         // that rather than claiming anything is wrong.
         if (state.SecurePaused && caller.State is CallerAudio.Waiting or CallerAudio.Live
             or CallerAudio.CaptionsOnly)
@@ -752,7 +752,7 @@ public sealed partial class SessionViewModel : ObservableObject
         return $"{(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00}";
     }
 
-    // Idle-stop (§2.4): the warning's text, with the seconds left until the deadline; empty
+    // Idle-stop: the warning's text, with the seconds left until the deadline; empty
     // when no warning is in force.
     private static string IdleWarning(AppState state)
     {
@@ -789,27 +789,27 @@ public sealed partial class SessionViewModel : ObservableObject
             return (Loc.Format("ErrAudioStartFailed", unavailable), StatusTone.Error);
         }
 
-        // A named refusal is the one thing the agent must see (§1 G9): above the session states
+        // A named refusal is the one thing the agent must see: above the session states
         // below because those name what the session is doing — a refused start had nothing to do.
         if (refusalText.Length > 0)
         {
             return (refusalText, StatusTone.Warning);
         }
 
-        // The idle-stop warning (§2.4): above every state below it, because those read as
+        // The idle-stop warning: above every state below it, because those read as
         // everything is fine and the warning must read as it matters.
         if (IdleWarning(state) is { Length: > 0 } warning)
         {
             return (warning, StatusTone.Warning);
         }
 
-        // Stop owns the header (V7-9).
+        // Stop owns the header.
         if (state.Stopping)
         {
             return (Loc.T("StatusStopping"), StatusTone.Info);
         }
 
-        // Not signed in and not translating — the login screen owns this moment (V7-1).
+        // Not signed in and not translating — the login screen owns this moment.
         if (state.Auth.Kind != AuthKind.SignedIn && !state.TranslateIntent)
         {
             return (Loc.T("StatusSignInFirst"), StatusTone.Idle);
@@ -904,7 +904,7 @@ public sealed partial class SessionViewModel : ObservableObject
     }
 
     // The incoming leg's error, else the outgoing one's — empty keeps the band out of the
-    // layout. A code this UI names is said in this UI's language (§1 G10); otherwise the
+    // layout. A code this UI names is said in this UI's language; otherwise the
     // message is shown behind the error prefix.
     private static string DescribeError(AppState state)
     {
@@ -919,7 +919,7 @@ public sealed partial class SessionViewModel : ObservableObject
             : Loc.Format("ErrPrefix", error.Message);
     }
 
-    // The minutes band (§2 V15-7): nothing when the band does not show; otherwise its text,
+    // The minutes band: nothing when the band does not show; otherwise its text,
     // with the rounded minutes when they are known.
     private void RebuildMinutes(AppState next)
     {
