@@ -1,5 +1,5 @@
-using Microsoft.UI.Xaml;                                                                             // i18n:exempt WinUI namespace
-using Microsoft.UI.Xaml.Automation.Peers;                                                            // i18n:exempt WinUI namespace
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation.Peers;
 
 namespace Zenralix.App.Services;
 
@@ -65,7 +65,7 @@ public sealed class Announcer
         var peer = FrameworkElementAutomationPeer.FromElement(source)
             ?? FrameworkElementAutomationPeer.CreatePeerForElement(source);
 
-        peer?.RaiseNotificationEvent(                                                                // i18n:exempt WinUI member
+        peer?.RaiseNotificationEvent(
             AutomationNotificationKind.Other,
             assertive
                 ? AutomationNotificationProcessing.ImportantAll

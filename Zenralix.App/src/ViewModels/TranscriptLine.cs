@@ -144,7 +144,7 @@ public sealed class TranscriptLine : ObservableObject
             ? Speaker
             : $"{Speaker} · {At.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture)}";
 
-    public string Text                                                                                 // i18n:exempt property name
+    public string Text
     {
         get => text;
         // Text decides LeadsWithTranslation, so a line created with only a translation switches

@@ -114,7 +114,7 @@ public sealed class UpdateViewModel : ObservableObject
 
     public bool HasStatus => StatusText.Length > 0;
 
-    public string DetailText                                                                           // i18n:exempt property name
+    public string DetailText
     {
         get
         {
