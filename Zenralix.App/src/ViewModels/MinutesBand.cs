@@ -29,7 +29,7 @@ public readonly record struct MinutesBand(string Key, double? Minutes, MinutesSt
         return standing switch
         {
             MinutesStanding.Left => new MinutesBand("MinutesRemaining", usage?.MinutesLeft, standing),
-            MinutesStanding.Low => new MinutesBand("MinutesLow", 30d, standing),
+            MinutesStanding.Low => new MinutesBand("MinutesLow", UsageSummary.LowMinutesFloor, standing),
             MinutesStanding.Exhausted => new MinutesBand("MinutesExhausted", null, standing),
             _ => new MinutesBand(string.Empty, null, standing),
         };

@@ -37,7 +37,7 @@ public sealed class SettingsViewModel : ObservableObject
         this.host = host;
 
         // The OS choice first, labelled with the language it would resolve to.
-        var windows = new LanguageOption("windows",
+        var windows = new LanguageOption(Settings.FollowWindows,
             Loc.Format("OptUiLanguageWindows", Loc.LanguageName(Loc.WindowsLanguage ?? "en")));
         // The OS choice is always first; its code "windows" is stored like any other language
         // code.
