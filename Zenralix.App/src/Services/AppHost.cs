@@ -398,10 +398,10 @@ public sealed class AppHost : IAsyncDisposable
         // The swap to zero makes shutdown and a normal power-off report at most once between them.
         // A zero stamp reports 0.
         var since = Interlocked.Exchange(ref powerOnAtMs, 0);
-        // This is elapsed milliseconds despite the name; for example, 90000 ticks reports 90000.
+        // This is elapsed milliseconds; for example, 90000 ticks reports 90000.
         // The int cast wraps after about 24 days.
-        var seconds = since == 0 ? 0 : (int)(Environment.TickCount64 - since);
-        Telemetry.Emit(ZenralixEvent.PowerOff(seconds));
+        var durationMs = since == 0 ? 0 : (int)(Environment.TickCount64 - since);
+        Telemetry.Emit(ZenralixEvent.PowerOff(durationMs));
     }
 
     /// <summary>Unsubscribes before stopping, so a device-change notification landing mid-switch
