@@ -434,16 +434,16 @@ public sealed class AppHost : IAsyncDisposable
         {
             // A named semaphore with count 1 is used rather than a Mutex because a Mutex is owned
             // by a thread, and the release here may run on a different pool thread after an await.
-            var mutex = new Semaphore(initialCount: 1, maximumCount: 1, WorkstationLockName);
+            var semaphore = new Semaphore(initialCount: 1, maximumCount: 1, WorkstationLockName);
             // A zero wait means a held lock is refused at once instead of blocking the power gate.
-            if (!mutex.WaitOne(TimeSpan.Zero))
+            if (!semaphore.WaitOne(TimeSpan.Zero))
             {
                 // Losing the lock disposes only this handle; the other process's claim stays in
                 // place.
-                mutex.Dispose();
+                semaphore.Dispose();
                 return false;
             }
-            workstationLock = mutex;
+            workstationLock = semaphore;
             return true;
         }
         catch (Exception exception) when (
@@ -459,16 +459,16 @@ public sealed class AppHost : IAsyncDisposable
 
     private void ReleaseWorkstation()
     {
-        var mutex = workstationLock;
+        var semaphore = workstationLock;
         workstationLock = null;
-        if (mutex is null)
+        if (semaphore is null)
         {
             return;
         }
         try
         {
             // Releasing gives the count back, so another instance can claim the workstation.
-            mutex.Release();
+            semaphore.Release();
         }
         catch (SemaphoreFullException)
         {
@@ -476,7 +476,7 @@ public sealed class AppHost : IAsyncDisposable
         }
         finally
         {
-            mutex.Dispose();
+            semaphore.Dispose();
         }
     }
 
