@@ -244,17 +244,17 @@ public partial class App : Application
         {
             // The host is read once into a local, because shutdown can null the field while this
             // awaits.
-            AppHost? h = host;
-            if (h is null)
+            AppHost? running = host;
+            if (running is null)
             {
                 return;
             }
 
             // This only powers up from Off with no call active, so a ready event during a
             // call or after manual power-on changes nothing.
-            if (h.State.Current.Power == PowerState.Off && !h.IsCallActive)
+            if (running.State.Current.Power == PowerState.Off && !running.IsCallActive)
             {
-                await h.PowerOnAsync();
+                await running.PowerOnAsync();
             }
         }
         catch (Exception ex)

@@ -948,8 +948,8 @@ public sealed class AppHost : IAsyncDisposable
         // made later still uses the days captured here.
         ThreadPool.UnsafeQueueUserWorkItem(static state =>
         {
-            var (w, d) = ((TranscriptWriter, int))state!;
-            w.PurgeExpired(d);
+            var (transcriptWriter, retentionDays) = ((TranscriptWriter, int))state!;
+            transcriptWriter.PurgeExpired(retentionDays);
         }, (writer, days));
     }
 
@@ -1157,7 +1157,7 @@ public sealed class AppHost : IAsyncDisposable
         {
             // Clear only this agent's credentials. Other local agents remain available.
             await Credentials.SignOutAsync(
-                (token, token_ct) => refresher.LogoutAsync(token, token_ct),
+                (token, tokenCt) => refresher.LogoutAsync(token, tokenCt),
                 ct).ConfigureAwait(false);
         }
         finally
