@@ -1452,11 +1452,9 @@ public sealed class AppHost : IAsyncDisposable
                 return existing;
             }
             // A different substitution of the same role is the change to record.
-            IReadOnlyList<FallbackApplied> updated = [.. existing.Append(entry).TakeLast(MaxFallbacks)];
-            return updated;
+            return [.. existing.Append(entry).TakeLast(MaxFallbacks)];
         }
-        IReadOnlyList<FallbackApplied> appended = [.. existing.Append(entry).TakeLast(MaxFallbacks)];
-        return appended;
+        return [.. existing.Append(entry).TakeLast(MaxFallbacks)];
     }
 
     /// <summary>
