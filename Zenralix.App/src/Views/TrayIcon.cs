@@ -17,7 +17,7 @@ public sealed class TrayIcon : IDisposable
     private readonly Action<Exception> onFault;
     private readonly DispatcherQueue dispatcher;
     private readonly TrayIconWithContextMenu icon;
-    private readonly IntPtr blank;
+    private readonly IntPtr placeholder;
 
     public TrayIcon(Action<Exception> onFault)
     {
@@ -25,18 +25,18 @@ public sealed class TrayIcon : IDisposable
         this.onFault = onFault;
         // The icon runs its own message thread; its requests are handed back to this (UI) thread.
         dispatcher = DispatcherQueue.GetForCurrentThread();
-        using (Bitmap empty = new(16, 16))
+        using (Bitmap square = new(16, 16))
         {
-            using (Graphics fill = Graphics.FromImage(empty))
+            using (Graphics fill = Graphics.FromImage(square))
             {
                 fill.Clear(Color.FromArgb(0x00, 0x5F, 0xB8));
             }
-            blank = empty.GetHicon();
+            placeholder = square.GetHicon();
         }
 
         icon = new TrayIconWithContextMenu("Zenralix.Desktop")
         {
-            Icon = blank,
+            Icon = placeholder,
             ToolTip = "Zenralix",
             ContextMenu = new PopupMenu
             {
@@ -73,7 +73,7 @@ public sealed class TrayIcon : IDisposable
     public void Dispose()
     {
         icon.Dispose();
-        DestroyIcon(blank);
+        DestroyIcon(placeholder);
     }
 
     private PopupMenuItem Item(string key, Func<Action?> handler) => new(Loc.T(key), (_, _) => Raise(handler));
