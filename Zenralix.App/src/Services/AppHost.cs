@@ -398,10 +398,10 @@ public sealed class AppHost : IAsyncDisposable
         // The swap to zero makes shutdown and a normal power-off report at most once between them.
         // A zero stamp reports 0.
         var since = Interlocked.Exchange(ref powerOnAtMs, 0);
-        // This is elapsed milliseconds despite the name; for example, 90000 ticks reports 90000.
+        // This is elapsed milliseconds; for example, 90000 ticks reports 90000.
         // The int cast wraps after about 24 days.
-        var seconds = since == 0 ? 0 : (int)(Environment.TickCount64 - since);
-        Telemetry.Emit(ZenralixEvent.PowerOff(seconds));
+        var durationMs = since == 0 ? 0 : (int)(Environment.TickCount64 - since);
+        Telemetry.Emit(ZenralixEvent.PowerOff(durationMs));
     }
 
     /// <summary>Unsubscribes before stopping, so a device-change notification landing mid-switch
@@ -434,16 +434,16 @@ public sealed class AppHost : IAsyncDisposable
         {
             // A named semaphore with count 1 is used rather than a Mutex because a Mutex is owned
             // by a thread, and the release here may run on a different pool thread after an await.
-            var mutex = new Semaphore(initialCount: 1, maximumCount: 1, WorkstationLockName);
+            var semaphore = new Semaphore(initialCount: 1, maximumCount: 1, WorkstationLockName);
             // A zero wait means a held lock is refused at once instead of blocking the power gate.
-            if (!mutex.WaitOne(TimeSpan.Zero))
+            if (!semaphore.WaitOne(TimeSpan.Zero))
             {
                 // Losing the lock disposes only this handle; the other process's claim stays in
                 // place.
-                mutex.Dispose();
+                semaphore.Dispose();
                 return false;
             }
-            workstationLock = mutex;
+            workstationLock = semaphore;
             return true;
         }
         catch (Exception exception) when (
@@ -459,16 +459,16 @@ public sealed class AppHost : IAsyncDisposable
 
     private void ReleaseWorkstation()
     {
-        var mutex = workstationLock;
+        var semaphore = workstationLock;
         workstationLock = null;
-        if (mutex is null)
+        if (semaphore is null)
         {
             return;
         }
         try
         {
             // Releasing gives the count back, so another instance can claim the workstation.
-            mutex.Release();
+            semaphore.Release();
         }
         catch (SemaphoreFullException)
         {
@@ -476,7 +476,7 @@ public sealed class AppHost : IAsyncDisposable
         }
         finally
         {
-            mutex.Dispose();
+            semaphore.Dispose();
         }
     }
 
@@ -948,8 +948,8 @@ public sealed class AppHost : IAsyncDisposable
         // made later still uses the days captured here.
         ThreadPool.UnsafeQueueUserWorkItem(static state =>
         {
-            var (w, d) = ((TranscriptWriter, int))state!;
-            w.PurgeExpired(d);
+            var (transcriptWriter, retentionDays) = ((TranscriptWriter, int))state!;
+            transcriptWriter.PurgeExpired(retentionDays);
         }, (writer, days));
     }
 
@@ -1157,7 +1157,7 @@ public sealed class AppHost : IAsyncDisposable
         {
             // Clear only this agent's credentials. Other local agents remain available.
             await Credentials.SignOutAsync(
-                (token, token_ct) => refresher.LogoutAsync(token, token_ct),
+                (token, tokenCt) => refresher.LogoutAsync(token, tokenCt),
                 ct).ConfigureAwait(false);
         }
         finally
@@ -1452,11 +1452,9 @@ public sealed class AppHost : IAsyncDisposable
                 return existing;
             }
             // A different substitution of the same role is the change to record.
-            IReadOnlyList<FallbackApplied> updated = [.. existing.Append(entry).TakeLast(MaxFallbacks)];
-            return updated;
+            return [.. existing.Append(entry).TakeLast(MaxFallbacks)];
         }
-        IReadOnlyList<FallbackApplied> appended = [.. existing.Append(entry).TakeLast(MaxFallbacks)];
-        return appended;
+        return [.. existing.Append(entry).TakeLast(MaxFallbacks)];
     }
 
     /// <summary>
