@@ -9,7 +9,6 @@ namespace Zenralix.Audio;
 // not merely friendly-name changes.
 public sealed class DeviceEnumerator : IDisposable, IEndpointSource
 {
-    // CLSCTX_ALL.
     internal const int ClsctxAll = Wasapi.CLSCTX_ALL;
 
     private readonly IMMDeviceEnumerator _enumerator;

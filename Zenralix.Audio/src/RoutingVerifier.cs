@@ -496,7 +496,6 @@ public static class RoutingVerifier
                 var room = Math.Min(frames, MaxSamples - _count);
                 if (room > 0)
                 {
-                    // 2 is AUDCLNT_BUFFERFLAGS_SILENT.
                     if ((flags & Wasapi.AUDCLNT_BUFFERFLAGS_SILENT) != 0 || data == 0)
                         Array.Clear(_recorded, _count, room);
                     else
