@@ -100,10 +100,10 @@ public sealed record AppState
     public TranscriptPolicy TranscriptPolicyNow =>
         TranscriptPolicy.AppliesTo(Auth.UserId) ? TranscriptPolicy : TranscriptPolicy.Unread;
 
-    /// <summary>Sharing anonymous usage — this Mac's choice, not the account's.</summary>
+    /// <summary>Sharing anonymous usage — this computer's choice, not the account's.</summary>
     public UsageSharing UsageSharing { get; init; } = UsageSharing.Off;
 
-    /// <summary>Until when this Mac will share for the signed-in account, read
+    /// <summary>Until when this computer will share for the signed-in account, read
     /// through <see cref="UsageSharing.UntilFor"/> — so one person's grant runs
     /// out on its own and can never switch another's on. Null when nobody is
     /// signed in.</summary>
